@@ -1,0 +1,106 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using AlnoTro.Controls;
+using AlnoTro.ViewModels;
+
+namespace AlnoTro.Views;
+
+public partial class GarravikClusterPage : UserControl
+{
+    private HeatmapWindow? _floatingWindow;
+
+    public GarravikClusterPage()
+    {
+        InitializeComponent();
+        DataContext = GarravikClusterViewModel.Instance;
+    }
+
+    /// <summary>
+    /// async void: Load runs once the control is in the tree; the handlers below are attached only
+    /// after Load finishes, so events raised during Load reach no view handler. Each load attaches
+    /// another set of handlers.
+    /// </summary>
+    protected override async void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+
+        var vm = GarravikClusterViewModel.Instance;
+        await vm.Load();
+
+        var heatmap = this.FindControl<HeatmapControl>("HeatmapView");
+        if (heatmap != null)
+        {
+            heatmap.CellHovered += (_, args) => vm.OnCellHovered(args);
+            heatmap.CellClicked += (_, args) => vm.OnCellClicked(args);
+
+            // Ancestor pairs arrive in batches and are merged as they come; cells are rebuilt once
+            // enrichment completes.
+            vm.AncestorBatchReady += pairs =>
+            {
+                heatmap.MergeAncestorPairs(pairs);
+            };
+            vm.AncestorEnrichmentComplete += () => heatmap.RebuildAncestorCells();
+
+            // Wire heatmap view actions
+            vm.FitToViewRequested += () => heatmap.FitToView();
+            vm.ZoomToRegionRequested += (start, end) => heatmap.ZoomToRegion(start, end);
+        }
+
+        var setupExpander = this.FindControl<Expander>("SetupExpander");
+        vm.ClusteringCompleted += () => { if (setupExpander != null) setupExpander.IsExpanded = false; };
+
+        // Wire ancestor grid double-click
+        var ancestorGrid = this.FindControl<DataGrid>("AncestorGrid");
+        if (ancestorGrid != null)
+        {
+            ancestorGrid.DoubleTapped += async (_, _) =>
+            {
+                if (ancestorGrid.SelectedItem is AncestorItem item)
+                {
+                    await vm.OnAncestorClicked(item);
+                }
+            };
+        }
+    }
+
+    private void OnPopOutHeatmap(object? sender, RoutedEventArgs e)
+    {
+        // The same button toggles: while a window is floating, clicking closes it, and the
+        // WindowClosed handler restores the inline view.
+        if (_floatingWindow != null)
+        {
+            _floatingWindow.Close();
+            return;
+        }
+
+        var heatmapBorder = this.FindControl<Border>("HeatmapBorder");
+        var heatmapLegend = this.FindControl<HeatmapLegend>("InlineLegend");
+        var placeholder = this.FindControl<Border>("PoppedOutPlaceholder");
+        var popOutButton = this.FindControl<Avalonia.Controls.Button>("PopOutButton");
+
+        if (heatmapBorder != null) heatmapBorder.IsVisible = false;
+        if (heatmapLegend != null) heatmapLegend.IsVisible = false;
+        if (placeholder != null) placeholder.IsVisible = true;
+        if (popOutButton != null) popOutButton.Content = "Dock Heatmap";
+
+        _floatingWindow = new HeatmapWindow();
+        _floatingWindow.WindowClosed += () =>
+        {
+            // Cleared first so the next click opens a fresh window instead of closing a dead one.
+            _floatingWindow = null;
+            if (heatmapBorder != null) heatmapBorder.IsVisible = true;
+            if (heatmapLegend != null) heatmapLegend.IsVisible = true;
+            if (placeholder != null) placeholder.IsVisible = false;
+            if (popOutButton != null) popOutButton.Content = "Pop Out Heatmap";
+        };
+
+        // Showing with an owner keeps the floating window tied to the main window; without a
+        // parent window it opens unowned.
+        if (TopLevel.GetTopLevel(this) is Window parentWindow)
+            _floatingWindow.Show(parentWindow);
+        else
+            _floatingWindow.Show();
+    }
+
+}

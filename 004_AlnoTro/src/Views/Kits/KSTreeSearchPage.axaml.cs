@@ -1,0 +1,26 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using DatabaseCore;
+using AlnoTro.ViewModels.Kits;
+
+namespace AlnoTro.Views.Kits;
+
+public partial class KSTreeSearchPage : UserControl
+{
+    public KSTreeSearchPage(string company, string kitIdentifier, KSName name)
+    {
+        InitializeComponent();
+        DataContext = new KSTreeSearchViewModel(company, kitIdentifier, name);
+    }
+
+    /// <summary>
+    /// Async void is required for the event override; an exception thrown by Load is not awaited by
+    /// any caller, so it reaches the UI thread unhandled.
+    /// </summary>
+    protected override async void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+        if (DataContext is KSTreeSearchViewModel vm)
+            await vm.Load();
+    }
+}

@@ -1,0 +1,8 @@
+using DatabaseCore;
+
+namespace DNAParse
+{
+    public partial class GatherAncestry : GatherBase
+    {
+    }
+}
