@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http.Headers;
-using System.Data.SQLite;
 using System.Runtime.ConstrainedExecution;
 using System.Security.Cryptography;
 
