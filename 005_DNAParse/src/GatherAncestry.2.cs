@@ -14,12 +14,12 @@ using OfficeOpenXml.Drawing;
 using OfficeOpenXml.Style;
 using OfficeOpenXml.Drawing.Chart;
 using Newtonsoft.Json.Serialization;
-using static DatabaseCore.Database;
+using DatabaseCore;
 using System.Diagnostics;
 
 namespace DNAParse
 {
-    public class GatherAncestry : GatherBase
+    public partial class GatherAncestry : GatherBase
     {
         public async Task GatherICW(string testGuid, string matchGuid)
         {

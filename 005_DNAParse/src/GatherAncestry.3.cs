@@ -1,6 +1,3 @@
-using DGC;
-using DNAParse.Webpage;
-using GeneGenie.Gedcom.Enums;
 using Newtonsoft.Json;
 using System;
 using System.IO;

@@ -5,7 +5,7 @@ using DatabaseCore;
 
 namespace DNAParse
 {
-    public class GatherAncestry : GatherBase
+    public partial class GatherAncestry : GatherBase
     {
         /// <summary>
         /// Saves this person and recurses into both parents; af is the ancestor position and

@@ -20,7 +20,7 @@ namespace DNAParse
         /// Cancellation is rethrown, and other errors are logged to AncestryError.txt before
         /// rethrowing.
         /// </summary>
-        public async Task GatherMatchesAncestry(string guid, System.Threading.CancellationToken token, IProgress<ProgressClass> progressReport)
+        public override async Task GatherMatches(string guid, System.Threading.CancellationToken token, IProgress<ProgressClass> progressReport)
         {
             // Setup
             await vq.StartDB();

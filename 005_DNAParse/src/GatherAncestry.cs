@@ -19,9 +19,7 @@ using System.Reactive.Linq;
 using AlnoTro.Logging;
 
 using DatabaseCore;
-using GeneGenie.Gedcom;
 using System.Reactive.Disposables;
-using DotNetBrowser.Navigation.Events;
 
 namespace DNAParse
 {
@@ -29,11 +27,11 @@ namespace DNAParse
     /// Gatherer for the ANCESTRY company. It signs in, lists DNA kits into pil and the database,
     /// and fetches per-match extras.
     /// </summary>
-    public class GatherAncestry : GatherBase
+    public partial class GatherAncestry : GatherBase
     {
 
         public bool RunEthnicity;
-        private DGCFactory DGFactory;
+        private SOLLETROFactory DGFactory;
         public Dictionary<string, string> Tags = new();
         public override string Company { get; set; } = "ANCESTRY";
        

@@ -1,6 +1,5 @@
 using AlnoTro;
 using DNAParse;
-using GFWeb;
 using HtmlAgilityPack;
 using System;
 using System.Collections.Generic;
@@ -12,14 +11,12 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CsvHelper;
 using DatabaseCore;
 using Newtonsoft.Json;
-using GeneGenie.GedcomF;
 using System.Runtime.CompilerServices;
 using AlnoTro.Logging;
 
@@ -36,12 +33,12 @@ namespace DNAParse
 
         protected int subcnt;
         protected int subtot;
-        protected DBManager dbman = new DBManager();
+        protected DBManager vq = new DBManager();
         public Dictionary<string, ProgressClass> PCValues = new Dictionary<string, ProgressClass>();
 
         protected int htimeout { get; set; }
         protected int hreadtime { get; set; }
-        protected System.Net.CookieContainer cookieJar;
+        protected System.Net.CookieContainer vp;
         protected string urlresponse = String.Empty;
 
         protected Gather_History h = new Gather_History();
@@ -74,7 +71,7 @@ namespace DNAParse
         public GatherBase()
         {
             ExportDir = @"C:\AlnoTro";
-            cookieJar = new System.Net.CookieContainer();
+            vp = new System.Net.CookieContainer();
         }
 
         /// <summary>
@@ -83,11 +80,11 @@ namespace DNAParse
         /// </summary>
         public GatherBase(string exportDir, string dbName, string token)
         {
-            cookieJar = new System.Net.CookieContainer();
+            vp = new System.Net.CookieContainer();
             ExportDir = exportDir;
-            dbman.ExportDir = exportDir;
+            vq.ExportDir = exportDir;
 
-            dbman.InitDB(dbName, false);
+            vq.InitDB(dbName, false);
             this.dbName = dbName;
             this.Token = token;
             htimeout = 30000;
@@ -119,11 +116,11 @@ namespace DNAParse
                 h.requestDate = DateTime.Now;
                 h.userID = null;
 
-                await dbman.InsertGatherHistory(h);
+                await vq.InsertGatherHistory(h);
                 SOLLETROQueueing.AFactory.PushDescription(new SOLLETROQueueItem { GatherHistoryID = h.Id });
 
                 h.startDate = DateTime.Now;
-                await dbman.UpdateGatherHistory(h);
+                await vq.UpdateGatherHistory(h);
             }
             catch
             {
@@ -137,7 +134,7 @@ namespace DNAParse
             try
             {
                 h.endDate = DateTime.Now;
-                await dbman.FinalizeGatherHistory(h);
+                await vq.FinalizeGatherHistory(h);
                 SOLLETROQueueing.AFactory.PopDescription();
             }
             catch
@@ -146,13 +143,22 @@ namespace DNAParse
             }
         }
 
+        /// <summary>
+        /// Gathers the kit's matches. Each vendor's gatherer does this its own way; a gatherer
+        /// without one says so.
+        /// </summary>
+        public virtual Task GatherMatches(string guid, CancellationToken token, IProgress<ProgressClass> progressReport)
+        {
+            throw new NotSupportedException((Company ?? GetType().Name) + " has no match gathering.");
+        }
+
         public virtual async Task<bool> Login(string username, string password, CancellationToken token)
         {
             return false;
         }
         public virtual async Task Logout()
         {
-            cookieJar = new System.Net.CookieContainer();
+            vp = new System.Net.CookieContainer();
             return;
         }
 
@@ -370,7 +376,7 @@ namespace DNAParse
 
                 request.Method = method;
                 request.AllowAutoRedirect = true;
-                request.CookieContainer = cookieJar;
+                request.CookieContainer = vp;
 
                 request.Accept = accept;
                 request.ContentType = contenttype;
@@ -445,11 +451,11 @@ namespace DNAParse
                 if (this.Company != null && this.Company == "Ancestry")
                 {
                     System.Uri u = new Uri("https://www.ancestry.com");
-                    cookieJar.Add(u, (response as HttpWebResponse).Cookies);
+                    vp.Add(u, (response as HttpWebResponse).Cookies);
                 }
                 else
                 {
-                    cookieJar.Add((response as HttpWebResponse).Cookies);
+                    vp.Add((response as HttpWebResponse).Cookies);
                 }
                 response.Close();
                 returndata = html;
@@ -509,7 +515,7 @@ namespace DNAParse
 
 
         /// <summary>
-        /// A missing or unreadable file, or a rejected type, yields an empty CookieContainer, so
+        /// A missing or unreadable file, or bad JSON, yields an empty CookieContainer, so
         /// callers always get a usable jar.
         /// </summary>
         public static CookieContainer ReadCookiesFromDisk(string file)
@@ -519,13 +525,13 @@ namespace DNAParse
                 using (Stream stream = File.Open(file, FileMode.Open))
                 {
                     System.Console.Out.Write("Reading cookies from disk... ");
-                    BinaryFormatter formatter = new BinaryFormatter();
-                    // Deserialisation is limited to non-generic System.Net and System.Collections
-                    // types and a few primitives; returning null from BindToType keeps the default
-                    // binding for allowed types, and anything else throws.
-                    formatter.Binder = new CookieSerializationBinder();
+                    // The file is a JSON list of the cookies' fields (see WriteCookiesToDisk).
+                    List<StoredCookie> stored = JsonConvert.DeserializeObject<List<StoredCookie>>(new StreamReader(stream).ReadToEnd());
+                    CookieContainer container = new CookieContainer();
+                    foreach (StoredCookie ck in stored ?? new List<StoredCookie>())
+                        container.Add(new Cookie(ck.Name, ck.Value, ck.Path, ck.Domain) { Expires = ck.Expires, Secure = ck.Secure, HttpOnly = ck.HttpOnly });
                     System.Console.Out.WriteLine("Done.");
-                    return (CookieContainer)formatter.Deserialize(stream);
+                    return container;
                 }
             }
             catch (Exception e)
@@ -545,8 +551,9 @@ namespace DNAParse
                 try
                 {
                     System.Console.Out.Write("Writing cookies to disk... ");
-                    BinaryFormatter formatter = new BinaryFormatter();
-                    formatter.Serialize(stream, cookieJar);
+                    List<StoredCookie> stored = cookieJar.GetAllCookies().Select(ck => new StoredCookie { Name = ck.Name, Value = ck.Value, Path = ck.Path, Domain = ck.Domain, Expires = ck.Expires, Secure = ck.Secure, HttpOnly = ck.HttpOnly }).ToList();
+                    byte[] data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(stored));
+                    stream.Write(data, 0, data.Length);
                     System.Console.Out.WriteLine("Done.");
                 }
                 catch
@@ -555,16 +562,15 @@ namespace DNAParse
             }
         }
 
-        private sealed class CookieSerializationBinder : SerializationBinder
+        private class StoredCookie
         {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                if (typeName != null && !typeName.Contains("`") &&
-                    (typeName.StartsWith("System.Net.") || typeName.StartsWith("System.Collections.") ||
-                     typeName == "System.Uri" || typeName == "System.Version" || typeName == "System.DateTime" || typeName == "System.String"))
-                    return null;
-                throw new SerializationException("Unexpected type in cookie file: " + typeName);
-            }
+            public string Name;
+            public string Value;
+            public string Path;
+            public string Domain;
+            public DateTime Expires;
+            public bool Secure;
+            public bool HttpOnly;
         }
 
         private string GetValue()

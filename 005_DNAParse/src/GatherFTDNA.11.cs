@@ -4,7 +4,6 @@ using DatabaseCore;
 using HtmlAgilityPack;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
-using DotNetBrowser.WinForms;
 
 namespace DNAParse
 {

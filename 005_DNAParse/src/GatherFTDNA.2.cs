@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 using DatabaseCore;
 
-using GFWeb;
 
 namespace DNAParse
 {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Net.Http;
 using HtmlAgilityPack;
 using AlnoTro.Logging;
-using System.ServiceModel;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -139,6 +138,8 @@ namespace DNAParse
                     chromo.cmfloat = cmf;
                     // The date is stored as local time in yyyy-MM-dd form.
                     chromo.created_date = DateTime.Now.ToString("yyyy-MM-dd");
+                    // Segments below the ChromoCm threshold are not stored, as in the browser gatherer.
+                    if (cmf < ChromoCm) continue;
                     await vq.AddFTDNA_Chromo2(chromo);
 
                 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using AlnoTro.Logging;
+using static DNAParse.MyHeritageTreePage;
 
 namespace DNAParse
 {
@@ -12,7 +13,7 @@ namespace DNAParse
     /// Collects data linked to FTDNA matches. This part handles the public MyHeritage tree a match
     /// links to.
     /// </summary>
-    public class GatherFTDNA : GatherBase
+    public partial class GatherFTDNA : GatherBase
     {
         /// <summary>
         /// Returns quietly when the match has no usable tree. Cancellation is the only exception

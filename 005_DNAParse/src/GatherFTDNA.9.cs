@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DatabaseCore;
-using ElvoNo;
+using CLM3D = ElvoNo.CLM3D;
 namespace DNAParse;
     public partial class GatherFTDNA : GatherBase
 {

@@ -2,7 +2,6 @@ using CsvHelper;
 using DatabaseCore;
 using DGC;
 using AlnoTro.Logging;
-using GeneGenie.GedcomF;
 using Microsoft.CSharp;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
@@ -10,7 +9,6 @@ using System;
 using System.ComponentModel.Design;
 using System.Threading;
 using System.Threading.Tasks;
-using static DNAParse.UpdateImportLookup;
 
 
 namespace DNAParse
@@ -90,7 +88,13 @@ namespace DNAParse
 
         public async Task<System.Collections.Generic.List<KitStat>> GatherStats(string guid)
         {
-            return new System.Collections.Generic.List<KitStat>();
+            await vq.StartDB();
+            var stats = new System.Collections.Generic.List<KitStat>();
+            stats.Add(new KitStat { name = "Matches", size = (await vq.ExecuteScalar("select count(*) from FTDNA_Matches2 where eKit1 = ?", guid)).ToString(), source = Company });
+            stats.Add(new KitStat { name = "ICW", size = (await vq.ExecuteScalar("select count(*) from FTDNA_ICW2 where eKitKit = ?", guid)).ToString(), source = Company });
+            stats.Add(new KitStat { name = "Chromosome", size = (await vq.ExecuteScalar("select count(*) from FTDNA_Chromo2 where eKit1 = ?", guid)).ToString(), source = Company });
+            stats.Add(new KitStat { name = "Tree", size = (await vq.ExecuteScalar("select count(*) from DGTree where matchID in (select eKit2 from FTDNA_Matches2 where eKit1 = ?)", guid)).ToString(), source = Company });
+            return stats;
         }
         public async Task GatherProfiles()
         {

@@ -122,6 +122,8 @@ namespace DatabaseCore
         public bool paternal { get; set; }
         public bool maternal { get; set; }
         public string? parentCluster { get; set; }
+        /// <summary>Percent of DNA shared, from the kit's relationship data (UpdateRelationshipData).</summary>
+        public int? percentDna { get; set; }
 
         // user marks
         public string? starred { get; set; }

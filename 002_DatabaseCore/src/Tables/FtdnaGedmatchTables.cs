@@ -222,6 +222,59 @@ namespace DatabaseCore
         public string? KitID { get; set; }
     }
 
+    /// <summary>Query-result row for the FTDNA match CSV report, one column a Family Finder field.</summary>
+    public class FTDNAMatchReport
+    {
+        public string? Full_Name { get; set; }
+        public string? First_Name { get; set; }
+        public string? Middle_Name { get; set; }
+        public string? Last_Name { get; set; }
+        public string? Match_Date { get; set; }
+        public string? Relationship_Range { get; set; }
+        public string? Shared_DNA { get; set; }
+        public string? Longest_Block { get; set; }
+        public string? Linked_Relationship { get; set; }
+        public string? Ancestral_Surnames { get; set; }
+        public string? YDNA_Haplogroup { get; set; }
+        public string? mtDNA_Haplogroup { get; set; }
+        public string? Notes { get; set; }
+        public string? Matching_Bucket { get; set; }
+        public string? X_Match { get; set; }
+        public string? Email { get; set; }
+        public string? Family_Tree { get; set; }
+        public string? KitID { get; set; }
+    }
+
+    /// <summary>Query-result row for the FTDNA in-common-with CSV report: a match and one match it shares.</summary>
+    public class FTDNAICWReport
+    {
+        public string? Full_Name { get; set; }
+        public string? KitID { get; set; }
+        public string? Shared_DNA { get; set; }
+        public string? ICW_Full_Name { get; set; }
+        public string? ICW_KitID { get; set; }
+        public string? ICW_Shared_DNA { get; set; }
+    }
+
+    /// <summary>Query-result row for the FTDNA tree CSV report: one person of a match's tree.</summary>
+    public class FTDNATreeReport
+    {
+        public string? Full_Name { get; set; }
+        public string? KitID { get; set; }
+        public string? Source { get; set; }
+        public string? Tree_Url { get; set; }
+        public string? PersonId { get; set; }
+        public string? Given { get; set; }
+        public string? Surname { get; set; }
+        public string? Sex { get; set; }
+        public string? Birth_Date { get; set; }
+        public string? Birth_Place { get; set; }
+        public string? Death_Date { get; set; }
+        public string? Death_Place { get; set; }
+        public string? FatherId { get; set; }
+        public string? MotherId { get; set; }
+    }
+
     // GEDmatch
 
     /// <summary>

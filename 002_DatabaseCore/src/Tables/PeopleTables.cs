@@ -52,6 +52,8 @@ namespace DatabaseCore
         public string? TreeSource { get; set; }
         public int TreeId { get; set; }
         public string? SourceKitGuid { get; set; }
+        /// <summary>Why the tree was assigned (e.g. "Assigned from My Trees").</summary>
+        public string? Notes { get; set; }
     }
 }
 

@@ -76,7 +76,7 @@ namespace DNAParse.GarravikClustering
                 }
                 if (!found)
                 {
-                    var entry = new AncestorStatEntry();
+                    var entry = new AncestorStatEntry { AncestorKey = key, Surname = ancestor.Surname ?? "", Given = ancestor.Given ?? "", PersonId = ancestor.PersonId ?? "" };
                     ancestorToEntryMap[ancestor] = entry;
                     if (list == null)
                     {
@@ -157,7 +157,7 @@ namespace DNAParse.GarravikClustering
 
                 if (surnameGroup.TryGetValue(ancestorKey, out var grp))
                 {
-                    foreach (var other in grp.Where(x => x != ancestor))
+                    foreach (var other in grp.Where(x => !ReferenceEquals(x, ancestor)))
                     {
                         // Two records under the same match are not a pair, so a match is never
                         // overlaid with itself.

@@ -31,6 +31,15 @@ namespace DNAParse.GarravikClustering
     /// <summary>Lookup of mutual ICW shared centimorgans between paired matches.</summary>
     public Dictionary<(string, string), decimal> IcwSharedCmLookup { get; set; } = new();
 
+    /// <summary>ICW matched-segment counts: key = canonical (lower-id, higher-id) pair.</summary>
+    public Dictionary<(string, string), int> IcwSegmentsLookup { get; set; } = new();
+
+    /// <summary>Known haplogroups per member, keyed by match id.</summary>
+    public Dictionary<string, MemberHaplogroups> Haplogroups { get; set; } = new(System.StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>ICW strength lookup for relationship lines.</summary>
+    public Dictionary<(int, int), float> IcwStrength { get; set; } = new();
+
     public Dictionary<(string, string), List<string>> AncestorOverlay { get; set; } = new();
 
     public Dictionary<DatabaseCore.CL_Ancestor, AncestorStatEntry> CompactAncestors { get; set; } = new();
@@ -43,6 +52,9 @@ namespace DNAParse.GarravikClustering
 
     /// <summary>Clusterable matches keyed by their index.</summary>
     public Dictionary<int, ClusterableMatch> MatchesByIndex { get; set; } = new();
+
+    /// <summary>Each match's uploaded family tree, keyed by match id.</summary>
+    public Dictionary<string, List<TreePerson>> MatchTrees { get; set; } = new();
 
     /// <summary>MRCA results per cluster.</summary>
     public Dictionary<string, List<DNAParse.TreeComparison.CommonAncestorResult>> MrcaByCluster { get; set; } = new();
@@ -69,6 +81,18 @@ namespace DNAParse.GarravikClustering
         catch { return string.Empty; }
       }
     }
+
+    public string AncestorKey { get; set; } = string.Empty;
+
+    public string DisplayName { get; set; } = string.Empty;
+
+    public string Surname { get; set; } = string.Empty;
+
+    public string Given { get; set; } = string.Empty;
+
+    public string Years { get; set; } = string.Empty;
+
+    public string PersonId { get; set; } = string.Empty;
 
     /// <summary>Names of the matches.</summary>
     public List<string> MatchNames { get; } = new();

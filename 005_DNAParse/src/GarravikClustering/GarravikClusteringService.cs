@@ -337,6 +337,14 @@ namespace DNAParse.GarravikClustering
             string.CompareOrdinal(a, b) <= 0 ? (a, b) : (b, a);
 
         /// <summary>
+        /// Loads the shared-ancestor rows for the given kit, company, cM range and surname filter.
+        /// </summary>
+        public async Task<List<CL_Ancestor>> LoadAncestorsAsync(string queryKitID, string company, decimal minCm, decimal maxCm, string surnameFilter)
+        {
+            return await _dbM.GetCLAncestor(queryKitID, company, minCm, maxCm, surnameFilter ?? "") ?? new List<CL_Ancestor>();
+        }
+
+        /// <summary>
         /// Bulk-load each match's uploaded family tree, converted from the
         /// platform-specific storage it came from into the shared <see cref="TreePerson"/>
         /// shape. Keyed by match id.
@@ -366,127 +374,6 @@ namespace DNAParse.GarravikClustering
             var ancRows = await _dbM.GetMatchTreeForMatches(matchGuids);
             return ancRows.Count > 0 ? TreePersonAdapter.FromAncestryMatchTrees(ancRows) : new Dictionary<string, List<TreePerson>>();
         }
-    }
-
-    /// <summary>
-    /// RunAsync leaves AncestorOverlay, CompactAncestors, MatchTrees and MrcaByCluster at their
-    /// empty defaults.
-    /// </summary>
-    public class GarravikClusterResult
-    {
-        public ClusteringMethod Method { get; set; }
-
-        /// <summary>Top-level cluster nodes from the clustering engine (empty for WIC).</summary>
-        public List<ClusterNode> ClusterNodes { get; set; } = new();
-
-        /// <summary>Primary clusters (compact, meaningful clusters). For WIC these are the
-        /// engine's overlap clusters.</summary>
-        public List<Node> PrimaryClusters { get; set; } = new();
-
-        /// <summary>Computed groupings (supercluster) sitting on top of the primary clusters.</summary>
-        public List<Supercluster> Superclusters { get; set; } = new();
-
-        /// <summary>All clusterable matches.</summary>
-        public List<ClusterableMatch> ClusterableMatches { get; set; } = new();
-
-        /// <summary>Ordered leaf nodes for drawing the match diagram.</summary>
-        public List<LeafNode> OrderedLeaves { get; set; } = new();
-
-        /// <summary>Sparse correlation matrix.</summary>
-        public ConcurrentDictionary<int, float[]> CorrelationMatrix { get; set; } = new();
-
-        /// <summary>Cluster id per ordered leaf (index-aligned with OrderedLeaves), for matrix painting.</summary>
-        public List<int> ClusterAssignments { get; set; } = new();
-
-        /// <summary>Supercluster id per ordered leaf (index-aligned with OrderedLeaves).</summary>
-        public List<int> SuperclusterAssignments { get; set; } = new();
-
-        /// <summary>ICW shared cM lookup: key = canonical (lower-id, higher-id) pair.</summary>
-        public Dictionary<(string, string), decimal> IcwSharedCmLookup { get; set; } = new();
-
-        /// <summary>ICW matched-segment counts: key = canonical (lower-id, higher-id) pair.</summary>
-        public Dictionary<(string, string), int> IcwSegmentsLookup { get; set; } = new();
-
-        /// <summary>Known haplogroups per member, keyed by match id.</summary>
-        public Dictionary<string, MemberHaplogroups> Haplogroups { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>ICW strength lookup for relationship lines.</summary>
-        public Dictionary<(int, int), float> IcwStrength { get; set; } = new();
-
-        /// <summary>Ancestor overlay: key = pair, value = ancestors in common.</summary>
-        public Dictionary<(string, string), List<string>> AncestorOverlay { get; set; } = new();
-
-        /// <summary>Compact ancestor stats, keyed by ancestor.</summary>
-        public Dictionary<string, AncestorStatEntry> CompactAncestors { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>Chromosome data for heatmap.</summary>
-        public List<CMA_Chromo> ChromoData { get; set; } = new();
-
-        /// <summary>Raw matches dictionary.</summary>
-        public Dictionary<string, CL_Match> RawMatches { get; set; } = new();
-
-        /// <summary>Matches by index.</summary>
-        public Dictionary<int, ClusterableMatch> MatchesByIndex { get; set; } = new();
-
-        /// <summary>Match count.</summary>
-        public int MatchCount => OrderedLeaves?.Count ?? 0;
-
-        /// <summary>
-        /// Each match's uploaded family tree, keyed by match id, converted to the
-        /// shared model.
-        /// </summary>
-        public Dictionary<string, List<TreePerson>> MatchTrees { get; set; } = new();
-
-        /// <summary>
-        /// Common ancestors of each cluster, keyed by cluster id.
-        /// </summary>
-        public Dictionary<string, List<CommonAncestorResult>> MrcaByCluster { get; set; } = new();
-
-        /// <summary>Cluster statistics.</summary>
-        public ClusterStats Stats { get; set; }
-    }
-
-    /// <summary>
-    /// Ancestor statistics entry.
-    /// </summary>
-    public class AncestorStatEntry
-    {
-        public string ClusterList
-        {
-            get
-            {
-                try
-                {
-                    // Cluster numbers are sorted as integers, so "10" comes after "2". Any entry
-                    // that does not parse becomes 0 and sorts first. For example, ["10","2","x"]
-                    // gives "0, 2, 10".
-                    return String.Join(", ", ClusterNumbers.Select(x => Int32.TryParse(x, out int v) ? v : 0).OrderBy(x => x).Select(x => x.ToString()));
-                }
-                catch
-                {
-                    return string.Empty;
-                }
-            }
-        }
-
-        public string AncestorKey { get; set; } = string.Empty;
-
-        public string DisplayName { get; set; } = string.Empty;
-
-        public string Surname { get; set; } = string.Empty;
-
-        public string Given { get; set; } = string.Empty;
-
-        public string Years { get; set; } = string.Empty;
-
-        public string PersonId { get; set; } = string.Empty;
-
-        /// <summary>
-        /// These lists are get-only and start empty. Callers fill them in place.
-        /// </summary>
-        public List<string> MatchNames { get; } = new List<string>();
-        public List<string> MatchIDs { get; } = new List<string>();
-        public List<string> ClusterNumbers { get; } = new List<string>();
     }
 
     /// <summary>

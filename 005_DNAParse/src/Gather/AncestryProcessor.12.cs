@@ -1,6 +1,5 @@
 using CsvHelper;
 using DatabaseCore;
-using DNAParse.Utilties;
 using AlnoTro.Logging;
 using System;
 using System.Collections.Generic;
@@ -108,21 +107,21 @@ namespace DNAParse.Gather
                         AlnoTro.Logging.AppInsightsLogger.LogError(row_ex,
                             AlnoTro.Logging.AppInsightsLogger.ServiceArea.AncestryProcessor,
                             $"HandleProfileData: upsert failed for {matchGuid}",
-                            operationName: nameof(HandleProfileData) + ".Upsert");
+                            source: nameof(HandleProfileData) + ".Upsert");
                     }
                 }
 
                 AlnoTro.Logging.AppInsightsLogger.LogInfo(
                     AlnoTro.Logging.AppInsightsLogger.ServiceArea.AncestryProcessor,
                     $"HandleProfileData: persisted {written} of {data.Count} entries to Ancestry_MatchProfile (page from kit {kitGuid})",
-                    operationName: nameof(HandleProfileData));
+                    source: nameof(HandleProfileData));
             }
             catch (Exception ex)
             {
                 AlnoTro.Logging.AppInsightsLogger.LogError(ex,
                     AlnoTro.Logging.AppInsightsLogger.ServiceArea.AncestryProcessor,
                     $"HandleProfileData: parse failure (length={jsonResponse?.Length})",
-                    operationName: nameof(HandleProfileData) + ".Parse");
+                    source: nameof(HandleProfileData) + ".Parse");
             }
         }
 
@@ -158,20 +157,15 @@ namespace DNAParse.Gather
                 AlnoTro.Logging.AppInsightsLogger.LogInfo(
                     AlnoTro.Logging.AppInsightsLogger.ServiceArea.AncestryProcessor,
                     $"HandleCommonAncestorsList: marked {matchGuids.Count} matches as common-ancestor for kit {testGuid}",
-                    operationName: nameof(HandleCommonAncestorsList));
+                    source: nameof(HandleCommonAncestorsList));
             }
             catch (Exception ex)
             {
                 AlnoTro.Logging.AppInsightsLogger.LogError(ex,
                     AlnoTro.Logging.AppInsightsLogger.ServiceArea.AncestryProcessor,
                     $"HandleCommonAncestorsList: parse failure (length={jsonResponse?.Length})",
-                    operationName: nameof(HandleCommonAncestorsList) + ".Parse");
+                    source: nameof(HandleCommonAncestorsList) + ".Parse");
             }
-        }
-
-        private async Task HandleCompare(Uri uri, string query, string jsonResponse)
-        {
-            return;
         }
 
         List<Ancestry_matchTrees> CollectPedigree(dynamic person, string matchid, int relid, string gender = "U")

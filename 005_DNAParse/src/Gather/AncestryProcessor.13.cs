@@ -1,17 +1,13 @@
 namespace DNAParse.Gather;
 
 using DatabaseCore;
-using DatabaseCore.DAO;
 using AlnoTro;
-using GeneGenie.Gedcom;
-using GeneGenie.Gedcom.Parser;
 using global::CsvHelper.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using Database = DatabaseCore.Database;
 
 public partial class AncestryProcessor : IBrowserProcessor
 {

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 using DotNetBrowser.Browser;
-using DotNetBrowser.Dom;
-using DotNetBrowser.Events;
 using HtmlAgilityPack;
 
 using AlnoTro.Logging;

@@ -4,12 +4,7 @@ namespace DNAParse.Gather
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
-    using DNAParse.ETL.CSVTools;
-    using DNAParse.ETL.DbManager;
-    using DNAParse.ETL.GrandCluster.ServicesContracts;
-    using DNAParse.Helpers;
     using Newtonsoft.Json.Linq;
-    using Widget;
 
     /// <summary>
     /// Browser interaction plug-in for Ancestry.com.

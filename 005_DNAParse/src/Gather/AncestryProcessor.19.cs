@@ -141,7 +141,7 @@ namespace DNAParse.Gather
                                 // in a new session.
                                 if (!await _dbAdmin.HasUserTree(sender))
                                 {
-                                    var treeEntries = CollectPedigree(rootPerson, sender, generation: 1, parentSide: "U");
+                                    var treeEntries = CollectPedigree(rootPerson, sender, relid: 1, gender: "U");
                                     await _dbAdmin.AddMatchTreeItems(treeEntries);
                                     string ownTreeId = (linkedTree as JObject)?["treeId"]?.ToString();
                                     if (!string.IsNullOrEmpty(ownTreeId))

@@ -1,7 +1,4 @@
 using AlnoTro.Logging;
-using GeneGenie.eDNA.Models;
-using GeneGenie.eDNA.Services;
-using GeneGenie.GedcomF.Extensions;
 using HtmlAgilityPack;
 using Stateless;
 using System;
@@ -361,7 +358,7 @@ namespace DNAParse.Gather {
                         }
                     }
                 })
-                .InitialTransition(State.Process)
+                .ThenEnter(State.Process)
                 .Permit(Trigger.ServerOverload, State.Holding)
                 .Permit(Trigger.ChallengeDetected, State.ChallengePaused);
 

@@ -6,7 +6,7 @@ namespace DNAParse.Gather
         /// Values are explicit, so reordering members never renumbers them; give new states new
         /// numbers.
         /// </summary>
-        private enum State : int
+        internal enum State : int
         {
             /// <summary>
             /// As 0, this is the value of a State field left at its default.
@@ -27,7 +27,7 @@ namespace DNAParse.Gather
         /// <summary>
         /// Trigger values are fixed in the same way; Initialised is the default.
         /// </summary>
-        private enum Trigger : int
+        internal enum Trigger : int
         {
             Initialised = 0,
             Login = 1,

@@ -1,7 +1,7 @@
 using DatabaseCore;
 using AlnoTro.Logging;
 using DNAParse;
-using DNAParse.State;
+using Stateless;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
 using System;
@@ -45,9 +45,9 @@ namespace DNAParse.Gather
                 { "IsCriticalError", true },
                 { "Service", "Ancestry" }
               },
-              serviceArea: AppInsightsLogger.ServiceArea.Database,
-              context: $"CRITICAL: {errorType} during Ancestry gather",
-              operationName: "InitDB");
+              area: AppInsightsLogger.ServiceArea.Database,
+              message: $"CRITICAL: {errorType} during Ancestry gather",
+              source: "InitDB");
             
             // Display user-friendly error message
             StatusChanged?.Invoke(this, new OperationStatusEventArgs { Message = $"⚠️ DATABASE ERROR: {displayMessage}" });

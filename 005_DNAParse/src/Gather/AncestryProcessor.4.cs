@@ -113,7 +113,7 @@ namespace DNAParse.Gather
                     }
                     uri = new Uri(translatedUrl);
                 }
-                string path = this.TruncatePath(uri.AbsolutePath);
+                string path = TruncatePath(uri.AbsolutePath);
                 string query = uri.Query;
                 if (IsKitBearingPageUrl(url))
                 {
@@ -149,7 +149,7 @@ namespace DNAParse.Gather
                         // The trigger is fired before the list is stored, and any pending
                         // probability work runs after it.
                         await this._stateMachine.FireAsync(AncestryProcessor.Trigger.NeedRequests);
-                        await this.HandleMatchList(uri, query, jsonResponse, isNewApiSchema: IsNewApiUrl(url));
+                        await this.HandleMatchList(uri, query, jsonResponse, fromRebuiltSurface: IsNewApiUrl(url));
                         await this.ProcessPendingProbability();
                         EventHandler<OperationStatusEventArgs> eventHandler = this.ManuallyGatheredData;
                         if (eventHandler != null)

@@ -1,13 +1,12 @@
 using DatabaseCore;
 using AlnoTro.Logging;
-using DNAParse.State;
+using Stateless;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using GEDLib.Processors;
 
 namespace DNAParse.Gather
 {

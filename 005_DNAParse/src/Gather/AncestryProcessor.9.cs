@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using CsvHelper;
 using DatabaseCore;
-using SOLLETRO;
 using AlnoTro.Logging;
 using Microsoft.CSharp;
 using Microsoft.CSharp.RuntimeBinder;

@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using HtmlAgilityPack;
 using System.Web;
-using DNAParse.State;
+using Stateless;
 using DatabaseCore;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -609,6 +609,8 @@ namespace DNAParse.Gather
             // that has a context, because every Timer trigger is posted back to it.
             IScheduler scheduler = new SynchronizationContextScheduler(SynchronizationContext.Current);
             _stateMachine = new StateMachine<State, Trigger>(State.Uninitialized);
+            // A trigger the current state does not handle (the Timer in most states) is ignored.
+            _stateMachine.OnUnhandledTrigger((state, trigger) => { });
 
             // Drive the state machine once a second on the creating thread's context.
             Observable.Interval(TimeSpan.FromSeconds(1))

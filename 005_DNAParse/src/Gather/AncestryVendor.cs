@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DatabaseCore;
-using GdatPush;
+using static DNAParse.Gather.GdatPush;
 using SQLite;
 
 namespace DNAParse.Gather

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GdatPush;
+using static DNAParse.Gather.GdatPush;
 using SQLite;
 
 namespace DNAParse.Gather

@@ -49,7 +49,7 @@ namespace DNAParse.Gather
                 {
                     // Entries may be objects with a surname field or bare values; both forms are
                     // accepted.
-                    string surname = surnameItem.surname?.ToString() ?? surnameItem.ToString();
+                    string surname = (surnameItem as Newtonsoft.Json.Linq.JObject)?["surname"]?.ToString() ?? surnameItem.ToString();
                     // Joins with " / ", e.g. Smith and Jones give "Smith / Jones"; empty entries
                     // still add a separator after the first.
                     if (string.IsNullOrEmpty(userSurnames))

@@ -166,7 +166,7 @@ namespace DNAParse.Gather
             // The 30-second busy timeout lets the copy wait for another connection's lock instead
             // of failing with busy at once.
             var conn = new SQLiteConnection(SqliteConnections.For(normTarget,
-                SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex, secure: true))
+                SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex))
             { BusyTimeout = TimeSpan.FromSeconds(30) };
             try
             {

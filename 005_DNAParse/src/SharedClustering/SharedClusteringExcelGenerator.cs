@@ -168,7 +168,9 @@ namespace DNAParse.SharedClustering
             worksheet.Column(1).Width = 3;
             for (var col = 2; col <= 7; col++)
             {
-                worksheet.Column(col).AutoFit();
+                // AutoFit measures text with GDI+, which some systems lack; a fixed width is used there.
+                try { worksheet.Column(col).AutoFit(); }
+                catch { worksheet.Column(col).Width = 20; }
             }
         }
 
@@ -420,7 +422,9 @@ namespace DNAParse.SharedClustering
             worksheet.Column(1).Width = 3;
             for (var col = 2; col <= labelCols; col++)
             {
-                worksheet.Column(col).AutoFit();
+                // AutoFit measures text with GDI+, which some systems lack; a fixed width is used there.
+                try { worksheet.Column(col).AutoFit(); }
+                catch { worksheet.Column(col).Width = 20; }
             }
         }
 

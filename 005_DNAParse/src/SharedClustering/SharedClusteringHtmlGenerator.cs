@@ -25,7 +25,7 @@ namespace DNAParse.SharedClustering
         /// <param name="outputFolder">Where to save the HTML</param>
         /// <param name="showHeatMap">Whether to include the ICW heat map</param>
         /// <param name="reportPrefix">Prefix for the filename (default SharedClustering)</param>
-        /// <param name="allAncestors">All shared ancestors: Surname, GivenName, Years, SharedWithClusters</param>
+        /// <param name="allAncestors">All shared ancestors: Surname, GivenName, Years, SharedWithClusters, MatchCount, Source</param>
         /// <param name="maxHeatMapSize">Maximum number of matches for which to render the heat map</param>
         /// <param name="heatmapCmDisplay">How (or whether) to display cM values in the heat map</param>
         public string GenerateHtml(
@@ -38,7 +38,7 @@ namespace DNAParse.SharedClustering
             string outputFolder,
             bool showHeatMap = false,
             string reportPrefix = "SharedClustering",
-            List<(string Surname, string GivenName, string Years, string SharedWithClusters, int MatchCount)> allAncestors = null,
+            List<(string Surname, string GivenName, string Years, string SharedWithClusters, int MatchCount, string Source)> allAncestors = null,
             int maxHeatMapSize = 1000,
             HeatmapCmDisplay heatmapCmDisplay = HeatmapCmDisplay.Off,
             Dictionary<(int, int), float> icwStrength = null,
@@ -842,12 +842,12 @@ namespace DNAParse.SharedClustering
         /// </summary>
         private void GenerateAncestorsTable(
             StringBuilder html,
-            List<(string Surname, string GivenName, string Years, string SharedWithClusters, int MatchCount)> allAncestors)
+            List<(string Surname, string GivenName, string Years, string SharedWithClusters, int MatchCount, string Source)> allAncestors)
         {
             html.AppendLine("<h2 id='ancestors-section'>All Shared Ancestors</h2>");
             html.AppendLine("<table class='anc-table'>");
             html.AppendLine("<thead><tr>");
-            html.AppendLine("  <th>Surname</th><th>Given</th><th>Years</th><th>Clusters</th><th>Matches</th>");
+            html.AppendLine("  <th>Surname</th><th>Given</th><th>Years</th><th>Clusters</th><th>Matches</th><th>Source</th>");
             html.AppendLine("</tr></thead>");
             html.AppendLine("<tbody>");
 
@@ -860,6 +860,7 @@ namespace DNAParse.SharedClustering
                 html.AppendLine($"  <td>{HtmlEncode(a.Years)}</td>");
                 html.AppendLine($"  <td>{HtmlEncode(a.SharedWithClusters)}</td>");
                 html.AppendLine($"  <td class='num'>{a.MatchCount}</td>");
+                html.AppendLine($"  <td>{HtmlEncode(a.Source)}</td>");
                 html.AppendLine("</tr>");
             }
 

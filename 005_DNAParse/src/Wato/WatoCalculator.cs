@@ -101,7 +101,7 @@ namespace DNAParse.Wato
                     bool aborted = false;
                     var labelCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-                    foreach (var (match, _, cm) in matchLeaves)
+                    foreach (var (match, matchDepth, cm) in matchLeaves)
                     {
                         // matches in this anchor's subtree are measured from the anchor; matches
                         // outside it use their distance from focusRoot directly.
@@ -113,12 +113,12 @@ namespace DNAParse.Wato
                             // anchor, e.g. bp 5 with anchorGen 2 puts the test kit 3 generations
                             // below it.
                             testKitDistFromLca = bp - anchorGen;
-                            matchDistsPerPath = anchorDists.Count != 1 ? anchorDists : new List<int> { match.Depth - anchorGen };
+                            matchDistsPerPath = anchorDists.Count != 1 ? anchorDists : new List<int> { matchDepth - anchorGen };
                         }
                         else
                         {
                             testKitDistFromLca = bp;
-                            matchDistsPerPath = new List<int> { match.Depth };
+                            matchDistsPerPath = new List<int> { matchDepth };
                         }
 
                         // A match whose paths all fail to resolve is skipped without aborting the
@@ -305,19 +305,19 @@ namespace DNAParse.Wato
             double sum = 0;
             int n = 0;
 
-            foreach (var (match, _, cm) in matches)
+            foreach (var (match, matchDepth, cm) in matches)
             {
                 int testKitDistFromLca;
                 List<int> matchDistsPerPath;
                 if (pathsUnderAnchor.TryGetValue(match, out var anchorDists) && anchorDists.Count >= 1)
                 {
                     testKitDistFromLca = testKitDepth - anchorGen;
-                    matchDistsPerPath = anchorDists.Count != 1 ? anchorDists : new List<int> { match.Depth - anchorGen };
+                    matchDistsPerPath = anchorDists.Count != 1 ? anchorDists : new List<int> { matchDepth - anchorGen };
                 }
                 else
                 {
                     testKitDistFromLca = testKitDepth;
-                    matchDistsPerPath = new List<int> { match.Depth };
+                    matchDistsPerPath = new List<int> { matchDepth };
                 }
 
                 // Logging is passed as null so skipped paths are not reported a second time after

@@ -1428,12 +1428,12 @@ display: table-cell!important;
 
                     foreach (string m in row.Value.MatchIDs)
                     {
-                        CellCells = CellCells + "{\"MatchID\":\"" + m + "\", \"Surname\":\"" + HttpUtility.HtmlEncode(row.Key.Surname) + "\", \"BirthDate\":\"" + HttpUtility.HtmlEncode(row.Key.BirthDate) + "\", \"DeathDate\":\"" + HttpUtility.HtmlEncode(row.Key.DeathDate) + "\", \"BirthPlace\":\"" + HttpUtility.HtmlEncode(row.Key.BirthPlace) + "\", \"DeathPlace\":\"" + HttpUtility.HtmlEncode(row.Key.DeathPlace) + "\",\"Given\":\"" + HttpUtility.HtmlEncode(row.Key.Given ?? " ") + "\",\"ClusterList\":\"" + row.Value.ClusterList + "\",\"Matches\":\"" + row.Value.MatchNameList() + "\"}, ";
+                        CellCells = CellCells + "{\"MatchID\":\"" + m + "\", \"Surname\":\"" + HttpUtility.HtmlEncode(row.Key.Surname) + "\", \"BirthDate\":\"" + HttpUtility.HtmlEncode(row.Key.BirthDate) + "\", \"DeathDate\":\"" + HttpUtility.HtmlEncode(row.Key.DeathDate) + "\", \"BirthPlace\":\"" + HttpUtility.HtmlEncode(row.Key.BirthPlace) + "\", \"DeathPlace\":\"" + HttpUtility.HtmlEncode(row.Key.DeathPlace) + "\",\"Given\":\"" + HttpUtility.HtmlEncode(row.Key.Given ?? " ") + "\",\"ClusterList\":\"" + row.Value.ClusterList + "\",\"Matches\":\"" + row.Value.MatchNameList(string.Empty) + "\"}, ";
                     }
                     ws3.Cells[RN, 1].Value = row.Key.Surname;
                     ws3.Cells[RN, 2].Value = row.Key.Given;
                     ws3.Cells[RN, 3].Value = row.Value.ClusterList;
-                    ws3.Cells[RN, 4].Value = row.Value.MatchNameList().Replace("<br/>", Environment.NewLine);
+                    ws3.Cells[RN, 4].Value = row.Value.MatchNameList(string.Empty).Replace("<br/>", Environment.NewLine);
                     try
                     {
                         ws3.Row(RN).Height = 18 * row.Value.MatchNames.Count;

@@ -54,7 +54,7 @@ namespace ElvoNo.CLM3D
                     Regex MyRegex = new Regex("<meta\\s?name='(.+?)'\\s?content='(.+?)'\\s?>",
                         RegexOptions.IgnoreCase);
                     Dictionary<string, string> Tags = new Dictionary<string, string>();
-                    foreach (Match m in MyRegex.Matches(contents)) {
+                    foreach (System.Text.RegularExpressions.Match m in MyRegex.Matches(contents)) {
                         myOptions.MetaExists = true;
                         switch (m.Groups[1].Value) {
                             case "KitID":
@@ -1750,7 +1750,7 @@ body {
                             if (iDict.TryGetValue(x.MatchID, out int j)) {
                                 cluster = colsToClusters[j].ToString();
                                 if (!CA.MatchIDs.Contains(x.MatchID)) CA.MatchIDs.Add(x.MatchID);
-                                string nm = "Cluster " + cluster + " — " + Matches[colsToMajorIDs[j]].AdminName;
+                                string nm = "Cluster " + cluster + " - " + Matches[colsToMajorIDs[j]].AdminName;
                                 if (!CA.MatchNames.Contains(nm)) CA.MatchNames.Add(nm);
                                 if (!CA.PersonIds.Contains(x.PersonId)) CA.PersonIds.Add(x.PersonId);
                             }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
+using DNAParse.SharedClustering;
 
 namespace ElvoNo.CLM3D
 {
@@ -31,6 +32,12 @@ namespace ElvoNo.CLM3D
         public List<string> ExcludeTags   = new List<string>();
         public List<string> Surname       = new List<string>();
         public TagWeightOption TagWeight;
+        /// <summary>Run filters applied by ClmRunFilter.Apply before clustering.</summary>
+        public ParentSideFilter ParentSide;
+        public decimal MinIcwCm;
+        public List<string> ExcludedMatchIds = new List<string>();
+        /// <summary>Whether the heatmap shows each pair's shared cM (tooltip or in the cell).</summary>
+        public HeatmapCmDisplay HeatmapCmDisplay;
 
         /// <summary>
         /// Builds the summary text. For example, 20-400 cM, Standard, ByInclusion and BySize gives
@@ -52,10 +59,10 @@ namespace ElvoNo.CLM3D
                 case InclusionThreshold.Standard:
                     strb.Append(".  1/2 Inclusion.");
                     break;
-                case InclusionThreshold.Easy:
+                case InclusionThreshold.Lenient:
                     strb.Append(".  1/3 Inclusion.");
                     break;
-                case InclusionThreshold.Strict:
+                case InclusionThreshold.Stringent:
                     strb.Append(".  2/3 Inclusion.");
                     break;
             }

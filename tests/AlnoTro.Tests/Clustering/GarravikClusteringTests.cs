@@ -1,0 +1,73 @@
+using DatabaseCore;
+using DNAParse.GarravikClustering;
+using Xunit;
+
+namespace AlnoTro.Tests.Clustering;
+
+/// <summary>Garravik clustering on a made-up Ancestry gather database.</summary>
+public sealed class GarravikClusteringTests : IAsyncLifetime
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-gc-" + Guid.NewGuid().ToString("N"));
+    private DBManager _db;
+
+    public async Task InitializeAsync()
+    {
+        _db = new DBManager { ExportDir = _dir };
+        Assert.True(await _db.InitDB("gather.db", true), string.Join("\n", _db.ErrorMessages));
+
+        var (matches, icws) = SharedClusteringTests.TwoGroups();
+        foreach (var m in matches.Values)
+            await _db.InsertItem(new Ancestry_matchGroups { testGuid = "K1", matchGuid = m.MatchID, matchTestDisplayName = m.Name, sharedCentimorgans = m.SharedCM });
+        // Another kit's match must not reach K1's run.
+        await _db.InsertItem(new Ancestry_matchGroups { testGuid = "K2", matchGuid = "other", sharedCentimorgans = 60 });
+        await _db.InsertItem(new Ancestry_ICW { matchid = "other", icwid = "a1", sharedCentimorgans = 9 });
+        foreach (var i in icws)
+            await _db.InsertItem(new Ancestry_ICW { matchid = i.MatchID, icwid = i.ICWID, sharedCentimorgans = 12, numSharedSegments = 2 });
+        foreach (var (match, given, surname) in new[] { ("a1", "John", "Smith"), ("a3", "John", "Smith"), ("b2", "Mary", "Jones") })
+            await _db.InsertItem(new Ancestry_matchTrees { matchid = match, given = given, surname = surname, relid = "8", personId = match + "-p" });
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _db.CloseDB();
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    private static string Ids(GarravikClusterResult r, int cluster) => string.Join(",",
+        r.OrderedLeaves.Where((_, i) => r.ClusterAssignments[i] == cluster)
+            .Select(l => r.MatchesByIndex[l.Index].Match.TestGuid).OrderBy(s => s));
+
+    [Theory]
+    [InlineData(ClusteringMethod.Hierarchical)]
+    [InlineData(ClusteringMethod.WIC)]
+    public async Task Both_methods_find_the_two_groups_with_superclusters_and_the_ancestor_overlay(ClusteringMethod method)
+    {
+        var service = new GarravikClusteringService(_db);
+        var result = await service.RunAsync("K1", "Ancestry", 20, 400, "", method: method);
+
+        Assert.Equal(2, result.PrimaryClusters.Count);
+        Assert.Equal(new[] { "a1,a2,a3,a4", "b1,b2,b3,b4" }, new[] { Ids(result, 0), Ids(result, 1) }.OrderBy(s => s));
+        Assert.Equal(2, result.Superclusters.Count);
+        Assert.Equal(2, result.Stats.NumberOfClusters);
+        Assert.DoesNotContain(result.ClusterableMatches, m => m.Match.TestGuid == "other");
+        Assert.Equal(2, result.IcwSegmentsLookup[GarravikClusteringService.CanonicalPair("a1", "a2")]);
+
+        var ancestors = await service.LoadAncestorsAsync("K1", "Ancestry", 20, 400, "");
+        Assert.Equal(3, ancestors.Count);
+        var (overlay, compact) = AncestorOverlayBuilder.Build(ancestors, result.OrderedLeaves, result.ClusterAssignments,
+            result.MatchesByIndex, result.RawMatches);
+        Assert.Equal(new[] { "John Smith" }, overlay[("a1", "a3")]);
+        var smith = Assert.Single(compact, kv => kv.Value.MatchIDs.Count > 1).Value;
+        Assert.Equal(new[] { "a1", "a3" }, smith.MatchIDs.OrderBy(s => s));
+        Assert.Single(smith.ClusterNumbers);
+    }
+
+    [Fact]
+    public async Task A_kit_without_shared_matches_in_range_stops_with_a_message()
+    {
+        var service = new GarravikClusteringService(_db);
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => service.RunAsync("K1", "Ancestry", 20, 400, "", minIcwSharedCm: 50));
+        Assert.Contains("No ICW data remaining", ex.Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.RunAsync("K9", "Ancestry", 20, 400, ""));
+    }
+}
