@@ -1,24 +1,25 @@
 global using Avalonia.Controls;
 global using Avalonia.Input;
 global using Avalonia.Interactivity;
+global using AlnoTro.Models;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Avalonia.Data.Core.Plugins;
+using System.Linq;
 using System.Reactive;
 using AlnoTro.Behaviors;
 using AlnoTro.Logging;
-using OfficeOpenXml;
 using System;
 using AlnoTro.Views;
 
 namespace AlnoTro;
 
-public class App: Application
+public partial class App: Application
 {
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
     }
 
     public override void OnFrameworkInitializationCompleted()
@@ -34,6 +35,9 @@ public class App: Application
         
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
+            // Runs before the window is built, so the bindings it creates skip DataAnnotations
+            // validation.
+            DisableAvaloniaDataAnnotationValidation();
             desktop.MainWindow = new MainWindow()
             {
                 DataContext = ViewModels.MainViewModel.Instance,
@@ -57,6 +61,19 @@ public class App: Application
         }
 
         base.OnFrameworkInitializationCompleted();
+    }
+
+    private void DisableAvaloniaDataAnnotationValidation()
+    {
+        // ToArray takes a snapshot first, because removing from DataValidators while
+        // enumerating it would throw.
+        var dataValidationPluginsToRemove =
+            BindingPlugins.DataValidators.OfType<DataAnnotationsValidationPlugin>().ToArray();
+
+        foreach (var plugin in dataValidationPluginsToRemove)
+        {
+            BindingPlugins.DataValidators.Remove(plugin);
+        }
     }
 
     /// <summary>

@@ -36,7 +36,12 @@ namespace MsBox.Avalonia
         public static IMsBox<ButtonResult> GetMessageBoxStandard(string title, string text,
             ButtonEnum @enum = ButtonEnum.Ok, Icon icon = Icon.None,
             WindowStartupLocation windowStartupLocation = WindowStartupLocation.CenterScreen)
-            => new StandardMessageBox(title, text, @enum, icon, windowStartupLocation);
+            => new StandardMessageBox(title, text, @enum, icon, null, windowStartupLocation);
+
+        /// <summary>The same, with the icon the box's window shows in its title bar.</summary>
+        public static IMsBox<ButtonResult> GetMessageBoxStandard(string title, string text,
+            ButtonEnum @enum, Icon icon, WindowIcon windowIcon, WindowStartupLocation windowStartupLocation)
+            => new StandardMessageBox(title, text, @enum, icon, windowIcon, windowStartupLocation);
     }
 
     internal sealed class StandardMessageBox : IMsBox<ButtonResult>
@@ -46,9 +51,11 @@ namespace MsBox.Avalonia
         private readonly ButtonEnum _buttons;
         private readonly Icon _icon;
         private readonly WindowStartupLocation _location;
+        private readonly WindowIcon _windowIcon;
 
-        public StandardMessageBox(string title, string text, ButtonEnum buttons, Icon icon, WindowStartupLocation location)
+        public StandardMessageBox(string title, string text, ButtonEnum buttons, Icon icon, WindowIcon windowIcon, WindowStartupLocation location)
         {
+            _windowIcon = windowIcon;
             _title = title;
             _text = text;
             _buttons = buttons;
@@ -91,6 +98,7 @@ namespace MsBox.Avalonia
                 CanResize = false,
                 WindowStartupLocation = _location,
             };
+            if (_windowIcon != null) window.Icon = _windowIcon;
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8 };
             foreach (var (label, value) in _buttons == ButtonEnum.YesNo
                          ? new[] { ("Yes", ButtonResult.Yes), ("No", ButtonResult.No) }

@@ -10,9 +10,10 @@ using ReactiveUI.Validation.Helpers;
 
 namespace ReactiveUI.Validation.Helpers
 {
-    public abstract class ReactiveValidationObject : ReactiveObject, INotifyDataErrorInfo
+    public abstract class ReactiveValidationObject : ReactiveObject, INotifyDataErrorInfo, IDisposable
     {
         private readonly List<Rule> _rules = new();
+        private readonly System.Reactive.Disposables.CompositeDisposable _subscriptions = new();
         private readonly System.Reactive.Subjects.BehaviorSubject<bool> _valid = new(true);
 
         private sealed class Rule
@@ -36,14 +37,17 @@ namespace ReactiveUI.Validation.Helpers
         {
             var rule = new Rule { Property = property, Message = message };
             _rules.Add(rule);
-            holds.Subscribe(ok =>
+            _subscriptions.Add(holds.Subscribe(ok =>
             {
                 rule.Holds = ok;
                 _valid.OnNext(!HasErrors);
                 ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(property));
                 this.RaisePropertyChanged(nameof(HasErrors));
-            });
+            }));
         }
+
+        /// <summary>Stops the rules from following their properties.</summary>
+        public void Dispose() => _subscriptions.Dispose();
     }
 }
 

@@ -91,6 +91,15 @@ namespace Zafiro.UI
     }
 }
 
+namespace Zafiro.Reactive
+{
+    public static class ObservableMixin
+    {
+        /// <summary>True while the latest value is not null.</summary>
+        public static IObservable<bool> NotNull<T>(this IObservable<T> source) => source.Select(x => x is not null);
+    }
+}
+
 namespace Zafiro.CSharpFunctionalExtensions
 {
     public static class ResultObservableMixin
@@ -100,9 +109,6 @@ namespace Zafiro.CSharpFunctionalExtensions
 
         public static IObservable<T> Successes<T>(this IObservable<Result<T>> results)
             => results.Where(r => r.IsSuccess).Select(r => r.Value);
-
-        public static IObservable<string> Failures(this IObservable<Result> results)
-            => results.Where(r => r.IsFailure).Select(r => r.Error);
     }
 }
 

@@ -12,7 +12,6 @@ using DotNetBrowser.Net.Handlers;
 using DotNetBrowser.Navigation.Events;
 using DotNetBrowser.Profile;
 using System.Text;
-using DotNetBrowser.Util;
 using System.Reactive.Disposables;
 namespace AlnoTro.Behaviors
 {

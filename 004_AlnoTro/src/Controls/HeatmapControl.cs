@@ -300,8 +300,8 @@ namespace AlnoTro.Controls
             {
                 foreach (var kv in r.AncestorOverlay)
                 {
-                    if (_matchIdToPosition.TryGetValue(kv.Key.guidA, out var rowA) &&
-                        _matchIdToPosition.TryGetValue(kv.Key.guidB, out var colB))
+                    if (_matchIdToPosition.TryGetValue(kv.Key.Item1, out var rowA) &&
+                        _matchIdToPosition.TryGetValue(kv.Key.Item2, out var colB))
                     {
                         _ancestorCells.Add((rowA, colB));
                         // Both (a,b) and (b,a) are stored so that markers show up on either side
@@ -422,8 +422,8 @@ namespace AlnoTro.Controls
             {
                 foreach (var kv in r.AncestorOverlay)
                 {
-                    if (_matchIdToPosition.TryGetValue(kv.Key.guidA, out var rowA) &&
-                        _matchIdToPosition.TryGetValue(kv.Key.guidB, out var colB))
+                    if (_matchIdToPosition.TryGetValue(kv.Key.Item1, out var rowA) &&
+                        _matchIdToPosition.TryGetValue(kv.Key.Item2, out var colB))
                     {
                         _ancestorCells.Add((rowA, colB));
                         _ancestorCells.Add((colB, rowA));

@@ -106,20 +106,31 @@ public class DialogService : IDialogService
     public async Task<ButtonResult> ShowDialogAsync(string title, string message, Buttons buttons)
     {
         var result = await MessageBoxManager
-            .GetMessageBoxStandard(title, message, buttons, Icon.None, WindowStartupLocation.CenterOwner)
+            .GetMessageBoxStandard(title, message, ToMsBox(buttons), Icon.None, WindowStartupLocation.CenterOwner)
             .ShowWindowDialogAsync(parent);
 
-        return result;
+        return FromMsBox(result);
     }
 
     public async Task<ButtonResult> CreateDialogAsync(string title, string message, Buttons buttons)
     {
         var result = await MessageBoxManager
-            .GetMessageBoxStandard(title, message, buttons, Icon.None, WindowStartupLocation.CenterOwner)
+            .GetMessageBoxStandard(title, message, ToMsBox(buttons), Icon.None, WindowStartupLocation.CenterOwner)
             .ShowWindowDialogAsync(parent);
 
-        return result;
+        return FromMsBox(result);
     }
+
+    // The program's button sets and results, on the message box's own.
+    private static ButtonEnum ToMsBox(Buttons buttons) => buttons == Buttons.YesNo ? ButtonEnum.YesNo : ButtonEnum.Ok;
+
+    private static ButtonResult FromMsBox(MsBox.Avalonia.Enums.ButtonResult result) => result switch
+    {
+        MsBox.Avalonia.Enums.ButtonResult.Ok => ButtonResult.Ok,
+        MsBox.Avalonia.Enums.ButtonResult.Yes => ButtonResult.Yes,
+        MsBox.Avalonia.Enums.ButtonResult.No => ButtonResult.No,
+        _ => ButtonResult.None
+    };
 
     public async Task<string?> OpenFolderAsync(string title)
     {

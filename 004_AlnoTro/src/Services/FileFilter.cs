@@ -8,7 +8,7 @@ namespace AlnoTro.Services;
 /// </summary>
 public struct FileFilter
 {
-    public FileFilter(string description, IEnumerable<string> extensions)
+    public FileFilter(string description, params string[] extensions)
     {
         Description = description;
         // Copies the sequence so later changes to the source do not alter the filter.

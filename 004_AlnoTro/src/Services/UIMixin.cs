@@ -38,4 +38,19 @@ public static class UIMixin
             })
             .Subscribe();
     }
+
+    /// <summary>
+    /// Each failure is shown as an error notification with its message.
+    /// </summary>
+    public static IDisposable HandleErrorsWith(this IObservable<Result> result, INotificationService notificationService)
+    {
+        return result
+            .Where(r => r.IsFailure)
+            .SelectMany(async r =>
+            {
+                await notificationService.Show(r.Error, "Error");
+                return System.Reactive.Unit.Default;
+            })
+            .Subscribe();
+    }
 }

@@ -55,7 +55,7 @@ public class UIServices
 
 internal class DesignDialogService : IDialog
 {
-    public Task<bool> Show(object viewModel, string title, Func<ICloseable, IEnumerable<IOption>> optionsFactory)
+    public Task<bool> Show(object viewModel, string title, Func<Zafiro.Avalonia.Dialogs.ICloseable, IEnumerable<IOption>> optionsFactory)
     {
         // Design-time dialogs never open and report false.
         return Task.FromResult(false);

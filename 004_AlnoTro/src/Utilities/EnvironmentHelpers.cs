@@ -53,7 +53,7 @@ public static class EnvironmentHelpers
         var output = "";
         if (waitForExit)
         {
-            using var process = new ProcessAsync(startInfo);
+            using var process = new Process { StartInfo = startInfo };
             process.Start();
             if (readResult)
             {

@@ -6,12 +6,10 @@ using VitalElement.DataVirtualization;
 using AlnoTro.Services;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
-using AlnoTro.DNA.GFModels;
 using AlnoTro.Logging;
 using AlnoTro.Models;
 using AlnoTro.Utilities;
 using DatabaseCore;
-using AncestorTree;
 using DynamicData;
 using DynamicData.Binding;
 using ElvoNo.CLM3D;
@@ -83,7 +81,7 @@ public partial class Clm3DViewModel : ViewModelBase
         HelpCommand = ReactiveCommand.CreateFromTask(OnHelpAsync);
 
         GroupCommand = ReactiveCommand.CreateFromTask(OnDoGroupingAsync,
-            this.WhenAnyValue(x => x.SelectedKit, x => x is not null));
+            this.WhenAnyValue(x => x.SelectedKit).Select(x => x is not null));
 
         _kitsSource = new SourceList<DnaKitViewModel>();
 
@@ -112,10 +110,10 @@ public partial class Clm3DViewModel : ViewModelBase
         IncludeChromosome = true;
         PaintMidline = true;
         IncludeUnclusteredMatches = true;
-        SelectedInclusionThreshold = InclusionThreshold._2;
-        SelectedSort = SortOption.Size;
-        SelectedClusterSort = ClusterSortOption.HighestToLowest;
-        SelectedTagWeightOption = TagWeightOption.TagCount;
+        SelectedInclusionThreshold = InclusionThreshold.Standard;
+        SelectedSort = SortOption.BycM;
+        SelectedClusterSort = ClusterSortOption.BySize;
+        SelectedTagWeightOption = TagWeightOption.ClusterWeight;
         CmRangeFrom = "50";
         CmRangeTo = "400";
         SelectMatchFileVisible = true;

@@ -79,15 +79,14 @@ public partial class CredentialPageViewModel : ViewModelBase
                     break;
 
                 case "FTDNA":
-                    var parseFtdna = new FTDNAParse(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, urlServerPath, tokenServerPath);
+                    var parseFtdna = new GatherFTDNA(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, AppSettings.Instance.Token);
                     parseFtdna.Quick = true;
-                    await parseFtdna.Init();
-                    valid = await parseFtdna.Login(UserName, Password, token); 
+                    valid = await parseFtdna.Login(UserName, Password, token, false); 
 
                     break;
 
                 case "MyHeritage":
-                    var parseMh = new MHParse(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName);
+                    var parseMh = new GatherMH(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, AppSettings.Instance.Token);
                     valid = await parseMh.Login(UserName, Password, token);
 
                     break;

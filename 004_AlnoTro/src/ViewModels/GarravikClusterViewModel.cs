@@ -63,7 +63,7 @@ public partial class GarravikClusterViewModel : ViewModelBase
     [ObservableProperty] string _surnameList;
     [ObservableProperty] string _minIcwSharedCm;
     [ObservableProperty] ClusteringMethodOption _selectedClusteringMethodOption;
-    [ObservableProperty] int _selectedWicThreshold = 1;  // 0=Shared, 1=ICW, 2=FTM
+    [ObservableProperty] int _selectedWicThreshold = 1;  // 0=Easy, 1=Standard, 2=Strict
     [ObservableProperty] bool _showSuperclusters;
     [ObservableProperty] bool _showAllClusters = true;  // Default ON: show all clusters
     [ObservableProperty] bool _showAncestors;
@@ -349,9 +349,9 @@ public partial class GarravikClusterViewModel : ViewModelBase
             // Read WIC threshold and min ICW
             WicThreshold wicThreshold = SelectedWicThreshold switch
             {
-                0 => WicThreshold.SharedCentimorgans,
-                2 => WicThreshold.FtmRelationshipRange,
-                _ => WicThreshold.Icw,
+                0 => WicThreshold.Easy,
+                2 => WicThreshold.Strict,
+                _ => WicThreshold.Standard,
             };
             // Unparseable text becomes 0, which applies no minimum.
             decimal minIcwSharedCm = decimal.TryParse(MinIcwSharedCm, out decimal micm) ? micm : 0m;
@@ -366,12 +366,12 @@ public partial class GarravikClusterViewModel : ViewModelBase
                 minClusterSize: minClusterSize,
                 maxClusterSize: maxClusterSize,
                 minCmToCluster: minCmToCluster,
-                loadChromoData: ShowChromoBrowser,
-                segmentThreshold: 0.15,
+                includeChromosome: ShowChromoBrowser,
+                superclusterThreshold: 0.15,
                 method: clusteringMethod,
                 wicThreshold: wicThreshold,
                 minIcwSharedCm: minIcwSharedCm,
-                updateStatus: msg => Status = msg,
+                progressCallback: msg => Status = msg,
                 cancellationToken: token);
 
             // Filter out unclustered matches (ClusterId < 0) if "Hide Unclustered" is checked
@@ -1328,9 +1328,9 @@ public partial class GarravikClusterViewModel : ViewModelBase
                 ClusterResult.PrimaryClusters,
                 ClusterResult.ClusterableMatches,
                 kitName, minCm, maxCm, AppSettings.Instance.DBFolder, true,
-                reportMode: "GarravikClustering",
-                extraAncestors: extraAncestors,
-                maxCms: 1000);
+                reportPrefix: "GarravikClustering",
+                allAncestors: extraAncestors,
+                maxHeatMapSize: 1000);
 
             Status = $"HTML exported: {Path.GetFileName(outPath)}";
             await IoHelpers.OpenBrowserAsync(outPath);
@@ -1359,8 +1359,8 @@ public partial class GarravikClusterViewModel : ViewModelBase
                 ClusterResult.PrimaryClusters,
                 ClusterResult.ClusterableMatches,
                 kitName, minCm, maxCm, AppSettings.Instance.DBFolder, true,
-                reportMode: "GarravikClustering",
-                maxCms: 1000);
+                reportPrefix: "GarravikClustering",
+                maxHeatMapSize: 1000);
 
             Status = $"Excel exported: {Path.GetFileName(outPath)}";
         }

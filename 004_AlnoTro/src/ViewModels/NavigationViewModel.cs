@@ -282,6 +282,11 @@ namespace AlnoTro.ViewModels
 
         public async Task Logout()
         {
+            // Signing out drops the session's token and level; the login page becomes the only page.
+            AppSettings.Instance.Token = string.Empty;
+            AppSettings.Instance.UserLevel = string.Empty;
+            CommonFields.ActiveMenu = string.Empty;
+            await _router.NavigateToAsync(new OptionPage(), NavigationMode.Clear);
         }
         public ICommand SettingsCommand { get; }
 

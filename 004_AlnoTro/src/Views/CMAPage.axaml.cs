@@ -45,6 +45,7 @@ public partial class CMAPage : UserControl
     {
         InitializeComponent();
         ViewModel = new CMAViewModel();
+        DataContext = ViewModel;
         txtMin.Text = "10";
         txtMax.Text = "1500";
         comboKit.SelectionChanged += ComboKit_SelectedIndexChanged;
@@ -842,7 +843,7 @@ public partial class CMAPage : UserControl
                 // WriteData runs on the thread pool so the UI stays responsive; fileName receives
                 // the written path through ref, and an empty path means there is nothing to open.
                 await Task.Run(() => tool.WriteData(
-                    name, saveFolder, ref fileName));
+                    name, saveFolder, out fileName));
             }
             catch (Exception e)
             {

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using AlnoTro.ViewModels;
-using AlnoTro.Views.Dna;
 using AlnoTro.Views.Gather;
 using Avalonia.Input;
 

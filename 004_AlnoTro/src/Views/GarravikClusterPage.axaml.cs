@@ -51,7 +51,7 @@ public partial class GarravikClusterPage : UserControl
         vm.ClusteringCompleted += () => { if (setupExpander != null) setupExpander.IsExpanded = false; };
 
         // Wire ancestor grid double-click
-        var ancestorGrid = this.FindControl<DataGrid>("AncestorGrid");
+        var ancestorGrid = this.FindControl<Avalonia.Controls.DataGrid>("AncestorGrid");
         if (ancestorGrid != null)
         {
             ancestorGrid.DoubleTapped += async (_, _) =>

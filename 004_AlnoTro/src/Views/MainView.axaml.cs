@@ -10,11 +10,9 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
-using AlnoTro.Messages;
 using AlnoTro.Models;
 using AlnoTro.Utilities;
 using AlnoTro.ViewModels;
-using ReactiveUI.Fody.Helpers;
 using ReactiveUI;
 
 namespace AlnoTro.Views;

@@ -5,7 +5,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.ReactiveUI;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
-using AlnoTro.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 using AlnoTro.Utilities;
 using AlnoTro.ViewModels;

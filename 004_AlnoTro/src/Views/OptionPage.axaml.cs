@@ -161,11 +161,11 @@ public partial class OptionPage : UserControl
                 }
 
                 // setup queue size
-                DGCQueueing.AFactory = new DGCFactory(AppSettings.Instance.MaxQueue);
-                DGCQueueing.MFactory = new DGCFactory(AppSettings.Instance.MaxQueue);
-                DGCQueueing.TFactory = new DGCFactory(AppSettings.Instance.MaxQueue);
-                DGCQueueing.FFactory = new DGCFactory(AppSettings.Instance.MaxQueue);
-                DGCQueueing.GFactory = new DGCFactory(AppSettings.Instance.MaxQueue);
+                SOLLETROQueueing.AFactory = new SOLLETROFactory(AppSettings.Instance.MaxQueue);
+                SOLLETROQueueing.MFactory = new SOLLETROFactory(AppSettings.Instance.MaxQueue);
+                SOLLETROQueueing.TFactory = new SOLLETROFactory(AppSettings.Instance.MaxQueue);
+                SOLLETROQueueing.FFactory = new SOLLETROFactory(AppSettings.Instance.MaxQueue);
+                SOLLETROQueueing.GFactory = new SOLLETROFactory(AppSettings.Instance.MaxQueue);
 
                 // Clean up legacy log files
                 AppSettings.CleanupLegacyLogFiles();

@@ -160,7 +160,7 @@ public partial class SettingsPage : UserControl
 
             // Declining or closing the dialog skips the rebuild but still reaches the button
             // restore below.
-            if (result == ButtonResult.Yes)
+            if (result == MsBox.Avalonia.Enums.ButtonResult.Yes)
             {
                 // The database handle is awaited only after confirmation, so cancelling never
                 // opens it.

@@ -73,7 +73,14 @@ public class HierarchicalClusteringEngine {
         return (roots, primary, matrix);
     }
 
-    /// <summary>The live state of a node while the tree is built: its nearest other node.</summary>
+    /// <summary>How many nearest nodes each live node keeps while the tree is built.</summary>
+    private const int NearListSize = 16;
+
+    /// <summary>
+    /// The live state of a node while the tree is built: its nearest other nodes, nearest first.
+    /// Every live node missing from <see cref="Near"/> is at least <see cref="Threshold"/> away,
+    /// so while a live entry is left its first one is the true nearest node.
+    /// </summary>
     private sealed class NodeState {
         public NodeState(Node node, long order) {
             Node = node;
@@ -83,15 +90,22 @@ public class HierarchicalClusteringEngine {
         public Node Node { get; }
         /// <summary>Creation order, for ties and for which node goes first in a merge.</summary>
         public long Order { get; }
-        public Neighbor? Nearest { get; set; }
+        public List<(Neighbor Neighbor, long Order)> Near { get; } = new();
+        public double Threshold { get; set; } = double.PositiveInfinity;
         public int Version { get; set; }
+    }
+
+    private static int Compare((Neighbor Neighbor, long Order) a, (Neighbor Neighbor, long Order) b) {
+        int c = a.Neighbor.DistanceSquared.CompareTo(b.Neighbor.DistanceSquared);
+        return c != 0 ? c : a.Order.CompareTo(b.Order);
     }
 
     /// <summary>
     /// Agglomerates the leaves: again and again the pair of live nodes with the smallest distance
-    /// is merged. Each live node keeps its nearest other node, and one queue holds those; an
-    /// entry goes stale when its node is merged away or finds a new nearest node. Only nodes
-    /// sharing a significant coordinate are compared, since any other pair is infinitely far.
+    /// is merged. Each live node keeps a short list of its nearest nodes, and one queue holds each
+    /// node's nearest; an entry goes stale when its node is merged away or finds a new nearest
+    /// node. Only nodes sharing a significant coordinate are compared, since any other pair is
+    /// infinitely far.
     /// </summary>
     private ClusterNode BuildTree(
         ConcurrentDictionary<int, float[]> matrix,
@@ -105,76 +119,76 @@ public class HierarchicalClusteringEngine {
 
         var states = new Dictionary<Node, NodeState>();
         var byCoord = new Dictionary<int, HashSet<NodeState>>();
-        var pointingAt = new Dictionary<Node, HashSet<NodeState>>();
         var queue = new PriorityQueue<(NodeState State, int Version), (double, long)>();
         long order = 0;
 
-        long cCand=0, cFind=0, cOrph=0, cSkip=0; var swAdd=new System.Diagnostics.Stopwatch(); var swFind=new System.Diagnostics.Stopwatch();
         IEnumerable<NodeState> Candidates(NodeState state) {
             var seen = new HashSet<NodeState> { state };
             foreach (var key in state.Node.SignificantCoords.Keys) {
                 if (!byCoord.TryGetValue(key, out var set)) continue;
                 foreach (var other in set) {
-                    if (seen.Add(other)) { cCand++; yield return other; }
+                    if (seen.Add(other)) yield return other;
                 }
             }
         }
 
-        bool Closer(Neighbor candidate, NodeState candidateState, NodeState state) {
-            if (state.Nearest is not { } current) return true;
-            if (candidate.DistanceSquared != current.DistanceSquared) return candidate.DistanceSquared < current.DistanceSquared;
-            return candidateState.Order < states[current.Node].Order;
-        }
-
-        void SetNearest(NodeState state, Neighbor? nearest) {
-            if (state.Nearest is { } old && pointingAt.TryGetValue(old.Node, out var olds)) olds.Remove(state);
-            state.Nearest = nearest;
+        // Queues the node's first live entry as its nearest, searching all candidates again
+        // when no live entry is left.
+        void Refresh(NodeState state) {
+            state.Near.RemoveAll(e => !states.ContainsKey(e.Neighbor.Node));
+            if (state.Near.Count == 0 && !double.IsPositiveInfinity(state.Threshold)) {
+                var all = new List<(Neighbor, long)>();
+                foreach (var other in Candidates(state)) {
+                    var neighbor = new Neighbor(other.Node, state.Node);
+                    if (!double.IsNaN(neighbor.DistanceSquared) && !double.IsPositiveInfinity(neighbor.DistanceSquared)) {
+                        all.Add((neighbor, other.Order));
+                    }
+                }
+                all.Sort(Compare);
+                state.Near.AddRange(all.Take(NearListSize));
+                state.Threshold = all.Count > NearListSize ? all[NearListSize].Item1.DistanceSquared : double.PositiveInfinity;
+            }
             state.Version++;
-            if (nearest is { } n) {
-                if (!pointingAt.TryGetValue(n.Node, out var set)) pointingAt[n.Node] = set = new HashSet<NodeState>();
-                set.Add(state);
-                queue.Enqueue((state, state.Version), (n.DistanceSquared, Math.Min(state.Order, states[n.Node].Order)));
+            if (state.Near.Count > 0) {
+                var (nearest, nearestOrder) = state.Near[0];
+                queue.Enqueue((state, state.Version), (nearest.DistanceSquared, Math.Min(state.Order, nearestOrder)));
             }
         }
 
-        void FindNearest(NodeState state) {
-            Neighbor? best = null;
-            NodeState bestState = null;
-            foreach (var other in Candidates(state)) {
-                var neighbor = new Neighbor(other.Node, state.Node);
-                if (double.IsNaN(neighbor.DistanceSquared) || double.IsPositiveInfinity(neighbor.DistanceSquared)) continue;
-                if (best is not { } b || neighbor.DistanceSquared < b.DistanceSquared
-                    || (neighbor.DistanceSquared == b.DistanceSquared && other.Order < bestState.Order)) {
-                    best = neighbor;
-                    bestState = other;
-                }
+        // Offers a newly live node to a node's list; returns whether it became the nearest.
+        bool Offer(NodeState state, Neighbor neighbor, long neighborOrder) {
+            if (neighbor.DistanceSquared >= state.Threshold) return false;
+            var entry = (neighbor, neighborOrder);
+            int at = state.Near.FindIndex(e => Compare(entry, e) < 0);
+            if (at < 0) at = state.Near.Count;
+            state.Near.Insert(at, entry);
+            if (state.Near.Count > NearListSize) {
+                state.Threshold = state.Near[^1].Neighbor.DistanceSquared;
+                state.Near.RemoveAt(state.Near.Count - 1);
             }
-            SetNearest(state, best);
+            return at == 0;
         }
 
-        // Adds a node: finds its nearest node, and becomes the nearest of any node it is closer to.
-        NodeState AddLive(Node node) {
+        void AddLive(Node node) {
             var state = new NodeState(node, order++);
-            states[node] = state;
-            Neighbor? best = null;
-            NodeState bestState = null;
+            var all = new List<(Neighbor, long)>();
             foreach (var other in Candidates(state)) {
                 var neighbor = new Neighbor(other.Node, node);
                 if (double.IsNaN(neighbor.DistanceSquared) || double.IsPositiveInfinity(neighbor.DistanceSquared)) continue;
-                if (best is not { } b || neighbor.DistanceSquared < b.DistanceSquared
-                    || (neighbor.DistanceSquared == b.DistanceSquared && other.Order < bestState.Order)) {
-                    best = neighbor;
-                    bestState = other;
+                all.Add((neighbor, other.Order));
+                if (Offer(other, new Neighbor { Node = node, DistanceSquared = neighbor.DistanceSquared }, state.Order)) {
+                    Refresh(other);
                 }
-                var back = new Neighbor { Node = node, DistanceSquared = neighbor.DistanceSquared };
-                if (Closer(back, state, other)) SetNearest(other, back);
             }
+            all.Sort(Compare);
+            state.Near.AddRange(all.Take(NearListSize));
+            state.Threshold = all.Count > NearListSize ? all[NearListSize].Item1.DistanceSquared : double.PositiveInfinity;
+            states[node] = state;
             foreach (var key in node.SignificantCoords.Keys) {
                 if (!byCoord.TryGetValue(key, out var set)) byCoord[key] = set = new HashSet<NodeState>();
                 set.Add(state);
             }
-            SetNearest(state, best);
-            return state;
+            Refresh(state);
         }
 
         void RemoveLive(NodeState state) {
@@ -182,41 +196,29 @@ public class HierarchicalClusteringEngine {
             foreach (var key in state.Node.SignificantCoords.Keys) {
                 if (byCoord.TryGetValue(key, out var set)) set.Remove(state);
             }
-            SetNearest(state, null);
         }
 
         progressCallback?.Invoke($"Finding neighbors of {leaves.Count} matches...");
         foreach (var leaf in leaves) AddLive(leaf);
 
+        // A node whose nearest node was merged away keeps its queued entry, which is no farther
+        // than its new nearest node; when that entry comes up, the node looks again.
         int merges = 0;
         while (queue.TryDequeue(out var item, out _)) {
             var (state, version) = item;
-            if (version != state.Version || !states.ContainsKey(state.Node)
-                || state.Nearest is not { } nearest || !states.ContainsKey(nearest.Node)) continue;
-            var other = states[nearest.Node];
+            if (version != state.Version || !states.ContainsKey(state.Node)) continue;
+            var nearest = state.Near[0].Neighbor;
+            if (!states.TryGetValue(nearest.Node, out var other)) {
+                Refresh(state);
+                continue;
+            }
 
             // The older node goes first.
             var (first, second) = other.Order < state.Order ? (other, state) : (state, other);
             var merged = new ClusterNode(first.Node, second.Node, nearest.DistanceSquared, _distanceMetric);
             RemoveLive(first);
             RemoveLive(second);
-            // Nodes whose nearest node was merged away look again once the merged node is live.
-            // Every other live node was at least as far as the lost one, so when the merged node
-            // is no farther than that, it is the new nearest without a search.
-            var orphans = new Dictionary<NodeState, double>();
-            foreach (var gone in new[] { first.Node, second.Node }) {
-                if (!pointingAt.Remove(gone, out var set)) continue;
-                foreach (var orphan in set) {
-                    orphans[orphan] = orphan.Nearest?.DistanceSquared ?? double.PositiveInfinity;
-                }
-            }
-            foreach (var orphan in orphans.Keys) SetNearest(orphan, null);
-            swAdd.Start(); AddLive(merged); swAdd.Stop(); swFind.Start();
-            foreach (var (orphan, lost) in orphans) { cOrph++;
-                if (!states.ContainsKey(orphan.Node)) continue;
-                if (orphan.Nearest is { } found && found.Node == merged && found.DistanceSquared <= lost) { cSkip++; continue; }
-                cFind++; FindNearest(orphan);
-            } swFind.Stop();
+            AddLive(merged);
 
             if (++merges % 100 == 0) {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -224,7 +226,6 @@ public class HierarchicalClusteringEngine {
             }
         }
 
-        Console.WriteLine($"cand={cCand} orph={cOrph} skip={cSkip} find={cFind} add={swAdd.Elapsed} find={swFind.Elapsed}");
         var live = states.Keys.ToList();
         // Join what is left (unconnected groups and lone matches): larger groups first, then the
         // strongest first match; the joins are infinitely far apart.

@@ -37,7 +37,8 @@ public sealed class ClusteringQueriesTests : IAsyncLifetime
             (await _db.GetCLICW("E1", 20, 100, "FTDNA")).Select(i => $"{i.MatchID}>{i.ICWID}").OrderBy(s => s));
         Assert.Equal(new[] { "m1>m2", "m2>m1" },
             (await _db.GetCMAICW("E1", 20, 100, "FTDNA")).Select(i => $"{i.MatchID}>{i.ICWID}").OrderBy(s => s));
-        Assert.Equal("m1:1", Assert.Single(await _db.GetCMAChromo("E1", "FTDNA", 20, 100), c => true) is var c ? $"{c.KitID}:{c.Chromosome}" : "");
+        var segment = Assert.Single(await _db.GetCMAChromo("E1", "FTDNA", 20, 100));
+        Assert.Equal(("m1", 1), (segment.KitID, segment.Chromosome));
         Assert.True(await _db.HasAnyCLICW("E2", "FTDNA"));
         Assert.False(await _db.HasAnyCMAICW("E3", "FTDNA"));
         Assert.Equal(3, (await _db.GetWicHaplogroups("E1", "FTDNA")).Count(h => h.YHaplogroup == "R-M269"));

@@ -63,6 +63,26 @@ public sealed class GarravikClusteringTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task The_drill_down_finds_where_members_segments_overlap()
+    {
+        var result = await new GarravikClusteringService(_db).RunAsync("K1", "Ancestry", 20, 400, "", method: ClusteringMethod.WIC);
+        int clusterOfA = result.ClusterAssignments[result.OrderedLeaves.FindIndex(l => result.MatchesByIndex[l.Index].Match.TestGuid == "a1")];
+        result.ChromoData = new List<CMA_Chromo>
+        {
+            new() { KitID = "a1", Chromosome = 7, Start = 1_000_000, End = 5_000_000, cM = 9 },
+            new() { KitID = "a2", Chromosome = 7, Start = 3_000_000, End = 8_000_000, cM = 8 },
+            new() { KitID = "a3", Chromosome = 7, Start = 4_000_000, End = 6_000_000, cM = 4 },
+            new() { KitID = "b1", Chromosome = 7, Start = 1_000_000, End = 9_000_000, cM = 20 },
+        };
+
+        var detail = WicClusterDetailBuilder.Build(result, clusterOfA, 1);
+
+        Assert.Equal(new[] { "7:3.00-4.00:a1,a2", "7:4.00-5.00:a1,a2,a3", "7:5.00-6.00:a2,a3" },
+            detail.OverlappingSegments.Select(o => $"{o.ChromosomeDisplay}:{SegmentOverlaps.Mb(o.Start)}-{SegmentOverlaps.Mb(o.End)}:{string.Join(",", o.MemberIds)}"));
+        Assert.Equal("Name a1, Name a2", detail.OverlappingSegments[0].MembersDisplay);
+    }
+
+    [Fact]
     public async Task A_kit_without_shared_matches_in_range_stops_with_a_message()
     {
         var service = new GarravikClusteringService(_db);

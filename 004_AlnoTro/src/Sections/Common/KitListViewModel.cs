@@ -10,20 +10,14 @@ using DatabaseCore;
 using AlnoTro.Sections.Autosomal.Reports;
 using System.Reactive.Disposables;
 using AlnoTro.Controls;
-using AlnoTro.Sections.One_to_One;
 using AlnoTro.ViewModels;
-using AlnoTro.ViewModels.BatchCompare;
 using AlnoTro.ViewModels.DataGrid;
-using AlnoTro.ViewModels.DialogBuilder;
 using AlnoTro.ViewModels.Kits;
 using AlnoTro.ViewModels.Kits.DataSources;
-using AlnoTro.ViewModels.Reports;
-using AlnoTro.ViewModels.Search;
 using ReactiveUI;
 using VitalElement.DataVirtualization.DataManagement;
 using Avalonia.Controls.Models;
 using AlnoTro.Services;
-using AlnoTro.ViewModels.Central;
 using System.Collections.ObjectModel;
 using AlnoTro.Sections.Autosomal;
 using System.Text.Json;
@@ -34,7 +28,6 @@ using Avalonia.Collections;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 using Avalonia.Media;
-using AlnoTro.ViewModels.Workspace;
 
 namespace AlnoTro.Sections.Common
 {

@@ -131,7 +131,7 @@ public partial class BrowserPageViewModel : PageViewModelBase
                     MsBox.Avalonia.Enums.Icon.Warning).ShowAsync();
 
                 // Closing the dialog without choosing counts as No.
-                if (confirm != ButtonResult.Yes)
+                if (confirm != MsBox.Avalonia.Enums.ButtonResult.Yes)
                     return;
             }
 
@@ -435,7 +435,7 @@ public partial class BrowserPageViewModel : PageViewModelBase
 
         if (SelectedSource is not null)
         {
-            if (e.State == NavigationState.Starting)
+            if (e.State == NavigationState.Started)
             {
                 // Both navigation notifications pass a fixed code of 100, not a real response
                 // status.
@@ -668,7 +668,7 @@ public partial class BrowserPageViewModel : PageViewModelBase
                     ButtonEnum.YesNo,
                     MsBox.Avalonia.Enums.Icon.Warning).ShowAsync();
 
-                if (confirm != ButtonResult.Yes)
+                if (confirm != MsBox.Avalonia.Enums.ButtonResult.Yes)
                 {
                     // Setting _isInitializing again around the revert stops this handler from
                     // reacting to its own change to false. Without it, reverting could re-enter

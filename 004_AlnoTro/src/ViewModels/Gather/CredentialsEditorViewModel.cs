@@ -38,14 +38,14 @@ public partial class CredentialsEditorViewModel : ReactiveObject
 
         var sourceCache =
             new SourceCache<CredentialViewModel, Guid>(credential => credential.Id);
-        _ = sourceCache.AddOrUpdate(AppSettings.Instance.Credentials.Where(credential=>credential.Company == company)
+        sourceCache.AddOrUpdate(AppSettings.Instance.Credentials.Where(credential=>credential.Company == company)
             .Select(credential => new CredentialViewModel(credential)));
 
         HasSelectedCredential = this.WhenAnyValue(model => model.SelectedCredential).NotNull();
 
         New = ReactiveCommand.Create(() =>
         {
-            _ = sourceCache.AddOrUpdate(NewCredential);
+            sourceCache.AddOrUpdate(NewCredential);
             NewCredential = new CredentialViewModel();
             SaveCredentials();
         }, NewCredential.IsValid());
@@ -75,7 +75,7 @@ public partial class CredentialsEditorViewModel : ReactiveObject
 
         Delete = ReactiveCommand.Create<Unit, Unit>(_ =>
         {
-            _ = sourceCache.Remove(SelectedCredential);
+            sourceCache.Remove(SelectedCredential);
             SaveCredentials();
             return Unit.Default;
         }, HasSelectedCredential);
@@ -133,14 +133,13 @@ public partial class CredentialsEditorViewModel : ReactiveObject
                 case "Ancestry":
                     return await new DNAParse.GatherAncestry(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, AppSettings.Instance.Token).Login(username, password, ct);
                 case "FTDNA":
-                    var fTDNAParse = new DNAParse.FTDNAParse(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, baseUrl, protector)
+                    var fTDNAParse = new DNAParse.GatherFTDNA(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, AppSettings.Instance.Token)
                     {
                         Quick = true // Just need to login
                     };
-                    await fTDNAParse.Init();
-                    return await fTDNAParse.Login(username, password, ct);
+                    return await fTDNAParse.Login(username, password, ct, false);
                 case "MyHeritage":
-                    return await new DNAParse.MHParse(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName).Login(username, password, ct);
+                    return await new DNAParse.GatherMH(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, AppSettings.Instance.Token).Login(username, password, ct);
                 case "GEDmatch":
                     var gMParse = new DNAParse.GMParse(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, baseUrl, protector)
                     {

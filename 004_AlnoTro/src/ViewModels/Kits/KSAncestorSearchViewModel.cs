@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using AlnoTro.Services;
 using AlnoTro.Utilities;
 using AlnoTro.ViewModels.Kits.DataSources;
-using AlnoTro.ViewModels.Matches;
 using AlnoTro.Views.Kits;
 using DynamicData;
 using DynamicData.Binding;

@@ -6,10 +6,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using DatabaseCore;
 using AlnoTro.Sections.Autosomal.Reports;
 using AlnoTro.Services;
-using AlnoTro.Services.BackgroundTasks;
 using AlnoTro.Utilities;
 using AlnoTro.ViewModels.Kits.DataSources;
-using AlnoTro.ViewModels.Matches;
 using AlnoTro.Views;
 using AlnoTro.Views.Kits;
 using DynamicData;
@@ -22,7 +20,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows.Input;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using Zafiro.Avalonia.Dialogs;
 using Zafiro.UI.Commands;
 
@@ -92,7 +89,7 @@ namespace AlnoTro.ViewModels.Kits
             // Ancestry reports command
             GenerateAncestryReportsCommand = ReactiveCommand.Create(() => UIServices.Instance.Dialog.Show(
                     new RunReportsViewModel(model.KitIdentifier, model.KitName, BusinessServices.Instance.ReportBuilder), "Run Reports",
-                    closeable => [new Option("Close", EnhancedCommand.Enhance(ReactiveCommand.Create(closeable.Dismiss)), new Settings())]),
+                    closeable => [new Option("Close", EnhancedCommand.Enhance(ReactiveCommand.Create(closeable.Dismiss)), new Zafiro.Avalonia.Dialogs.Settings())]),
                     Observable.Return(model.Company == "Ancestry"))
                 .DisposeWith(_disposable);
 

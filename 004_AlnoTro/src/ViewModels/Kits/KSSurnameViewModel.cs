@@ -3,6 +3,7 @@ using DatabaseCore;
 using ReactiveUI;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using AlnoTro.Views.Kits;
 
 namespace AlnoTro.ViewModels.Kits;
 

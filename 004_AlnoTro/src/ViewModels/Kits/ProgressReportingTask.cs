@@ -25,7 +25,7 @@ namespace AlnoTro.ViewModels.Kits
         private readonly ISubject<double> progress = new BehaviorSubject<double>(0);
         private CompositeDisposable _disposable = new CompositeDisposable();
 
-        public ProgressReportingTask(string id, string description, string finishedMessage, Func<CancellationToken, IObserver<double>, Task> action, Maybe<IObservable<bool>> canExecute)
+        public ProgressReportingTask(string id, string description, string finishedMessage, Func<CancellationToken, IObserver<double>, Task> action, Maybe<IObservable<bool>> canExecute = default)
         {
             Id = id;
             Description = description;

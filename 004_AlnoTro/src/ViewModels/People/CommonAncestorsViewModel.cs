@@ -4,8 +4,6 @@ using DatabaseCore;
 using AlnoTro.Logging;
 using AlnoTro.Services.Export;
 using AlnoTro.Utilities;
-using AlnoTro.ViewModels.Gedcom;
-using DNAParse.DNA;
 using DNAParse.TreeComparison;
 using DynamicData;
 using DynamicData.Binding;
@@ -461,7 +459,7 @@ public partial class CommonAncestorsViewModel : ViewModelBase
 
             ComputeStatus = "Starting computation...";
             // Only the kit just selected is computed, to a depth of two generations.
-            await service.StartBackgroundAsync(guid, company, maxGenerations: 2,
+            await service.StartBackgroundAsync(guid, company, matchLevel: 2,
                 AppSettings.Instance.DBFolder, AppSettings.Instance.DBName);
         }
         catch (Exception e)
@@ -488,7 +486,7 @@ public partial class CommonAncestorsViewModel : ViewModelBase
             var exporter = new CommonAncestorsHtmlExporter();
             var path = exporter.ExportBatch(matches, kitName, AppSettings.Instance.DBFolder);
             Status = $"Exported {matches.Count} matches to HTML.";
-            await path.OpenBrowserAsync();
+            await IoHelpers.OpenBrowserAsync(path);
         }
         catch (Exception e)
         {

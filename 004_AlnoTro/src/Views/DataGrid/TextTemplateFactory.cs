@@ -31,11 +31,11 @@ public class TextTemplateFactory<TModel, TValue> : IDataTemplate
             return null;
 
         // The expression becomes a binding path evaluated against the cell's data context.
-        var getMethod = getter.GetBindingExpression();
+        var getMethod = HelperExtensions.GetBindingExpression(getter);
         var binding = new Binding(getMethod, BindingMode.TwoWay);
 
         var control = new TextPropertyView();
-        control.Viewer.Bind(TextBox.TextProperty, binding);
+        control.Viewer.Bind(TextBlock.TextProperty, binding);
 
         return control;
     }

@@ -200,7 +200,7 @@ public partial class FTDNABrowserPage : UserControl
 	/// Tracking hosts, bundles and payment pages are rejected first, so their bytes are never
 	/// buffered.
 	/// </summary>
-	private void WebPage_ResponseReceived(object? sender, ResponseBytesReceivedEventArgs e)
+	private void WebPage_ResponseReceived(object? sender, DotNetBrowser.Net.Events.ResponseBytesReceivedEventArgs e)
 	{
 		try
 		{

@@ -457,7 +457,7 @@ public partial class GenomelinkGatherPage : UserControl
         }
     }
 
-    private void WebPage_ResponseReceived(object? sender, ResponseBytesReceivedEventArgs e)
+    private void WebPage_ResponseReceived(object? sender, DotNetBrowser.Net.Events.ResponseBytesReceivedEventArgs e)
     {
         try
         {

@@ -205,7 +205,7 @@ public partial class LivingDNAGatherPage : UserControl
             // match data for the new profile. It gives up after 60 000 ms and leaves a hint to
             // scroll.
             _ldna.ResetMatchProcessing();
-            await _ldna.ChangeProfile(barcode);
+            await _ldna.ChangeProfile(barcode, CancellationToken.None);
 
             if (await _ldna.WaitForMatchProcessingAsync(60000))
             {
@@ -570,7 +570,7 @@ public partial class LivingDNAGatherPage : UserControl
         }
     }
 
-    private void WebPage_ResponseReceived(object? sender, ResponseBytesReceivedEventArgs e)
+    private void WebPage_ResponseReceived(object? sender, DotNetBrowser.Net.Events.ResponseBytesReceivedEventArgs e)
     {
         try
         {

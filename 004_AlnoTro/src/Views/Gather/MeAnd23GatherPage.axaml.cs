@@ -1060,7 +1060,7 @@ public partial class MeAnd23GatherPage : UserControl
     /// Runs on a network thread for every response. Only 23andMe endpoints the parser handles are
     /// buffered, so other traffic is not held in memory.
     /// </summary>
-    private void WebPage_ResponseReceived(object? sender, ResponseBytesReceivedEventArgs e)
+    private void WebPage_ResponseReceived(object? sender, DotNetBrowser.Net.Events.ResponseBytesReceivedEventArgs e)
     {
         try
         {

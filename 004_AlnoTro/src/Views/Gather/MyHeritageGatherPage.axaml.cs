@@ -16,7 +16,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using DatabaseCore;
-using AlnoTro.DialogBoxes;
 using AlnoTro.Utilities;
 using static AlnoTro.Utilities.UiExtensions;
 using System.Threading;
@@ -28,17 +27,13 @@ using DNAParse;
 using AlnoTro.ViewModels;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using AlnoTro.Avalonia.MatchGrid;
-using AlnoTro.DialogBoxes.Import;
 using AlnoTro.Logging;
-using AlnoTro.Tables;
 using DotNetBrowser;
 using DotNetBrowser.Browser;
 using DotNetBrowser.Cookies;
 using DotNetBrowser.Engine;
 using DotNetBrowser.Navigation.Events;
 using DotNetBrowser.Profile;
-using GFWeb;
 using ReactiveUI;
 
 namespace AlnoTro.Views.Gather
@@ -533,7 +528,7 @@ namespace AlnoTro.Views.Gather
 				{
 					try
 					{
-						await (await Database.Get()).UpdateKitSummary("MyHeritage", pi.guid);
+						await (await Database.Get()).UpdateKitSummary("MyHeritage", pi.guid.Replace("dnakit-", "D-"));
 					}
 					catch (Exception sumEx)
 					{
@@ -565,7 +560,7 @@ namespace AlnoTro.Views.Gather
 				{
 					try
 					{
-						await (await Database.Get()).UpdateKitSummary("MyHeritage", pi.guid);
+						await (await Database.Get()).UpdateKitSummary("MyHeritage", pi.guid.Replace("dnakit-", "D-"));
 					}
 					catch (Exception sumEx)
 					{
@@ -612,7 +607,7 @@ namespace AlnoTro.Views.Gather
 			{
 				try
 				{
-					await (await Database.Get()).UpdateKitSummary("MyHeritage", pi.guid);
+					await (await Database.Get()).UpdateKitSummary("MyHeritage", pi.guid.Replace("dnakit-", "D-"));
 				}
 				catch (Exception sumEx)
 				{

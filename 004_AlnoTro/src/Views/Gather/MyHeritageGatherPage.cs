@@ -5,13 +5,11 @@ using DatabaseCore;
 
 using AlnoTro.Logging;
 
-using AlnoTro.Messaging;
 
 using AlnoTro.TemplatedControls;
 
 using AlnoTro.ViewModels;
 
-using AlnoTro.ViewModels.Messages;
 
 
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using DatabaseCore;
 using DNAParse;
-using GFWeb;
 using AlnoTro.Utilities;
 using Avalonia.Controls;
 using Avalonia.Interactivity;

@@ -13,6 +13,12 @@ namespace AlnoTro.Views.Kits
     /// </summary>
     public partial class KSAncestorSearchPage : Avalonia.Controls.UserControl
     {
+        /// <summary>For the XAML loader, which builds the page before it gets its data.</summary>
+        public KSAncestorSearchPage()
+        {
+            InitializeComponent();
+        }
+
         public KSAncestorSearchPage(string company, string kitIdentifier)
         {
             this.InitializeComponent();

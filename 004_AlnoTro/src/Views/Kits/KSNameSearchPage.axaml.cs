@@ -15,6 +15,12 @@ namespace AlnoTro.Views.Kits;
 /// </summary>
 public partial class KSNameSearchPage : UserControl
 {
+    /// <summary>For the XAML loader, which builds the page before it gets its data.</summary>
+    public KSNameSearchPage()
+    {
+        InitializeComponent();
+    }
+
     public KSNameSearchPage(string company, string kitIdentifier, string surname)
     {
         InitializeComponent();

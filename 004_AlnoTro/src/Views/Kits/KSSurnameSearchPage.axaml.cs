@@ -6,6 +6,12 @@ namespace AlnoTro.Views.Kits
 {
     public partial class KSSurnameSearchPage : UserControl
     {
+        /// <summary>For the XAML loader, which builds the page before it gets its data.</summary>
+        public KSSurnameSearchPage()
+        {
+            InitializeComponent();
+        }
+
         public KSSurnameSearchPage(string company, string kitIdentifier)
         {
             InitializeComponent();

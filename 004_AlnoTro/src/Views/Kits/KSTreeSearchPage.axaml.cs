@@ -7,6 +7,12 @@ namespace AlnoTro.Views.Kits;
 
 public partial class KSTreeSearchPage : UserControl
 {
+    /// <summary>For the XAML loader, which builds the page before it gets its data.</summary>
+    public KSTreeSearchPage()
+    {
+        InitializeComponent();
+    }
+
     public KSTreeSearchPage(string company, string kitIdentifier, KSName name)
     {
         InitializeComponent();

@@ -5,20 +5,10 @@ using System.Diagnostics.CodeAnalysis;
 namespace AlnoTro.Views.People;
 
 
-public class CommonAncestorsTreePage : UserControl
+public partial class CommonAncestorsTreePage : UserControl
 {
     public CommonAncestorsTreePage()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// The loadXaml flag lets a caller construct the control without parsing its markup.
-    /// </summary>
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
     }
 }

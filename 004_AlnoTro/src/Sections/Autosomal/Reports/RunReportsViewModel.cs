@@ -3,21 +3,21 @@ using System.Reactive.Subjects;
 using CSharpFunctionalExtensions;
 using AlnoTro.ViewModels.Kits;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using ReactiveUI.Validation.Extensions;
 using ReactiveUI.Validation.Helpers;
 
 namespace AlnoTro.Sections.Autosomal.Reports;
 
-public class RunReportsViewModel : ReactiveValidationObject
+public partial class RunReportsViewModel : ReactiveValidationObject
 {
     private readonly ISubject<double> progressSubject = new Subject<double>();
-    [Reactive] public int? MinCM { get; set; }
+    [Reactive] public partial int? MinCM { get; set; }
     /// <summary>
     /// Upper bound for both MinCM and MaxCM; also the starting value of MaxCM.
     /// </summary>
     private const int MaxCm = 3700;
-    [Reactive] public int? MaxCM { get; set; }
+    [Reactive] public partial int? MaxCM { get; set; }
     public RunReportsViewModel(string kitId, string kitName, IReportBuilder reportBuilder)
     {
         MinCM = 0;
@@ -62,7 +62,7 @@ public class RunReportsViewModel : ReactiveValidationObject
             using var _ = progressSubject.Subscribe(observer);
             await reportBuilder.ForAncestry(KitId, kitName, MinCM.Value, MaxCM.Value, ct
                 , progressSubject);
-        }, this.IsValid());
+        }, Maybe<IObservable<bool>>.From(this.IsValid()));
     }
 
     public string KitId { get; }

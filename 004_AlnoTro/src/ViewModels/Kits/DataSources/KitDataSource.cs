@@ -2,7 +2,6 @@ using DatabaseCore;
 using AlnoTro.ViewModels.Kits.DataSources;
 using DynamicData.Binding;
 using VitalElement.DataVirtualization.DataManagement;
-using VitalElement.DataVirtualization.DataVirtualization;
 using System;
 using System.Threading.Tasks;
 using CSharpFunctionalExtensions;

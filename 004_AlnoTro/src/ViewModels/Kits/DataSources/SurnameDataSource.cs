@@ -9,6 +9,12 @@ public class SurnameDataSource : ListBackedDataSource<KSSurnameViewModel, KSSurn
 {
     private string ksName;
     private string ownerID;
+
+    public SurnameDataSource(string company, string kitIdentifier) : base(x => new KSSurnameViewModel(company, kitIdentifier, x))
+    {
+        ksName = company;
+        ownerID = kitIdentifier;
+    }
     
     protected override async Task<List<KSSurname>> DoInitialise()
     {

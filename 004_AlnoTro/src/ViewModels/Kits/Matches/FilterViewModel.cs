@@ -1,8 +1,7 @@
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
-using ReactiveUI.Validation.Abstractions;
+using ReactiveUI.SourceGenerators;
 using ReactiveUI.Validation.Helpers;
 using System;
 using System.Linq;
@@ -13,7 +12,7 @@ namespace AlnoTro.ViewModels.Kits.Matches
     /// <summary>
     /// Holds the user's filter inputs for the match list and joins them into one predicate.
     /// </summary>
-    public class FilterViewModel : ReactiveValidationObject
+    public partial class FilterViewModel : ReactiveValidationObject
 	{
 		public FilterViewModel()
 		{
@@ -54,20 +53,20 @@ namespace AlnoTro.ViewModels.Kits.Matches
 
         public IObservable<Func<Match, bool>> ShareCMFilter { get; }
 
-        [Reactive] public string Name { get; set; }
+        [Reactive] public partial string Name { get; set; }
 
-        [Reactive] public int? SharedCMMin { get; set; }
+        [Reactive] public partial int? SharedCMMin { get; set; }
 
-        [Reactive] public int? SharedCMMax { get; set; }
+        [Reactive] public partial int? SharedCMMax { get; set; }
 
-		[Reactive] public int? LargestCMMin { get; set; }
+		[Reactive] public partial int? LargestCMMin { get; set; }
 
-		[Reactive] public int? LargestCMMax { get; set; }
+		[Reactive] public partial int? LargestCMMax { get; set; }
 
-		[Reactive] public int? NumberOfSegmentsMin { get; set; }
+		[Reactive] public partial int? NumberOfSegmentsMin { get; set; }
 
-		[Reactive] public int? NumberOfSegmentsMax { get; set; }
+		[Reactive] public partial int? NumberOfSegmentsMax { get; set; }
 
-        [Reactive] public string ActualRelationship { get; set; }
+        [Reactive] public partial string ActualRelationship { get; set; }
     }
 }

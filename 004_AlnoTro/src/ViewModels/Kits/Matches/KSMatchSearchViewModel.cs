@@ -9,7 +9,7 @@ using DynamicData.Binding;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -22,9 +22,7 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Zafiro.Avalonia;
-using Zafiro.Core.Mixins;
 using Zafiro.UI;
-using MessageBoxResult = AlnoTro.ViewModels.Kits.MessageBoxResult;
 using Window = Avalonia.Controls.Window;
 
 namespace AlnoTro.ViewModels.Kits.Matches;
@@ -34,7 +32,7 @@ namespace AlnoTro.ViewModels.Kits.Matches;
 /// them for display, compares shared matches and builds the shared-cM estimate link for an opened
 /// match.
 /// </summary>
-public class KSMatchSearchViewModel : ReactiveObject, IKSMatchSearchViewModel, IDisposable
+public partial class KSMatchSearchViewModel : ReactiveObject, IKSMatchSearchViewModel, IDisposable
 {
     private readonly CompositeDisposable _disposable = new();
     private Match? _openMatch;
@@ -165,15 +163,15 @@ public class KSMatchSearchViewModel : ReactiveObject, IKSMatchSearchViewModel, I
         }
     }
 
-    [Reactive] public string? SharedCmUrl { get; set; }
+    [Reactive] public partial string? SharedCmUrl { get; set; }
 
-    [Reactive] public int? YourBirthYear { get; set; }
+    [Reactive] public partial int? YourBirthYear { get; set; }
 
     public ICommand ShowSharedCm { get; }
     
     public ICommand CloseSharedCm { get; }
 
-    [Reactive] public IEnumerable<CB_Match>? Matches { get; set; }
+    [Reactive] public partial IEnumerable<CB_Match>? Matches { get; set; }
     
     public IObservable<List<CB_Match>> SelectedMatches { get; }
     

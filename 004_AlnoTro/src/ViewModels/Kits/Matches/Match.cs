@@ -2,7 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Reflection.Metadata;
 using DatabaseCore;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace AlnoTro.ViewModels.Kits.Matches
 {
@@ -10,7 +10,7 @@ namespace AlnoTro.ViewModels.Kits.Matches
     /// Row model for a match, copied from the stored KSMatch when built, so later changes to the
     /// source are not reflected.
     /// </summary>
-    public class Match : ReactiveObject
+    public partial class Match : ReactiveObject
     {
         /// <summary>
         /// Parameterless constructor leaves all properties at their defaults.
@@ -82,6 +82,6 @@ namespace AlnoTro.ViewModels.Kits.Matches
         /// observed.
         /// </summary>
         [Reactive]
-        public bool CanCompare { get; set; }
+        public partial bool CanCompare { get; set; }
     }
 }

@@ -1,3 +1,6 @@
+// Stand-in for the legacy sign-in client library (namespace DGC), which can't be had here: its
+// account check always refuses ("Unknown": no answer from the service), so no start, setting or
+// test gets a paid level through it. GetHttp is the plain web request the gatherers use.
 using System;
 using System.Net.Http;
 using System.Threading;
@@ -5,10 +8,12 @@ using System.Threading.Tasks;
 
 namespace DGC
 {
-    /// <summary>Plain web helpers shared by the gatherers.</summary>
     public class DGHelper
     {
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+
+        /// <summary>The account's level for the legacy sign-in; this stand-in never gets an answer.</summary>
+        public string CheckStatus(string userName, string password) => "Unknown";
 
         /// <summary>
         /// Sends one request to <paramref name="url"/> and returns the body of the reply. A reply
