@@ -137,6 +137,18 @@ public class NavigationControl : ContentControl
 
     public NavigationControl()
     {
+        _backButton = new Button
+        {
+            Content = "←",
+            FontSize = 20,
+            Margin = new Thickness(8, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        _backButton.Click += async (_, _) =>
+        {
+            if (_router != null) await _router.BackAsync();
+        };
+        this.GetObservable(IsBackButtonVisibleProperty).Subscribe(new Observer<bool>(_ => UpdateBackButton()));
         Template = new FuncControlTemplate<NavigationControl>(Build);
     }
 
@@ -163,34 +175,23 @@ public class NavigationControl : ContentControl
         UpdateBackButton();
     }
 
-    private Button _backButton;
+    private readonly Button _backButton;
 
     private void UpdateBackButton()
     {
-        if (_backButton != null) _backButton.IsVisible = IsBackButtonVisible && _router?.CanGoBack == true;
+        _backButton.IsVisible = IsBackButtonVisible && _router?.CanGoBack == true;
     }
 
     private static Control Build(NavigationControl owner, INameScope scope)
     {
-        owner._backButton = new Button
-        {
-            Content = "←",
-            FontSize = 20,
-            Margin = new Thickness(8, 0),
-            VerticalAlignment = VerticalAlignment.Center,
-        };
-        owner._backButton.Click += async (_, _) =>
-        {
-            if (owner._router != null) await owner._router.BackAsync();
-        };
-        owner.GetObservable(IsBackButtonVisibleProperty).Subscribe(new Observer<bool>(_ => owner.UpdateBackButton()));
-        owner.UpdateBackButton();
+        // The one back button moves into the newest template.
+        (owner._backButton.Parent as Panel)?.Children.Remove(owner._backButton);
 
-        var header = new ContentPresenter { HorizontalAlignment = HorizontalAlignment.Stretch };
+        var header = new ContentPresenter { HorizontalAlignment = HorizontalAlignment.Stretch, ClipToBounds = true };
         header.Bind(ContentPresenter.ContentProperty, owner.GetObservable(HeaderProperty));
 
-        var bar = new DockPanel();
-        DockPanel.SetDock(owner._backButton, Dock.Left);
+        var bar = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
+        Grid.SetColumn(header, 1);
         bar.Children.Add(owner._backButton);
         bar.Children.Add(header);
 
