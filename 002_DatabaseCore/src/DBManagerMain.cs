@@ -215,6 +215,8 @@ namespace DatabaseCore
                 // Ancestry kits first, then the rest in the order SQLite returns them.
                 var kits = await dbConnection.QueryAsync<KSKit>(query);
                 ancestryKits.AddRange(kits);
+                foreach (var s in await LoadLivingDnaGenomelinkKits(null))
+                    ancestryKits.Add(new KSKit { Company = s.Company, KitName = s.KitName, KitIdentifier = s.KitIdentifier, MatchCount = s.MatchCount, ICWCount = s.ICWCount, ChromosomeCount = s.ChromosomeCount });
                 return ancestryKits;
             }
             // Cancellation must propagate.
@@ -490,6 +492,12 @@ namespace DatabaseCore
 
                     _ => null
                 };
+                if (company == "LivingDNA" || company == "Genomelink")
+                {
+                    foreach (var row in await LoadLivingDnaGenomelinkKits(kitIdentifier))
+                        if (row.Company == company) await dbConnection.InsertOrReplaceAsync(row);
+                    return;
+                }
                 // A null query means the company is not handled here, and the method returns
                 // without touching the table.
                 if (query != null)

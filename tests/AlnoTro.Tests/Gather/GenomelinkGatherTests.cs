@@ -36,6 +36,8 @@ public sealed class GenomelinkGatherTests : IAsyncLifetime
         await p.Process("https://genomelink.io/dna-match/api/match/77", List);
 
         Assert.Single(await _db.QueryAsync<DNA_Kits>("select * from DNA_Kits where company='Genomelink' and guid='77'"));
+        var kit = Assert.Single(await _db.KSLoadKits(), k => k.Company == "Genomelink");
+        Assert.Equal("77:2:1", $"{kit.KitIdentifier}:{kit.MatchCount}:{kit.ICWCount}");
         var m = await _db.QueryAsync<Genomelink_Matches>("select * from Genomelink_Matches order by sharedCM desc");
         Assert.Equal(new[] { "77:5:Di:55.5:2nd cousin", "77:6:Ed:12:" }, m.Select(x => $"{x.ownerUserId}:{x.userId}:{x.Name}:{x.sharedCM}:{x.kinshipDescription}"));
         var icw = Assert.Single(await _db.QueryAsync<Genomelink_ICW>("select * from Genomelink_ICW"));

@@ -38,6 +38,8 @@ public sealed class LivingDnaGatherTests : IAsyncLifetime
             "{\"maternal\":{\"group\":\"H1\"},\"paternal\":{\"group\":\"R1b\"},\"regions\":[{\"title\":\"Europe\",\"percentage\":\"90\"},{\"title\":\"Asia\",\"percentage\":\"10\"}]}");
 
         Assert.Equal("Ann", Assert.Single(await _db.QueryAsync<DNA_Kits>("select * from DNA_Kits where company='LivingDNA' and guid='K1'")).name);
+        var kit = Assert.Single(await _db.KSLoadKits(), k => k.Company == "LivingDNA");
+        Assert.Equal("K1:Ann:2:1", $"{kit.KitIdentifier}:{kit.KitName}:{kit.MatchCount}:{kit.ChromosomeCount}");
         // The second copy of the page updates the stored matches instead of adding rows.
         var m = await _db.QueryAsync<LivingDNA_Matches>("select * from LivingDNA_Matches order by dnaShared desc");
         Assert.Equal(new[] { "K1:M1:Bo:80.5:11", "K1:M2:Cy:20:12" }, m.Select(x => $"{x.barcode}:{x.matchBarcode}:{x.Name}:{x.dnaShared}:{x.rel_id}"));

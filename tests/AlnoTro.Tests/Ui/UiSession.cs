@@ -11,6 +11,10 @@ using AlnoTro.ViewModels;
 using AlnoTro.Views;
 
 [assembly: AvaloniaTestApplication(typeof(AlnoTro.Tests.Ui.UiSession))]
+// The UI tests share the program's one main window and view models, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+// The shell test sees the program from its start, so it runs before the others move it on.
+[assembly: Xunit.TestCollectionOrderer("AlnoTro.Tests.Ui.ShellFirst", "AlnoTro.Tests")]
 
 namespace AlnoTro.Tests.Ui;
 
@@ -95,4 +99,10 @@ public static class UiSession
         window.MouseUp(centre, Avalonia.Input.MouseButton.Left);
         Pump();
     }
+}
+
+public class ShellFirst : Xunit.ITestCollectionOrderer
+{
+    public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections)
+        => collections.OrderBy(c => c.DisplayName.Contains(nameof(ShellTests)) ? 0 : 1);
 }
