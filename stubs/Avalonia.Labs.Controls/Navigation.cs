@@ -61,7 +61,9 @@ public class StackNavigationRouter : INavigationRouter
     {
         var from = CurrentPage;
         if (ReferenceEquals(from, page)) return;
-        if (from != null) await NotifyAsync(from, "OnNavigatedFrom");
+        // A page covered by the new one stays on the stack (it is only deactivated); it is
+        // navigated from when it leaves the stack.
+        if (from != null) await NotifyAsync(from, mode == NavigationMode.Clear ? "OnNavigatedFrom" : "OnDeactivated");
 
         if (mode == NavigationMode.Clear) _stack.Clear();
         if (mode == NavigationMode.EnableCache) _stack.Remove(page);

@@ -61,6 +61,7 @@ public partial class Clm3DViewModel : ViewModelBase
     public List<CL_Ancestor> Ancestors;
     public List<CMA_Chromo> Chromos;
     public Dictionary<string, CL_Match> Matches;
+    private List<CL_Tag> _tagRows = new();
 
     public Clm3DViewModel()
     {
@@ -693,6 +694,7 @@ public partial class Clm3DViewModel : ViewModelBase
             tool.Options.Threshold = SelectedInclusionThreshold;
             tool.Options.ClusterSort = SelectedClusterSort;
             tool.Options.HightlightMidline = PaintMidline;
+            tool.TagGroups = ClmRunFilter.GroupTags(_tagRows);
             if (TagCollection != null)
             {
                 foreach (var tag in TagCollection.Where(x => x.Include))
@@ -837,5 +839,30 @@ public partial class Clm3DViewModel : ViewModelBase
     {
         // File pickers are shown only for custom file-based kits. A null kit hides them.
         SelectFilesVisible = SelectMatchFileVisible = value?.IsCustom ?? false;
+        _ = LoadTagsAsync(value);
+    }
+
+    /// <summary>
+    /// Fills the tag grid with the selected kit's match tags; file and demo entries have none.
+    /// </summary>
+    private async Task LoadTagsAsync(DnaKitViewModel? kit)
+    {
+        _tagCollection.Clear();
+        _tagRows = new List<CL_Tag>();
+        GroupingOptionsVisible = false;
+        if (kit?.Model is not { } dk) return;
+        var rows = new List<CL_Tag>();
+        try
+        {
+            rows = await _dbM.GetCLTags(dk.company == "FTDNA" ? dk.id3 : dk.guid.Replace("dnakit-", "D-"), dk.company);
+        }
+        catch
+        {
+        }
+        if (SelectedKit != kit) return;
+        _tagRows = rows;
+        foreach (var name in rows.Select(t => t.TagName).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct())
+            _tagCollection.Add(new TagSelection { Name = name });
+        GroupingOptionsVisible = _tagCollection.Count > 0;
     }
 }

@@ -249,6 +249,9 @@ public partial class SettingsPageViewModel : ViewModelBase
             return;
         }
 
+        // The file is sound now, so the header's database indicator no longer shows old errors.
+        MainViewModel.Instance.Navigation.ClearDatabaseErrors();
+
         // If the integrity check produced a message, it is added to the success text so any
         // repairs it made are reported.
         string successMessage = string.IsNullOrEmpty(integrityMessage)
@@ -455,6 +458,8 @@ public partial class SettingsPageViewModel : ViewModelBase
                         Buttons.Ok);
                     return;
                 }
+                // The header's database indicator follows the file now in use.
+                MainViewModel.Instance.Navigation.ClearDatabaseErrors();
                 await DialogService.ShowDialogAsync("Success",
                     "The database folder and name have been updated.",
                     Buttons.Ok);

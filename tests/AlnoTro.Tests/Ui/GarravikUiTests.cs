@@ -23,8 +23,7 @@ public class GarravikUiTests
     [AvaloniaFact]
     public async Task Run_navigate_click_export_and_pop_out()
     {
-        var window = OpenMainWindow();
-        AppSettings.Instance.DBName = "garravik.db";
+        var window = OpenMainWindow("garravik.db");
         await SeedAsync();
         AppSettings.Instance.UserLevel = "Gold";
         // The desktop's file opener stands in as a program that does nothing.

@@ -13,6 +13,8 @@ using AlnoTro.Views;
 [assembly: AvaloniaTestApplication(typeof(AlnoTro.Tests.Ui.UiSession))]
 // The UI tests share the program's one main window and view models, so tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+// ...and in one Application: a fresh one per test would restyle the shared window, whose page is still in the old template.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 // The shell test sees the program from its start, so it runs before the others move it on.
 [assembly: Xunit.TestCollectionOrderer("AlnoTro.Tests.Ui.ShellFirst", "AlnoTro.Tests")]
 
@@ -50,10 +52,11 @@ public static class UiSession
     }
 
     /// <summary>The main window the program built at start, shown.</summary>
-    public static Window OpenMainWindow()
+    /// <param name="dbName">The test's own database, so tests don't see each other's rows.</param>
+    public static Window OpenMainWindow(string dbName = "AlnoTro.db")
     {
         AppSettings.Instance.DBFolder = DataDir;
-        AppSettings.Instance.DBName = "AlnoTro.db";
+        AppSettings.Instance.DBName = dbName;
         // The headless session doesn't run App's start-up; the window is made as App makes it.
         var window = Lifetime.MainWindow ??= new MainWindow { DataContext = MainViewModel.Instance };
         window.Width = 1400;

@@ -130,7 +130,8 @@ namespace AlnoTro.ViewModels.Kits
                 && x.Surname.IsNullOrEmptyOrContains(Surname)
                 && x.BirthPlace.IsNullOrEmptyOrContains(BirthPlace)
                 && x.DeathPlace.IsNullOrEmptyOrContains(DeathPlace)
-                && x.TreeCount.IsNullOrWithinRange(TreeCountFromNum, TreeCountToNum);
+                && x.TreeCount.IsNullOrWithinRange(TreeCountFromNum, TreeCountToNum)
+                && KSNameSearchViewModel.DoFilterAll(x, FilterAll);
         }
 
         /// <summary>

@@ -67,7 +67,7 @@ public partial class KSNameSearchViewModel : ViewModelBase
     /// Every space-separated keyword must match at least one of the six text fields; an empty or
     /// whitespace filter passes every row.
     /// </summary>
-    private static bool DoFilterAll(KSNameViewModel vm, string? filter)
+    internal static bool DoFilterAll(KSNameViewModel vm, string? filter)
     {
         if (string.IsNullOrWhiteSpace(filter))
         {

@@ -101,6 +101,8 @@ public partial class CommonAncestorsViewModel : ViewModelBase
             string db = AppSettings.Instance.DBName;
             _dbM.ExportDir = AppSettings.Instance.DBFolder;
             await _dbM.InitDB(db, false);
+            // The compute service reads and writes the people registry, kept in this database.
+            DatabaseCore.People.PeopleRegistryProvider.Configure(_dbM.ExportDir, db);
         }
     }
 

@@ -71,8 +71,8 @@ public partial class AncestryGatherPage : UserControl
         _rows.Columns.Add(new TextColumn<KitStat, string>("Statistic", x => x.name,
             GridLength.Star));
         _rows.Columns.Add(new TextColumn<KitStat, string>("Count", x => x.size, GridLength.Star));
-        _rows.Columns.Add(new TemplateColumn<KitStat>("Gather", "GatherCell", GridLength.Star));
-        _rows.Columns.Add(new TemplateColumn<KitStat>("Report", "ReportCell", GridLength.Star));
+        _rows.Columns.Add(new TemplateColumn<KitStat>("Gather", "GatherCell", width: GridLength.Star));
+        _rows.Columns.Add(new TemplateColumn<KitStat>("Report", "ReportCell", width: GridLength.Star));
         
         stats.lstStats.Source = _rows;
 

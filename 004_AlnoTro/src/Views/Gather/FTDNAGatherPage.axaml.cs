@@ -71,6 +71,15 @@ namespace AlnoTro.Views.Gather {
             RefreshFolderStatus();
             // Created before the view model so the collection exists when bindings first read it.
             ks = [];
+            // The kit's counts show in the stats grid, as on the other gather pages.
+            stats.lstStats.Source = new Avalonia.Controls.FlatTreeDataGridSource<KitStat>(ks)
+            {
+                Columns =
+                {
+                    new Avalonia.Controls.Models.TreeDataGrid.TextColumn<KitStat, string>("Statistic", x => x.name, GridLength.Star),
+                    new Avalonia.Controls.Models.TreeDataGrid.TextColumn<KitStat, string>("Count", x => x.size, GridLength.Star)
+                }
+            };
 
             // Load credential list
             LoadCredentialList();
@@ -204,7 +213,17 @@ namespace AlnoTro.Views.Gather {
         private async void comboProfile_SelectedIndexChanged(object sender, SelectionChangedEventArgs e)
         {
             #pragma warning disable CS0618
-            await Task.CompletedTask;
+            // The selected kit's counts are shown once a login has made the gatherer.
+            try
+            {
+                ks.Clear();
+                if (dc != null && profileList != null && comboProfile.SelectedIndex >= 0 && comboProfile.SelectedIndex < profileList.Count)
+                    foreach (var stat in await dc.GatherStats(profileList[comboProfile.SelectedIndex].guid)) ks.Add(stat);
+            }
+            catch (System.Exception ex)
+            {
+                AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.GATHER, "Error gathering FTDNA statistics", "GatherStats");
+            }
         }
 
         #pragma warning disable CS0618
@@ -653,6 +672,8 @@ namespace AlnoTro.Views.Gather {
                 await Task.Delay(5000);
                 Buttons_On();
                 await Task.Yield();
+                // As after an error: the success message and auto-report below are not for a canceled run.
+                return;
             } catch (System.Exception e1) {
                 AppInsightsLogger.LogError(e1, AppInsightsLogger.ServiceArea.GATHER, "Error gathering FTDNA data", "GatherFTDNAData");
                 

@@ -67,8 +67,8 @@ public partial class GEDmatchGatherPage : UserControl
                 {
                     new TextColumn<KitStat, string>("Statistic", x => x.name, GridLength.Star),
                     new TextColumn<KitStat, string>("Count", x => x.size, GridLength.Star),
-                    new TemplateColumn<KitStat>("Gather", "GatherCell", GridLength.Star),
-                    new TemplateColumn<KitStat>("Report", "ReportCell", GridLength.Star)
+                    new TemplateColumn<KitStat>("Gather", "GatherCell", width: GridLength.Star),
+                    new TemplateColumn<KitStat>("Report", "ReportCell", width: GridLength.Star)
                 },
         };
         stats.lstStats.Source = _rows;

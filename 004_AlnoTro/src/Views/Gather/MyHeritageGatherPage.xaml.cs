@@ -63,10 +63,10 @@ namespace AlnoTro.Views.Gather
 					new Avalonia.Controls.GridLength(1, Avalonia.Controls.GridUnitType.Star)));
 			_rows.Columns.Add(
 				new Avalonia.Controls.Models.TreeDataGrid.TemplateColumn<KitStat>("Gather", "GatherCell",
-					new Avalonia.Controls.GridLength(1, Avalonia.Controls.GridUnitType.Star)));
+					width: new Avalonia.Controls.GridLength(1, Avalonia.Controls.GridUnitType.Star)));
 			_rows.Columns.Add(
 				new Avalonia.Controls.Models.TreeDataGrid.TemplateColumn<KitStat>("Report", "ReportCell",
-					new Avalonia.Controls.GridLength(1, Avalonia.Controls.GridUnitType.Star)));
+					width: new Avalonia.Controls.GridLength(1, Avalonia.Controls.GridUnitType.Star)));
 			stats.lstStats.Source = _rows;
 
 			// Initialize DotNetBrowser
