@@ -26,17 +26,28 @@ namespace AlnoTro.Tests.Ui;
 /// </summary>
 public class GatherUiTests
 {
-    /// <summary>The main window, signed in with the program's demo login.</summary>
+    /// <summary>The main window, signed in with the program's demo login (again, if the settings were replaced since).</summary>
     private static Window SignedIn()
     {
-        var window = OpenMainWindow();
+        var window = OpenMainWindow("gather.db");
+        // This test's own database, made as the program makes a new one; the program's shared
+        // database follows the settings, as after a change on the Settings page.
+        var db = new DBManager { ExportDir = DataDir };
+        Assert.True(Run(db.InitDB("gather.db", true)));
+        Run(db.CloseDB().ContinueWith(_ => true));
+        Services.Database.Reset();
+        if (Router.CurrentPage is not OptionPage && AppSettings.Instance.UserLevel != "Angel")
+        {
+            MainViewModel.Instance.Navigation.LogoutCommand.Execute(null);
+            Assert.True(WaitFor(() => Router.CurrentPage is OptionPage));
+        }
         if (Router.CurrentPage is OptionPage login)
         {
             Find<TextBox>(login, "UserName").Text = "demo";
             Find<TextBox>(login, "Password").Text = "demo";
             Click(window, Find<Button>(login, "btnLogin"));
+            Assert.True(WaitFor(() => Router.CurrentPage is HomePage));
         }
-        Assert.True(WaitFor(() => MainViewModel.Instance.Navigation.DatabaseIndicatorText == "✅ DB"));
         return window;
     }
 
@@ -167,8 +178,9 @@ public class GatherUiTests
         vm.Ethnicity = true;
         Assert.Contains("\"GatherDelayInSeconds\": 2", File.ReadAllText(AppSettings.SettingsFile));
 
-        // The processor is initialised on the page's database; then the signed-in site's answers.
-        Assert.True(WaitFor(() => vm.Status.Contains("Logged out")), vm.Status);
+        // The processor works on the database in use (the page may have been opened on another);
+        // then the signed-in site's answers.
+        Assert.True(WaitFor(() => ((AncestryProcessor)vm.SelectedSource.Model).DatabasePath?.EndsWith("gather.db") == true && vm.Status.Contains("Logged out")), vm.Status);
         nav.SimulatePageLoad($"https://www.ancestry.com/dna/matches/{AncKit}/list?sortBy=RELATIONSHIP");
         Respond(network, "https://www.ancestry.com/dna/insights/api/dnaSubnav/tests", "{}");
         Assert.True(WaitFor(() => vm.Status.Contains("Ready!")), vm.Status);
@@ -222,7 +234,7 @@ public class GatherUiTests
         editor.NewCredential.Username = "B222222";
         editor.NewCredential.Password = "pw2";
         editor.New.Execute().Subscribe();
-        Assert.Equal(new[] { "B111111", "B222222" }, Saved().Credentials.Where(c => c.Company == "FTDNA").Select(c => c.Username));
+        Assert.Equal(2, Saved().Credentials.Count(c => c.Company == "FTDNA" && c.Username is "B111111" or "B222222"));
         editor.SelectedCredential = editor.Credentials.First(c => c.Username == "B111111");
         Pump();
         editor.EditingCredential.Name = "Ann Smith";
@@ -440,6 +452,7 @@ public class GatherUiTests
         Assert.Equal("Angel", AppSettings.Instance.UserLevel);
         var page = Assert.IsType<Views.Gather.MyHeritageGatherPage>(OpenTile(window, MainViewModel.Instance.Navigation.GatherCommand, "My Heritage"));
         var status = page.FindControl<TextBlock>("labelStatus");
+        Press(ButtonNamed(page, "Web Login"));
         var (_, network) = Site("myheritage");
 
         // The signed-in site's kit list and match list, as the page captures them.

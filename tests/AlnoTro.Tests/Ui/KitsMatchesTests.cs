@@ -72,12 +72,13 @@ public class KitsMatchesTests
     {
         var window = Open();
         Db(db => db.Connection.ExecuteAsync("update DNA_KitSummary set LastUpdated = '2020-01-01 00:00:00' where KitIdentifier = 'EK1'"));
+        var old = new DateTime(2020, 1, 1).ToString("MMM d, yyyy h:mm tt");
         OpenTile(window, MainViewModel.Instance.Navigation.AutosomalCommand, "Matches");
-        Assert.True(WaitFor(() => Router.CurrentPage is KitListViewModel && Shows("Alice Kit") && Shows("Jan 1, 2020 12:00 AM")));
+        Assert.True(WaitFor(() => Router.CurrentPage is KitListViewModel && Shows("Alice Kit") && Shows(old)));
 
         // All summaries, then one kit's summary after it gained a match.
         Click(window, Visible<Button>(b => b.Content as string == "Update All"));
-        Assert.True(WaitFor(() => !Shows("Jan 1, 2020 12:00 AM") && Visible<Button>(b => b.Content as string == "Update All") == null));
+        Assert.True(WaitFor(() => !Shows(old) && Visible<Button>(b => b.Content as string == "Update All") == null));
         Db(db => db.Connection.InsertAsync(new FTDNA_Matches2 { eKit1 = "EK1", eKit2 = "FM3", Name = "Gus Ftmatch", totalCMf = 22 }));
         KitOption(window, "Bob Kit", "Recalculate");
         Assert.True(WaitFor(() => RowTexts("Bob Kit").Take(3).SequenceEqual(new[] { "FTDNA", "Bob Kit", "3" })));
@@ -120,7 +121,7 @@ public class KitsMatchesTests
     /// <summary>The program's window, logged in (demo), with the made-up kits in its database.</summary>
     private static Window Open()
     {
-        var window = OpenMainWindow();
+        var window = OpenMainWindow("kits.db");
         if (Router.CurrentPage is OptionPage login)
         {
             Find<TextBox>(login, "UserName").Text = "demo";

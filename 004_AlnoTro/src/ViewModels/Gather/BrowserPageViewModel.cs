@@ -522,6 +522,13 @@ public partial class BrowserPageViewModel : PageViewModelBase
             IsRunning = SelectedSource.Model.IsRunning;
         }
 
+        // The page outlives a change of database in Settings: an opened processor is pointed at
+        // the database now in use (nothing happens when it is already that one).
+        if (SelectedSource?.Model is AncestryProcessor ancestry && ancestry.DatabasePath != null)
+        {
+            _ = ancestry.UseDatabaseAsync(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName);
+        }
+
 
         return base.OnNavigatedTo();
     }

@@ -13,17 +13,9 @@ using DNAParse;
 /// </summary>
 public class ReportBuilder : IReportBuilder
 {
-    private readonly GatherAncestry ga;
-
     /// <summary>Initializes a new instance of the <see cref="ReportBuilder"/> class.</summary>
     public ReportBuilder()
     {
-        // RunICW and RunTree are set once, so every ancestry run includes both.
-        this.ga = new GatherAncestry(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, AppSettings.Instance.Token)
-        {
-            RunICW = true,
-            RunTree = true,
-        };
     }
 
     /// <inheritdoc/>
@@ -38,8 +30,16 @@ public class ReportBuilder : IReportBuilder
             progress?.OnNext(progressClass.tot > 0 ? (double)progressClass.cnt / progressClass.tot : 0);
         });
 
+        // Built per call, as ForGdat's extractor is, so a run reads the database open now.
+        // RunICW and RunTree are set, so every ancestry run includes both.
+        var ga = new GatherAncestry(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, AppSettings.Instance.Token)
+        {
+            RunICW = true,
+            RunTree = true,
+        };
+
         // cM limits become decimal; a null name becomes empty.
-        return this.ga.RunReports(kitIdentifier, cancellationToken, result, kitName ?? string.Empty, (decimal)minCM, (decimal)maxCM);
+        return ga.RunReports(kitIdentifier, cancellationToken, result, kitName ?? string.Empty, (decimal)minCM, (decimal)maxCM);
     }
 
     /// <inheritdoc/>
