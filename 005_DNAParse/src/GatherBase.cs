@@ -11,6 +11,7 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -34,6 +35,8 @@ namespace DNAParse
         protected int subcnt;
         protected int subtot;
         protected DBManager vq = new DBManager();
+        /// <summary>The same gather database, under the name GdatExtract reads it by.</summary>
+        protected DBManager aco => vq;
         public Dictionary<string, ProgressClass> PCValues = new Dictionary<string, ProgressClass>();
 
         protected int htimeout { get; set; }
@@ -515,7 +518,7 @@ namespace DNAParse
 
 
         /// <summary>
-        /// A missing or unreadable file, or bad JSON, yields an empty CookieContainer, so
+        /// A missing or unreadable file, or a rejected type, yields an empty CookieContainer, so
         /// callers always get a usable jar.
         /// </summary>
         public static CookieContainer ReadCookiesFromDisk(string file)
@@ -525,13 +528,13 @@ namespace DNAParse
                 using (Stream stream = File.Open(file, FileMode.Open))
                 {
                     System.Console.Out.Write("Reading cookies from disk... ");
-                    // The file is a JSON list of the cookies' fields (see WriteCookiesToDisk).
-                    List<StoredCookie> stored = JsonConvert.DeserializeObject<List<StoredCookie>>(new StreamReader(stream).ReadToEnd());
-                    CookieContainer container = new CookieContainer();
-                    foreach (StoredCookie ck in stored ?? new List<StoredCookie>())
-                        container.Add(new Cookie(ck.Name, ck.Value, ck.Path, ck.Domain) { Expires = ck.Expires, Secure = ck.Secure, HttpOnly = ck.HttpOnly });
+                    BinaryFormatter formatter = new BinaryFormatter();
+                    // Deserialisation is limited to non-generic System.Net and System.Collections
+                    // types and a few primitives; returning null from BindToType keeps the default
+                    // binding for allowed types, and anything else throws.
+                    formatter.Binder = new CookieSerializationBinder();
                     System.Console.Out.WriteLine("Done.");
-                    return container;
+                    return (CookieContainer)formatter.Deserialize(stream);
                 }
             }
             catch (Exception e)
@@ -551,9 +554,8 @@ namespace DNAParse
                 try
                 {
                     System.Console.Out.Write("Writing cookies to disk... ");
-                    List<StoredCookie> stored = cookieJar.GetAllCookies().Select(ck => new StoredCookie { Name = ck.Name, Value = ck.Value, Path = ck.Path, Domain = ck.Domain, Expires = ck.Expires, Secure = ck.Secure, HttpOnly = ck.HttpOnly }).ToList();
-                    byte[] data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(stored));
-                    stream.Write(data, 0, data.Length);
+                    BinaryFormatter formatter = new BinaryFormatter();
+                    formatter.Serialize(stream, cookieJar);
                     System.Console.Out.WriteLine("Done.");
                 }
                 catch
@@ -562,15 +564,17 @@ namespace DNAParse
             }
         }
 
-        private class StoredCookie
+        private sealed class CookieSerializationBinder : SerializationBinder
         {
-            public string Name;
-            public string Value;
-            public string Path;
-            public string Domain;
-            public DateTime Expires;
-            public bool Secure;
-            public bool HttpOnly;
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName != null && !typeName.Contains("`") &&
+                    (typeName.StartsWith("System.Net.") || typeName.StartsWith("System.Collections.") ||
+                     typeName == "System.Uri" || typeName == "System.Version" || typeName == "System.DateTime" || typeName == "System.String" ||
+                     typeName == "System.Globalization.CompareInfo"))
+                    return null;
+                throw new SerializationException("Unexpected type in cookie file: " + typeName);
+            }
         }
 
         private string GetValue()

@@ -1,4 +1,7 @@
+using CsvHelper;
+using CsvHelper.Configuration;
 using DatabaseCore;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -7,7 +10,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using static DNAParse.Gather.GdatPush;
 
 namespace DNAParse
 {
@@ -149,8 +151,8 @@ namespace DNAParse
                                  " case when lower(coalesce(fm.Female,'')) in ('1','-1','true','yes') then 'F' else 'M' end as Gender,\r\n" +
                                  " '?' as Side, coalesce(fm.Email,'') as Email,\r\n" +
                                  " coalesce(fm.mtHaplo,'') as MaternalHaplogroup, coalesce(fm.yHaplo,'') as PaternalHaplogroup,\r\n" +
-                                 " cast(coalesce(nullif(fm.totalCMf, 0), fm.totalCM, 0) as float) as SharedCM, 0 as Segments,\r\n" +
-                                 " cast(coalesce(nullif(fm.longestCentimorgansf, 0), fm.longestCentimorgans, 0) as float) as LongestSegment,\r\n" +
+                                 " cast(coalesce(fm.totalCMf, fm.totalCM, 0) as float) as SharedCM, 0 as Segments,\r\n" +
+                                 " cast(coalesce(fm.longestCentimorgansf, fm.longestCentimorgans, 0) as float) as LongestSegment,\r\n" +
                                  " coalesce(fm.familyTreeUrl,'') as FamilyTreeUrl, '' as ProfileUrl, coalesce(fm.Note,'') as Notes,\r\n" +
                                  " '' as Heritage, '' as FamilyLocations, coalesce(fm.userSurnames,'') as Surnames\r\n" +
                           " from FTDNA_Matches2 fm where fm.eKit1 = " + k;
@@ -385,6 +387,36 @@ namespace DNAParse
         }
 
         /// <summary>
+        /// This is an Ahnentafel numbering walk. The root is 1, the father of n is 2n and the
+        /// mother is 2n+1. For example, 1 leads to 2 and 3, and 3 leads to 6 and 7. Rows are
+        /// appended depth-first, father line first.
+        /// </summary>
+        static void WalkAhnentafel(Dictionary<string, PersonNode> map, string personId, int seq, string relativeKey, List<TreeRow> outRows)
+        {
+            // The cap of 25000 ends the recursion. Because seq doubles at each step, even a parent
+            // cycle in the data stops after about 15 generations (2^14 = 16384, and 2^15 = 32768
+            // is above the cap). The cap also keeps seq well below int overflow. A missing parent
+            // id ends that branch.
+            if (seq <= 0 || seq > 25000 || string.IsNullOrEmpty(personId)) return;
+            if (!map.TryGetValue(personId, out PersonNode node)) return;
+            // The escaped "&lt;Private&gt;" marker is removed from the given name.
+            string given = (node.GivenName ?? "").Replace("&lt;Private&gt;", "").Trim();
+            string surname = (node.Surname ?? "").Trim();
+            string name = (given + " " + surname).Trim();
+            // A person with neither a given name nor a surname is still written, with the name
+            // "Private", so their seq slot is not lost.
+            if (name.Length == 0) name = "Private";
+            outRows.Add(new TreeRow {
+                RelativeKey = relativeKey, Seq = seq, Name = name,
+                GivenName = given, Surname = surname,
+                BirthDateRaw = node.BirthDateRaw, BirthPlace = node.BirthPlace,
+                DeathDateRaw = node.DeathDateRaw, DeathPlace = node.DeathPlace
+            });
+            WalkAhnentafel(map, node.FatherId, seq * 2, relativeKey, outRows);
+            WalkAhnentafel(map, node.MotherId, seq * 2 + 1, relativeKey, outRows);
+        }
+
+        /// <summary>
         /// Strips the fixed MyHeritage pedigree URL prefix and keeps at most the first 17
         /// characters. A URL without that prefix is truncated as-is. Blank input returns empty.
         /// </summary>
@@ -548,6 +580,25 @@ namespace DNAParse
             return string.Join(";", items);
         }
 
+        // 4-digit year from a raw genealogy date (birthdate/deathdate), 0 if none.
+        static int ExtractYear(string date)
+        {
+            if (string.IsNullOrWhiteSpace(date)) return 0;
+            string[] words = date.Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = words.Length - 1; i >= 0; i--)
+            {
+                string digits = new string(words[i].Where(char.IsDigit).ToArray());
+                if (digits.Length == 4 && int.TryParse(digits, out int y)) return y;
+            }
+            // The fallback keeps only digits and spaces and accepts a 4-digit run. Punctuation
+            // between numbers is removed, so neighbouring numbers merge; "1875-1880" gives
+            // "18751880" and no year.
+            string all = new string(date.Where(ch => char.IsDigit(ch) || ch == ' ').ToArray());
+            foreach (string w in all.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                if (w.Length == 4 && int.TryParse(w, out int y) ) return y;
+            return 0;
+        }
+
         static string Sql(string value)
         {
             // Wraps the value in single quotes and doubles inner quotes. For example, O'Neil
@@ -589,6 +640,48 @@ namespace DNAParse
         }
 
         /// <summary>
+        /// Filled from the Id1/Id2/TotalCM/Segments/LargestSegment aliases.
+        /// </summary>
+        class IcwRow
+        {
+            public string Id1 { get; set; }
+            public string Id2 { get; set; }
+            public double TotalCM { get; set; }
+            public int Segments { get; set; }
+            public double LargestSegment { get; set; }
+        }
+
+        /// <summary>
+        /// Chr of 0 marks a missing chromosome and is filtered out when written.
+        /// </summary>
+        class SegmentRow
+        {
+            public string Id1 { get; set; }
+            public string Id2 { get; set; }
+            public int Chr { get; set; }
+            public int StartPoint { get; set; }
+            public int EndPoint { get; set; }
+            public double CM { get; set; }
+            public int SNPs { get; set; }
+        }
+
+        /// <summary>
+        /// Used both as a direct query target (Ancestry) and as the output of WalkAhnentafel.
+        /// </summary>
+        class TreeRow
+        {
+            public string RelativeKey { get; set; }
+            public int Seq { get; set; }
+            public string Name { get; set; }
+            public string GivenName { get; set; }
+            public string Surname { get; set; }
+            public string BirthDateRaw { get; set; }
+            public string BirthPlace { get; set; }
+            public string DeathDateRaw { get; set; }
+            public string DeathPlace { get; set; }
+        }
+
+        /// <summary>
         /// RootPersonId holds a person id for FTDNA, but the full person URL for MyHeritage.
         /// </summary>
         class TreeMeta
@@ -599,11 +692,21 @@ namespace DNAParse
         }
 
         /// <summary>
-        /// GdatPush's tree person plus the tree id the FTDNA persons are grouped by.
+        /// FatherId and MotherId are looked up in the same map as PersonId. An empty value ends the
+        /// walk on that side.
         /// </summary>
-        class PersonNode : DNAParse.Gather.GdatPush.PersonNode
+        class PersonNode
         {
             public string TreeKey { get; set; }
+            public string PersonId { get; set; }
+            public string GivenName { get; set; }
+            public string Surname { get; set; }
+            public string BirthDateRaw { get; set; }
+            public string BirthPlace { get; set; }
+            public string DeathDateRaw { get; set; }
+            public string DeathPlace { get; set; }
+            public string FatherId { get; set; }
+            public string MotherId { get; set; }
         }
     }
 }

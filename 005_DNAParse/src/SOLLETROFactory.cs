@@ -1,3 +1,5 @@
+using System.Drawing;
+
 namespace DNAParse;
 
 /// <summary>
@@ -14,6 +16,27 @@ public class SOLLETROFactory
     {
         this.maxQueue = maxQueue;
     }
+
+    /// <summary>
+    /// A queue with room for one gather, holding the vendor's five service actions in
+    /// SOLLETROQueueing's order: the M press, the DNA press, the Bitmap move, the delete and the email.
+    /// </summary>
+    internal SOLLETROFactory(RefAction<string, string, string, bool> pressM, RefAction<string, string, string, bool> pressDna,
+        RefAction<Bitmap, int, int, bool> moveTo, RefAction<string, string, string, bool> pressDelete,
+        RefAction<string, string, string, bool> pressEmail) : this(1)
+    {
+        PressM = pressM;
+        PressDna = pressDna;
+        MoveTo = moveTo;
+        PressDelete = pressDelete;
+        PressEmail = pressEmail;
+    }
+
+    internal RefAction<string, string, string, bool> PressM { get; }
+    internal RefAction<string, string, string, bool> PressDna { get; }
+    internal RefAction<Bitmap, int, int, bool> MoveTo { get; }
+    internal RefAction<string, string, string, bool> PressDelete { get; }
+    internal RefAction<string, string, string, bool> PressEmail { get; }
 
     public void PushDescription(SOLLETROQueueItem item)
     {

@@ -106,7 +106,7 @@ public sealed class AncestryGatherTests : IAsyncLifetime
     public void Cookies_written_to_disk_read_back_and_a_bad_file_gives_an_empty_jar()
     {
         Directory.CreateDirectory(_dir);
-        var file = Path.Combine(_dir, "cookies.json");
+        var file = Path.Combine(_dir, "Cookie.txt");
         var expires = new DateTime(2031, 1, 2, 3, 4, 5, DateTimeKind.Utc);
         var jar = new CookieContainer();
         jar.Add(new Cookie("ANCSESSIONID", "abc", "/", ".ancestry.com") { Expires = expires, Secure = true, HttpOnly = true });
@@ -119,8 +119,8 @@ public sealed class AncestryGatherTests : IAsyncLifetime
             back.Select(c => $"{c.Name}={c.Value} {c.Domain} {c.Path} {c.Secure} {c.HttpOnly}"));
         Assert.Equal(expires, back[0].Expires.ToUniversalTime());
 
-        File.WriteAllText(file, "not json");
+        File.WriteAllText(file, "not a cookie file");
         Assert.Empty(GatherBase.ReadCookiesFromDisk(file).GetAllCookies());
-        Assert.Empty(GatherBase.ReadCookiesFromDisk(Path.Combine(_dir, "missing.json")).GetAllCookies());
+        Assert.Empty(GatherBase.ReadCookiesFromDisk(Path.Combine(_dir, "missing.txt")).GetAllCookies());
     }
 }

@@ -1,3 +1,4 @@
+using DatabaseCore;
 using DNAParse;
 using Xunit;
 
@@ -26,6 +27,40 @@ public sealed class GdatExtractTests
         Assert.Equal(new[] { "K1,R1,3,100,900,20.5,500" }, Lines(1).Skip(1));
         Assert.Equal(new[] { "R1,R2,0.0,0,0.0" }, Lines(2).Skip(1));
         Assert.Equal(new[] { "R1,1,Rob Smith,Rob,Smith,1950,,0,", "R1,2,Private,,,0,,1999," }, Lines(3).Skip(1));
+    }
+
+    [Fact]
+    public async Task RunForKit_writes_the_Ancestry_tree_and_profile_urls()
+    {
+        await using var g = await GatherDb.CreateAsync();
+        await g.Db.Connection.InsertAllAsync(new object[]
+        {
+            new Ancestry_matchGroups { testGuid = "T1", matchGuid = "M1", matchTestDisplayName = "Ann", sharedCentimorgans = 40m },
+            new Ancestry_TreeData { TestGuid = "M1", TreeId = "77" },
+            new Ancestry_matchDetail { testGuid = "T1", matchGuid = "M1", matchTestAdminUcdmId = "U9" },
+        });
+        var ge = new GdatExtract(g.Dir, "gather.db", "") { ExportDir = g.Dir };
+
+        var files = await ge.RunForKit("Ancestry", "T1", "Kit", CancellationToken.None);
+
+        Assert.Contains(",https://www.ancestry.com/family-tree/tree/77/family/pedigree,https://www.ancestry.com/account/profile/U9,",
+            File.ReadAllLines(files[0]).Single(l => l.Contains(",M1,")));
+    }
+
+    [Fact]
+    public async Task RunForKit_gives_23andMe_icws_without_totalCM_their_cM_from_percent_shared()
+    {
+        await using var g = await GatherDb.CreateAsync();
+        await g.Db.Connection.InsertAllAsync(new object[]
+        {
+            new MeAnd23W_Relatives { psid = "P1", ehid = "E1", Name = "Ann" },
+            new MeAnd23W_ICW { id1 = "E1", id2 = "E2", percent_shared = 0.01m },
+        });
+        var ge = new GdatExtract(g.Dir, "gather.db", "") { ExportDir = g.Dir };
+
+        var files = await ge.RunForKit("23andMe", "P1", "Kit", CancellationToken.None);
+
+        Assert.Equal(new[] { "E1,E2,74.4,0,0.0" }, File.ReadAllLines(files[2]).Skip(1));
     }
 
     [Fact]
