@@ -64,6 +64,9 @@ internal sealed class Program
     {
         try
         {
+            // NLog.config puts the log under the local application-data folder, which a first
+            // start has to create before the first entry, or the path falls back to /AlnoTro/Logs.
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
             Log.Info("Application starting - Logging initialized");
         }
         catch (Exception ex)

@@ -647,6 +647,32 @@ namespace DNAParse
             }
         }
 
+        /// <summary>
+        /// Clears one kind of the profile's gathered data so the next gather reads it again:
+        /// "Chromosome" (segments) or "ICW" (its relatives' shared matches). Any other kind does
+        /// nothing; errors are logged and swallowed.
+        /// </summary>
+        public async Task Reset(string kit, string clearType)
+        {
+            try
+            {
+                await EnsureInitialized();
+                switch (clearType)
+                {
+                    case "Chromosome":
+                        await dbAdmin.ExecuteQuery("DELETE FROM MeAnd23W_FIANew WHERE ShareID1 = ?", kit);
+                        break;
+                    case "ICW":
+                        await dbAdmin.ExecuteQuery("DELETE FROM MeAnd23W_ICW WHERE id1 IN (SELECT ehid FROM MeAnd23W_Relatives WHERE psid = ?)", kit);
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.TwentyThreeAndMe, $"Error clearing {clearType} for profile {kit}", "Reset");
+            }
+        }
+
         // ---- reports ----
 
         /// <summary>

@@ -280,11 +280,11 @@ namespace DatabaseCore
         public Task<List<KSMatch>> GetAncestryMatchDataForGuid(string guid, string nameFilter, string relationshipFilter)
             => dbConnection.QueryAsync<KSMatch>(@"
                 select mg.matchGuid as Id, mg.matchGuid as MatchId,
-                    coalesce(nullif(mp.matchName, ''), mg.matchTestDisplayName) as Name,
+                    coalesce(nullif(mp.matchName, ''), mg.matchTestDisplayName, '') as Name,
                     mg.sharedCentimorgans as SharedCM,
                     coalesce(mg.longestSegmentCentimorgans, 0) as LargestCM,
                     coalesce(mg.sharedSegment, 0) as NumberOfSegments,
-                    mg.groupName as CompanyRelationship,
+                    '' as ActualRelationship, mg.groupName as CompanyRelationship,
                     coalesce(nullif(mg.matchTreeId, ''), 'https://www.ancestry.com/family-tree/tree/' || nullif(td.TreeId, '') || '/family/pedigree') as FamilyTree,
                     'https://www.ancestry.com/account/profile/' || nullif(coalesce(mp.managedUcdmid, mg.matchTestAdminUcdmId), '') as Contact,
                     mg.note as Notes,

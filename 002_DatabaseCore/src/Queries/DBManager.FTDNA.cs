@@ -135,10 +135,10 @@ namespace DatabaseCore
         /// </summary>
         public Task<List<KSMatch>> GetFTDNAMatchDataForGuid_KS(string eKit)
             => dbConnection.QueryAsync<KSMatch>(@"
-                select m.eKit2 as Id, m.eKit2 as MatchId, m.Name as Name,
+                select m.eKit2 as Id, m.eKit2 as MatchId, coalesce(m.Name, '') as Name,
                     m.totalCMf as SharedCM, m.longestCentimorgansf as LargestCM,
                     (select count(*) from FTDNA_Chromo2 c where c.eKit1 = m.eKit1 and c.eKit2 = m.eKit2) as NumberOfSegments,
-                    m.strSuggestedRelationship as ActualRelationship, m.strRelationshipRange as CompanyRelationship,
+                    coalesce(m.strSuggestedRelationship, '') as ActualRelationship, m.strRelationshipRange as CompanyRelationship,
                     m.familyTreeUrl as FamilyTree, m.Email as Contact, m.Note as Notes,
                     (select count(*) from DGTree t where t.matchID = m.eKit2) as TreeCount
                 from FTDNA_Matches2 m

@@ -269,13 +269,14 @@ namespace DatabaseCore
             return n;
         }
 
-        /// <summary>Deletes a tree row and all its persons.</summary>
+        /// <summary>Deletes a tree row, all its persons and the kits' assignments of it.</summary>
         public async Task DeleteGedcomTree(int treeId)
         {
             await RunInTransactionGatedAsync(c =>
             {
                 c.Execute("DELETE FROM DGIndividual WHERE treeid = ?", treeId);
                 c.Execute("DELETE FROM DGTree WHERE Id = ?", treeId);
+                c.Execute("DELETE FROM Kit_TreeAssignment WHERE TreeSource = 'GEDCOM' AND TreeId = ?", treeId);
             });
         }
 

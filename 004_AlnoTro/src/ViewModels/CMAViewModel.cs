@@ -4,6 +4,8 @@ using AlnoTro.ViewModels;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using AlnoTro.Utilities;
+using DatabaseCore;
+using ElvoNo.CLM3D;
 
 namespace AlnoTro.ViewModels;
 
@@ -36,4 +38,38 @@ public class CMAViewModel : ViewModelBase
     }
 
     public ITreeDataGridSource TagSource => _tagSource;
+
+    /// <summary>The tag grid's rows; the run reads their Include and Exclude ticks.</summary>
+    public ObservableCollection<TagSelection> Tags => _tagCollection;
+
+    /// <summary>
+    /// Fills the tag grid with the kit's match tags (FTDNA kits by id3, others by their "D-" id);
+    /// no kit, or tags that can't be read, leave it empty. A later kit's load wins.
+    /// </summary>
+    public async Task LoadTagsAsync(DBManager db, DNA_Kits? kit)
+    {
+        _tagCollection.Clear();
+        _tagRows = new List<CL_Tag>();
+        _tagKit = kit;
+        if (kit == null) return;
+        List<CL_Tag> rows;
+        try
+        {
+            rows = await db.GetCLTags(kit.company == "FTDNA" ? kit.id3 : kit.guid.Replace("dnakit-", "D-"), kit.company);
+        }
+        catch
+        {
+            return;
+        }
+        if (_tagKit != kit) return;
+        _tagRows = rows;
+        foreach (var name in rows.Select(t => t.TagName).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct())
+            _tagCollection.Add(new TagSelection { Name = name });
+    }
+
+    /// <summary>The loaded kit's tags, each with the ids of the matches that carry it.</summary>
+    public Dictionary<string, List<string>> TagGroups => ClmRunFilter.GroupTags(_tagRows);
+
+    private DNA_Kits? _tagKit;
+    private List<CL_Tag> _tagRows = new();
 }

@@ -694,6 +694,8 @@ public partial class Clm3DViewModel : ViewModelBase
             tool.Options.Threshold = SelectedInclusionThreshold;
             tool.Options.ClusterSort = SelectedClusterSort;
             tool.Options.HightlightMidline = PaintMidline;
+            // TagWeight is set before FindClusters, which reads it, and so before WriteData.
+            tool.Options.TagWeight = SelectedTagWeightOption;
             tool.TagGroups = ClmRunFilter.GroupTags(_tagRows);
             if (TagCollection != null)
             {
@@ -780,9 +782,6 @@ public partial class Clm3DViewModel : ViewModelBase
 
             var fileName = string.Empty;
 
-
-            // TagWeight is set after FindClusters and before WriteData.
-            tool.Options.TagWeight = SelectedTagWeightOption;
 
             try
             {

@@ -1330,7 +1330,8 @@ public partial class GarravikClusterViewModel : ViewModelBase
                 kitName, minCm, maxCm, AppSettings.Instance.DBFolder, true,
                 reportPrefix: "GarravikClustering",
                 allAncestors: extraAncestors,
-                maxHeatMapSize: 1000);
+                maxHeatMapSize: 1000,
+                orderedLeaves: ClusterResult.OrderedLeaves);
 
             Status = $"HTML exported: {Path.GetFileName(outPath)}";
             await IoHelpers.OpenBrowserAsync(outPath);

@@ -46,6 +46,7 @@ public partial class CMAPage : UserControl
         InitializeComponent();
         ViewModel = new CMAViewModel();
         DataContext = ViewModel;
+        FullTags = ViewModel.Tags;
         txtMin.Text = "10";
         txtMax.Text = "1500";
         comboKit.SelectionChanged += ComboKit_SelectedIndexChanged;
@@ -117,6 +118,10 @@ public partial class CMAPage : UserControl
             btnBrowseICW.IsVisible = false;
             btnBrowseChromo.IsVisible = false;
         }
+
+        // The tag grid shows the selected kit's tags; the file entry has none.
+        _ = ViewModel.LoadTagsAsync(dbM, comboKit.SelectedIndex >= 0 && comboKit.SelectedIndex < dkListFiltered.Count
+            ? dkListFiltered[comboKit.SelectedIndex] : null);
     }
 
     private void txtKitSearch_TextChanged(object sender,
@@ -740,6 +745,7 @@ public partial class CMAPage : UserControl
             tool.ProgressChanged += UpdateStatus;
 
             //include/exclude tags
+            tool.TagGroups = ViewModel.TagGroups;
             if (FullTags != null)
             {
                 foreach (var t in FullTags.Where(x => x.Include))

@@ -42,6 +42,17 @@ public class ClusterToolsUiTests : IDisposable
             Assert.Contains(name, File.ReadAllText(Opened(opened).Last()));
             Assert.True(File.Exists(Path.ChangeExtension(Opened(opened).Last(), ".xlsx")));
         }
+        Assert.Contains("Name mq4", File.ReadAllText(Opened(opened).Last()));
+
+        // Tessa's one tag, included, keeps only the tagged group.
+        var grid = page.FindControl<TreeDataGrid>("DataGrid");
+        Assert.True(WaitFor(() => grid.GetVisualDescendants().OfType<ToggleSwitch>().Count() == 2));
+        Click(window, grid.GetVisualDescendants().OfType<ToggleSwitch>().Last());
+        int runs = Opened(opened).Length;
+        Click(window, page.FindControl<Button>("btnGroup"));
+        Assert.True(WaitFor(() => Opened(opened).Length > runs), page.FindControl<TextBlock>("labelStatus").Text);
+        Assert.Contains("Name mp4", File.ReadAllText(Opened(opened).Last()));
+        Assert.DoesNotContain("Name mq4", File.ReadAllText(Opened(opened).Last()));
 
         // FTDNA's match, ICW and segment files, typed into the boxes the file entry shows.
         kit.SelectedItem = "FTDNA Match/ICW Files";
@@ -76,6 +87,18 @@ public class ClusterToolsUiTests : IDisposable
         Assert.Contains("Smith", html);
         Assert.DoesNotContain("Name mq4", html);
         Assert.Single(Directory.GetFiles(DataDir, "clm3d_Tessa_*.xlsx"));
+
+        // The tag weighting chosen shapes the clusters: ClusterFull gathers the tagged group around its tag first.
+        Click(window, page.FindControl<TreeDataGrid>("DataGrid").GetVisualDescendants().OfType<ToggleSwitch>().Last());
+        string Clusters(ElvoNo.CLM3D.TagWeightOption weight)
+        {
+            vm.SelectedTagWeightOption = weight;
+            int runs = Opened(opened).Length;
+            Click(window, run);
+            Assert.True(WaitFor(() => Opened(opened).Length > runs), vm.Status);
+            return File.ReadAllText(Path.ChangeExtension(Opened(opened).Last(), null) + "_clusters.csv");
+        }
+        Assert.NotEqual(Clusters(ElvoNo.CLM3D.TagWeightOption.None), Clusters(ElvoNo.CLM3D.TagWeightOption.ClusterFull));
 
         // FTDNA's match and ICW files, as the Browse buttons fill them in.
         vm.SelectedKit = vm.DnaKitOptions.First(k => k.Name == "FTDNA Match/ICW Files");
@@ -134,13 +157,7 @@ public class ClusterToolsUiTests : IDisposable
     private static async Task<(Window, string)> StartAsync()
     {
         var window = OpenMainWindow("tools.db");
-        if (Router.CurrentPage is OptionPage login)
-        {
-            Find<TextBox>(login, "UserName").Text = "demo";
-            Find<TextBox>(login, "Password").Text = "demo";
-            Click(window, Find<Button>(login, "btnLogin"));
-            Assert.True(WaitFor(() => Router.CurrentPage is HomePage));
-        }
+        SignInDemo(window);
         AppSettings.Instance.Anon = true;
         AppSettings.Instance.Token = "token";
         if (!_seeded) await SeedAsync();

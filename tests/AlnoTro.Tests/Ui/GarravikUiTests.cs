@@ -38,7 +38,7 @@ public class GarravikUiTests
         var vm = GarravikClusterViewModel.Instance;
         Assert.True(WaitFor(() => vm.SelectedKit != null));
 
-        foreach (var method in new[] { 0, 1 })   // Threshold (WIC), Hierarchical
+        foreach (var method in new[] { 1, 0 })   // Hierarchical, Threshold (WIC, the default)
         {
             vm.SelectedClusteringMethodOption = vm.ClusteringMethodOptions[method];
             await ((ReactiveCommand<Unit, Unit>)vm.RunClusteringCommand).Execute().ToTask();
@@ -71,7 +71,8 @@ public class GarravikUiTests
 
         await ((ReactiveCommand<Unit, Unit>)vm.ExportHtmlCommand).Execute().ToTask();
         await ((ReactiveCommand<Unit, Unit>)vm.ExportExcelCommand).Execute().ToTask();
-        Assert.Single(Directory.GetFiles(DataDir, "GarravikClustering-*.html"));
+        // The Threshold result's cluster table lists its matches.
+        Assert.Contains("Name a1", File.ReadAllText(Assert.Single(Directory.GetFiles(DataDir, "GarravikClustering-*.html"))));
         Assert.Single(Directory.GetFiles(DataDir, "GarravikClustering-*.xlsx"));
 
         var popOut = page.FindControl<Button>("PopOutButton");

@@ -41,13 +41,7 @@ public class GatherUiTests
             MainViewModel.Instance.Navigation.LogoutCommand.Execute(null);
             Assert.True(WaitFor(() => Router.CurrentPage is OptionPage));
         }
-        if (Router.CurrentPage is OptionPage login)
-        {
-            Find<TextBox>(login, "UserName").Text = "demo";
-            Find<TextBox>(login, "Password").Text = "demo";
-            Click(window, Find<Button>(login, "btnLogin"));
-            Assert.True(WaitFor(() => Router.CurrentPage is HomePage));
-        }
+        SignInDemo(window);
         return window;
     }
 
@@ -302,6 +296,11 @@ public class GatherUiTests
             "{\"totalCount\":1,\"matches\":[{\"eKit\":\"FTM9\",\"name\":\"Amy Lee\",\"sharedDna\":88.5,\"longestBlock\":30}]}");
         Assert.True(WaitFor(() => browserStatus.Text == "Captured: 1 matches"), browserStatus.Text);
         Assert.Equal("Amy Lee", Run(db.Connection.ExecuteScalarAsync<string>("select Name from FTDNA_Matches2 where eKit1 = ? and eKit2 = ?", "FTK9", "FTM9")));
+
+        // Its ICW Clear empties the detected kit's shared matches.
+        Run(db.Connection.InsertAsync(new FTDNA_ICW2 { eKitKit = "FTK9", eKitMatch1 = "FTM9", eKitMatch2 = "FTM8" }));
+        Press(browserPage.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "Clear" && b.Classes.Contains("ICW")));
+        Assert.True(WaitFor(() => Run(db.Connection.ExecuteScalarAsync<int>("select count(*) from FTDNA_ICW2 where eKitKit = ?", "FTK9")) == 0));
     }
 
     [AvaloniaFact]
@@ -330,6 +329,12 @@ public class GatherUiTests
         Press(page.FindControl<Button>("buttonRunReport"));
         Assert.True(WaitFor(() => status.Text == "Finished creating reports."), status.Text);
         Assert.Contains("Bo Li", File.ReadAllText(Path.Combine(DataDir, "23andMe_a23a23_matches.csv")));
+
+        // The chromosome Clear empties the profile's segments.
+        var db = Run(Db());
+        Run(db.Connection.InsertAsync(new MeAnd23W_FIANew { ShareID1 = "a23a23", ShareID = "e23b", Chromosome = "1" }));
+        Press(page.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "Clear" && b.Classes.Contains("Chromosome")));
+        Assert.True(WaitFor(() => Run(db.Connection.ExecuteScalarAsync<int>("select count(*) from MeAnd23W_FIANew where ShareID1 = ?", "a23a23")) == 0));
 
         Assert.Contains("23andMe a23a23 2", KitsShown(window));
         Assert.Contains(MatchesShown(window, "a23a23"), m => m.Contains("Bo Li"));

@@ -105,6 +105,11 @@ public class KitsMatchesTests
         Click(window, Visible<Expander>(_ => true).GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>().First());
         Type("Name", "erin");
         Assert.True(WaitFor(() => Shows("Erin Ftmatch") && !Shows("Frank Ftmatch") && !Shows("Gus Ftmatch")));
+        // An actual relationship no match has (FTDNA's are empty here) hides them all; the filters go on working.
+        Type("Actual Relationship", "cousin");
+        Assert.True(WaitFor(() => !Shows("Erin Ftmatch")));
+        Type("Actual Relationship", "");
+        Assert.True(WaitFor(() => Shows("Erin Ftmatch") && !Shows("Frank Ftmatch")));
 
         // The shared-cM panel gets the browser stand-in, which can't load the page: its note shows.
         Click(window, Visible<Button>(b => b.Content as string == "View" && b.DataContext is Match m && m.Name == "Erin Ftmatch"));
@@ -122,13 +127,7 @@ public class KitsMatchesTests
     private static Window Open()
     {
         var window = OpenMainWindow("kits.db");
-        if (Router.CurrentPage is OptionPage login)
-        {
-            Find<TextBox>(login, "UserName").Text = "demo";
-            Find<TextBox>(login, "Password").Text = "demo";
-            Click(window, Find<Button>(login, "btnLogin"));
-            Assert.True(WaitFor(() => Router.CurrentPage is HomePage));
-        }
+        SignInDemo(window);
         Db(async db =>
         {
             var c = db.Connection;

@@ -276,12 +276,14 @@ public class PeopleUiTests
         Pump(100);
         Assert.True(WaitFor(() => !vm.IsLoading));
 
-        // Delete removes the tree and its persons from the list and the database.
+        // Delete removes the tree, its persons and its assignment to the kit from the list and the database.
         page = Page(window);
         a = vm.FilteredTrees.First(t => t.Name == "Ward A " + S);
+        Run(async () => { await db.AssignTreeToKit(kit, "FTDNA", "GEDCOM", a.TreeId, null, null); return 0; });
         Click(window, Row(page, a).GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Delete"));
         Assert.True(WaitFor(() => !vm.FilteredTrees.Contains(a)), vm.Status);
         Assert.DoesNotContain(Run(() => db.GetGedcomTrees()), t => t.Id == a.TreeId);
         Assert.Equal(0, Run(() => db.GetGedcomPersonCount(a.TreeId)));
+        Assert.Null(Run(() => db.GetTreeAssignmentForKit(kit)));
     }
 }

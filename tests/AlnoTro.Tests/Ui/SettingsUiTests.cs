@@ -196,6 +196,10 @@ public class SettingsUiTests
     public async Task Data_gather_history_lists_the_gather_history_rows()
     {
         var window = OpenMainWindow();
+        // The database in use, made as Home makes it at the program's start.
+        var made = new DBManager { ExportDir = DataDir };
+        Assert.True(await made.InitDB(AppSettings.Instance.DBName, true));
+        await made.CloseDB();
         var db = await Services.Database.Get();
         await db.InsertGatherHistory(new Gather_History { company = "FTDNA", kitDescription = "Kit A", requestDate = DateTime.Now, minCM = 20, maxCM = 400 });
         await db.InsertGatherHistory(new Gather_History { company = "ANCESTRY", kitDescription = "Kit B", requestDate = DateTime.Now });

@@ -89,6 +89,16 @@ public static class UiSession
         return condition();
     }
 
+    /// <summary>Signs in with the program's demo login where its login page shows; Home then opens the database.</summary>
+    public static void SignInDemo(Window window)
+    {
+        if (Router.CurrentPage is not OptionPage login) return;
+        Find<TextBox>(login, "UserName").Text = "demo";
+        Find<TextBox>(login, "Password").Text = "demo";
+        Click(window, Find<Button>(login, "btnLogin"));
+        Xunit.Assert.True(WaitFor(() => Router.CurrentPage is HomePage));
+    }
+
     public static T Find<T>(Control root, string name = null) where T : Control
         => root.GetVisualDescendants().OfType<T>().First(c => name == null || c.Name == name);
 

@@ -599,6 +599,15 @@ public partial class FTDNABrowserPage : UserControl
 
 	private void Reset_Click(object? sender, RoutedEventArgs e)
 	{
+		// Clears what the button's class names (Chromosome, ICW, Tree) for the selected kit, in the
+		// FTDNA tables this page's captures fill, through the FTDNA gatherer.
+		try
+		{
+			if (sender is not Button btn || string.IsNullOrEmpty(_parser?.SelectedEkit)) return;
+			_ = new GatherFTDNA(AppSettings.Instance.DBFolder, AppSettings.Instance.DBName, AppSettings.Instance.Token)
+				.Reset(_parser.SelectedEkit, btn.Classes.FirstOrDefault()!);
+		}
+		catch { }
 	}
 
 	/// <summary>

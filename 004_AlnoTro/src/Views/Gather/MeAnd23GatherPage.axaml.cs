@@ -954,6 +954,7 @@ public partial class MeAnd23GatherPage : UserControl
             }
 
             var selectedProfile = _profileList[comboProfile.SelectedIndex];
+            _ = _mel.Reset(selectedProfile.guid, ((Button)sender).Classes.FirstOrDefault()!);
         }
         catch (Exception ex)
         {

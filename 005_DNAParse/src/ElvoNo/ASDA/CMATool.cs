@@ -14,7 +14,7 @@ using System.Web;
 namespace ElvoNo.ASDA
 {
 
-public class CMATool
+public partial class CMATool
 {
     private bool Cancel = false;
     public List<CL_Ancestor> Ancestors;
