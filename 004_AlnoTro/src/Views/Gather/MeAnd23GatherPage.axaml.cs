@@ -938,8 +938,8 @@ public partial class MeAnd23GatherPage : UserControl
 
 
     /// <summary>
-    /// Checks that a profile is selected but does nothing with it. The Clear buttons currently have
-    /// no effect beyond this check.
+    /// Clears the selected profile's gathered data of the kind named by the button's class:
+    /// Chromosome or ICW. Triag clears nothing, as the gather fills no triangulation table.
     /// </summary>
     private void Reset_Click(object? sender, RoutedEventArgs e)
     {
