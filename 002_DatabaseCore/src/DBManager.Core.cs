@@ -377,18 +377,8 @@ namespace DatabaseCore
         /// Writes the rows of <paramref name="sql"/> to a CSV file, one column a public property of
         /// <typeparamref name="T"/>, with a header line.
         /// </summary>
-        public async Task ExportToCSVfile<T>(string file, string sql, CancellationToken token = default) where T : new()
-        {
-            var rows = await dbConnection.QueryAsync<T>(sql);
-            var props = typeof(T).GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0).ToArray();
-            using var writer = new StreamWriter(file, false, new UTF8Encoding(true));
-            await writer.WriteLineAsync(string.Join(",", props.Select(p => CsvField(p.Name))));
-            foreach (var row in rows)
-            {
-                token.ThrowIfCancellationRequested();
-                await writer.WriteLineAsync(string.Join(",", props.Select(p => CsvField(Convert.ToString(p.GetValue(row), System.Globalization.CultureInfo.InvariantCulture)))));
-            }
-        }
+        public Task ExportToCSVfile<T>(string file, string sql, CancellationToken token = default) where T : new()
+            => ExportFTDNAReport<T>(file, sql, token);
 
         private static string CsvField(string value)
         {

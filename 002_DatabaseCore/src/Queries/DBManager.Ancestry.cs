@@ -127,13 +127,13 @@ namespace DatabaseCore
                     c.Insert(item);
                     return;
                 }
-                existing.matchTestDisplayName = AncPick(item.matchTestDisplayName, existing.matchTestDisplayName);
-                existing.matchTestAdminDisplayName = AncPick(item.matchTestAdminDisplayName, existing.matchTestAdminDisplayName);
-                existing.matchTestAdminUcdmId = AncPick(item.matchTestAdminUcdmId, existing.matchTestAdminUcdmId);
-                existing.subjectGender = AncPick(item.subjectGender, existing.subjectGender);
-                existing.userPhoto = AncPick(item.userPhoto, existing.userPhoto);
-                existing.lastLoggedInDate = AncPick(item.lastLoggedInDate, existing.lastLoggedInDate);
-                existing.groupName = AncPick(item.groupName, existing.groupName);
+                existing.matchTestDisplayName = VendorPick(item.matchTestDisplayName, existing.matchTestDisplayName);
+                existing.matchTestAdminDisplayName = VendorPick(item.matchTestAdminDisplayName, existing.matchTestAdminDisplayName);
+                existing.matchTestAdminUcdmId = VendorPick(item.matchTestAdminUcdmId, existing.matchTestAdminUcdmId);
+                existing.subjectGender = VendorPick(item.subjectGender, existing.subjectGender);
+                existing.userPhoto = VendorPick(item.userPhoto, existing.userPhoto);
+                existing.lastLoggedInDate = VendorPick(item.lastLoggedInDate, existing.lastLoggedInDate);
+                existing.groupName = VendorPick(item.groupName, existing.groupName);
                 existing.confidence = item.confidence ?? existing.confidence;
                 if (item.sharedCentimorgans > 0) existing.sharedCentimorgans = item.sharedCentimorgans;
                 existing.totalSharedCentimorgans = item.totalSharedCentimorgans ?? existing.totalSharedCentimorgans;
@@ -145,16 +145,16 @@ namespace DatabaseCore
                     existing.paternal = item.paternal;
                     existing.maternal = item.maternal;
                 }
-                existing.parentCluster = AncPick(item.parentCluster, existing.parentCluster);
+                existing.parentCluster = VendorPick(item.parentCluster, existing.parentCluster);
                 existing.starred = item.starred ?? existing.starred;
                 existing.viewed = item.viewed ?? existing.viewed;
                 existing.note = item.note ?? existing.note;
                 existing.hasHint = item.hasHint ?? existing.hasHint;
-                existing.matchTreeId = AncPick(item.matchTreeId, existing.matchTreeId);
-                existing.treeId = AncPick(item.treeId, existing.treeId);
-                existing.matchTreeIsPrivate = AncPick(item.matchTreeIsPrivate, existing.matchTreeIsPrivate);
+                existing.matchTreeId = VendorPick(item.matchTreeId, existing.matchTreeId);
+                existing.treeId = VendorPick(item.treeId, existing.treeId);
+                existing.matchTreeIsPrivate = VendorPick(item.matchTreeIsPrivate, existing.matchTreeIsPrivate);
                 existing.matchTreeNodeCount = item.matchTreeNodeCount ?? existing.matchTreeNodeCount;
-                existing.created_date = AncPick(item.created_date, existing.created_date);
+                existing.created_date = VendorPick(item.created_date, existing.created_date);
                 c.Update(existing);
                 item.Id = existing.Id;
                 stored = existing;
@@ -605,7 +605,5 @@ namespace DatabaseCore
         private static string AncToday => DateTime.Now.ToString("yyyy-MM-dd");
 
         private static string AncUp(string guid) => guid?.ToUpperInvariant();
-
-        private static string AncPick(string value, string stored) => string.IsNullOrEmpty(value) ? stored : value;
     }
 }

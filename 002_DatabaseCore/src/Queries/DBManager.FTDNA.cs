@@ -149,7 +149,7 @@ namespace DatabaseCore
 
         /// <summary>
         /// Writes the rows of <paramref name="sql"/>, run with <paramref name="args"/>, to a CSV
-        /// file in the same form as ExportToCSVfile.
+        /// file, one column a public property of <typeparamref name="T"/>, with a header line.
         /// </summary>
         public async Task ExportFTDNAReport<T>(string file, string sql, CancellationToken token, params object[] args) where T : new()
         {
