@@ -4,22 +4,9 @@ using Xunit;
 namespace AlnoTro.Tests.Clustering;
 
 /// <summary>The clustering reads of DBManager, keyed by the vendor's kit column.</summary>
-public sealed class ClusteringQueriesTests : IAsyncLifetime
+public sealed class ClusteringQueriesTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-cq-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
-
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("q.db", true), string.Join("\n", _db.ErrorMessages));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
-    }
+    protected override string DbName => "q.db";
 
     [Fact]
     public async Task FTDNA_reads_keep_to_the_kit_and_range_and_fill_in_the_missing_direction()

@@ -5,15 +5,13 @@ using Xunit;
 namespace AlnoTro.Tests.Clustering;
 
 /// <summary>Garravik clustering on a made-up Ancestry gather database.</summary>
-public sealed class GarravikClusteringTests : IAsyncLifetime
+public sealed class GarravikClusteringTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-gc-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
+    protected override string DbName => "gather.db";
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("gather.db", true), string.Join("\n", _db.ErrorMessages));
+        await base.InitializeAsync();
 
         var (matches, icws) = SharedClusteringTests.TwoGroups();
         foreach (var m in matches.Values)
@@ -25,12 +23,6 @@ public sealed class GarravikClusteringTests : IAsyncLifetime
             await _db.InsertItem(new Ancestry_ICW { matchid = i.MatchID, icwid = i.ICWID, sharedCentimorgans = 12, numSharedSegments = 2 });
         foreach (var (match, given, surname) in new[] { ("a1", "John", "Smith"), ("a3", "John", "Smith"), ("b2", "Mary", "Jones") })
             await _db.InsertItem(new Ancestry_matchTrees { matchid = match, given = given, surname = surname, relid = "8", personId = match + "-p" });
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
     }
 
     private static string Ids(GarravikClusterResult r, int cluster) => string.Join(",",

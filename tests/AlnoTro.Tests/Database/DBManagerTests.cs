@@ -4,22 +4,9 @@ using Xunit;
 namespace AlnoTro.Tests.Database;
 
 /// <summary>The database layer through DBManager on a new file in a temp folder.</summary>
-public sealed class DBManagerTests : IAsyncLifetime
+public sealed class DBManagerTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-db-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
-
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("test.db", true), string.Join("\n", _db.ErrorMessages));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
-    }
+    protected override string DbName => "test.db";
 
     [Fact]
     public async Task InitDB_creates_every_table_the_kit_queries_read_and_migrates_again()

@@ -7,22 +7,9 @@ using static AlnoTro.Tests.Gather.AncestryProcessorTests;
 namespace AlnoTro.Tests.Gather;
 
 /// <summary>The Ancestry HTTP gatherer (GatherAncestry) and the Ancestry rows it reads and writes.</summary>
-public sealed class AncestryGatherTests : IAsyncLifetime
+public sealed class AncestryGatherTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-ancg-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
-
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("g.db", true), string.Join("\n", _db.ErrorMessages));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
-    }
+    protected override string DbName => "g.db";
 
     private async Task SeedAsync()
     {

@@ -9,27 +9,15 @@ namespace AlnoTro.Tests.Gather;
 /// The Ancestry browser gather: responses handed over the way the browser service hands them
 /// (OnResponseBytesReceived, then OnRequestCompleted) land in the Ancestry tables.
 /// </summary>
-public sealed class AncestryProcessorTests : IAsyncLifetime
+public sealed class AncestryProcessorTests : TempDbTests
 {
     internal const string Kit = "11111111-2222-3333-4444-555555555555";
     internal const string M1 = "AAAAAAAA-0000-0000-0000-000000000001";
     internal const string M2 = "BBBBBBBB-0000-0000-0000-000000000002";
     private const string Api = "https://www.ancestry.com/discoveryui-matches/parents/";
 
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-anc-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
 
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("g.db", true), string.Join("\n", _db.ErrorMessages));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
-    }
+    protected override string DbName => "g.db";
 
     /// <summary>Built where its once-a-second timer ticks are held and never run.</summary>
     private static AncestryProcessor NewProcessor()

@@ -11,24 +11,15 @@ namespace AlnoTro.Tests.Gather;
 /// GatherFTDNABrowser on a temp database: replies the page captured (Process) or fetched through
 /// the page's script (GatherAll) become FTDNA rows.
 /// </summary>
-public sealed class FtdnaBrowserGatherTests : IAsyncLifetime
+public sealed class FtdnaBrowserGatherTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-ftdnab-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
     private GatherFTDNABrowser _p;
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("t.db", true));
+        await base.InitializeAsync();
         _p = new GatherFTDNABrowser(_dir, "t.db", "") { SelectedKitName = "Bob", maxcM = 99999 };
         await _p.Init();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
     }
 
     private const string Page = "{\"totalCount\":2,\"matches\":[" +

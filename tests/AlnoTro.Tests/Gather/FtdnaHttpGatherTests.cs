@@ -8,11 +8,8 @@ namespace AlnoTro.Tests.Gather;
 /// GatherFTDNA (HTTP mode) on a temp database. The site's replies are made up and handed to the
 /// gatherer where its DoHttpRequest returns them, so every parser runs as in a real gather.
 /// </summary>
-public sealed class FtdnaHttpGatherTests : IAsyncLifetime
+public sealed class FtdnaHttpGatherTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-ftdna-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
-
     /// <summary>A GatherFTDNA whose requests are answered by a function of the request text.</summary>
     private sealed class Canned : GatherFTDNA
     {
@@ -24,18 +21,6 @@ public sealed class FtdnaHttpGatherTests : IAsyncLifetime
             Sent.Add(reqs);
             return Task.FromResult(_reply(reqs));
         }
-    }
-
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("t.db", true));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
     }
 
     private static string Match(string ekit, string name, decimal cm) =>

@@ -13,25 +13,16 @@ namespace AlnoTro.Tests.Gather;
 /// GEDmatch on a temp database: GedMatchProcessor turns the page data and an AutoSegment zip into
 /// GM_* rows; GMParse turns them into statistics, reports and resets.
 /// </summary>
-public sealed class GedmatchGatherTests : IAsyncLifetime
+public sealed class GedmatchGatherTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-gm-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
     private GedMatchProcessor _p;
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("t.db", true));
+        await base.InitializeAsync();
         _p = new GedMatchProcessor();
         await _p.Initialise(_dir, "t.db");
         _p.SetKitNumber("A100001");
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
     }
 
     private const string Cluster = "{\"kitNum\":\"A100001\",\"name\":\"Ann\",\"nodes\":[" +

@@ -5,23 +5,8 @@ using Xunit;
 namespace AlnoTro.Tests.Gather;
 
 /// <summary>GenomelinkParse on a temp database: captured match and shared-match replies become rows and the report.</summary>
-public sealed class GenomelinkGatherTests : IAsyncLifetime
+public sealed class GenomelinkGatherTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-glink-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
-
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("t.db", true));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
-    }
-
     private const string List = "{\"data\":[{\"user_id\":5,\"name\":\"Di\",\"shared_mgen\":55.5,\"shared_matches_count\":2,\"provider\":\"23andMe\"}," +
         "{\"user_id\":6,\"name\":\"Ed\",\"shared_mgen\":12}],\"meta\":{}}";
 

@@ -5,23 +5,8 @@ using Xunit;
 namespace AlnoTro.Tests.Gather;
 
 /// <summary>LivingDNAParse on a temp database: captured replies become rows, rows become the CSV reports.</summary>
-public sealed class LivingDnaGatherTests : IAsyncLifetime
+public sealed class LivingDnaGatherTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-ldna-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
-
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("t.db", true));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
-    }
-
     private const string Matches = "{\"total\":2,\"matches\":[" +
         "{\"id\":1,\"barcode\":\"M1\",\"name\":\"Bo\",\"gender\":1,\"rel_id\":11,\"dnaShared\":80.5,\"sharedSegment\":30.1,\"segmentCount\":3}," +
         "{\"id\":2,\"barcode\":\"M2\",\"name\":\"Cy\",\"gender\":2,\"rel_id\":12,\"dnaShared\":20}]}";

@@ -8,23 +8,8 @@ using Xunit;
 namespace AlnoTro.Tests.Gather;
 
 /// <summary>MeAnd23Parse on a temp database: captured and fetched replies become MeAnd23W_* rows and reports.</summary>
-public sealed class MeAnd23GatherTests : IAsyncLifetime
+public sealed class MeAnd23GatherTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-23-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
-
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("t.db", true));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
-    }
-
     private const string Relatives = "{\"total\":2,\"relatives\":[" +
         "{\"ehid\":\"e1\",\"first_name\":\"Bo\",\"last_name\":\"Li\",\"sex\":\"Male\",\"ibd_proportion\":0.01,\"num_segments\":4,\"maternal_haplogroup\":\"H1\"}," +
         "{\"ehid\":\"e2\",\"first_name\":\"Cy\",\"last_name\":\"Wu\",\"ibd_proportion\":0.005}]}";

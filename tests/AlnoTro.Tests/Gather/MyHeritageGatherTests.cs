@@ -5,23 +5,14 @@ using Xunit;
 namespace AlnoTro.Tests.Gather;
 
 /// <summary>GatherMH on a temp database: downloaded CSV files and captured replies become MH_* rows and reports.</summary>
-public sealed class MyHeritageGatherTests : IAsyncLifetime
+public sealed class MyHeritageGatherTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-mh-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
     private GatherMH _mh;
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("t.db", true));
+        await base.InitializeAsync();
         _mh = new GatherMH(_dir, "t.db", "");
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
     }
 
     [Fact]

@@ -6,23 +6,8 @@ using Xunit;
 namespace AlnoTro.Tests.TreeComparison;
 
 /// <summary>GEDCOM files read into the database and written out (uploaded trees, cluster trees, WikiTree).</summary>
-public sealed class GedcomTests : IAsyncLifetime
+public sealed class GedcomTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-tree-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
-
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("t.db", true), string.Join("\n", _db.ErrorMessages));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
-    }
-
     private const string Family = """
         0 HEAD
         1 CHAR UTF-8

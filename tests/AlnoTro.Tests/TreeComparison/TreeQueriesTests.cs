@@ -5,23 +5,8 @@ using Xunit;
 namespace AlnoTro.Tests.TreeComparison;
 
 /// <summary>Gathered match trees read back per match and per kit, and which tree stands for a kit.</summary>
-public sealed class TreeQueriesTests : IAsyncLifetime
+public sealed class TreeQueriesTests : TempDbTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "alnotro-treeq-" + Guid.NewGuid().ToString("N"));
-    private DBManager _db;
-
-    public async Task InitializeAsync()
-    {
-        _db = new DBManager { ExportDir = _dir };
-        Assert.True(await _db.InitDB("t.db", true), string.Join("\n", _db.ErrorMessages));
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _db.CloseDB();
-        try { Directory.Delete(_dir, true); } catch { }
-    }
-
     /// <summary>FTDNA kit K with matches E1 and E2; each has a gathered tree (no relids) leading to John Smith b.1880.</summary>
     private async Task SeedFtdnaAsync()
     {

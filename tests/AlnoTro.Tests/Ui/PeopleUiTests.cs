@@ -66,6 +66,25 @@ public class PeopleUiTests
         return root.GetVisualDescendants().OfType<DataGridRow>().First(r => r.DataContext == item);
     }
 
+    /// <summary>
+    /// Clicks the button that opens Compare Trees, waits for its results, returns the texts it
+    /// shows and goes back to the page of <paramref name="from"/>.
+    /// </summary>
+    private static List<string> CompareResults(Window window, Button open, object from)
+    {
+        Click(window, open);
+        Assert.True(WaitFor(() => Router.CurrentPage is CompareMatchTreesViewModel));
+        var compare = (CompareMatchTreesViewModel)Router.CurrentPage;
+        Assert.True(WaitFor(() => compare.HasResults || compare.NoResults), compare.Status);
+        Assert.True(compare.HasResults, compare.ErrorMessage);
+        Pump(100);
+        var shown = Page(window).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Click(window, Btn(Page(window), "← Back"));
+        Assert.True(WaitFor(() => Router.CurrentPage == from));
+        Pump(100);
+        return shown;
+    }
+
     /// <summary>Rows put in the database with the program's own DBManager, off the UI thread.</summary>
     private static DBManager Seed(Func<SQLite.SQLiteAsyncConnection, Task> rows)
     {
@@ -163,19 +182,10 @@ public class PeopleUiTests
         foreach (var m in vm.Matches.ToList())
             Click(window, Row(page, m).GetVisualDescendants().OfType<CheckBox>().First());
         Assert.Equal(2, vm.SelectedForCompareCount);
-        Click(window, Btn(page, "Compare Trees"));
-        Assert.True(WaitFor(() => Router.CurrentPage is CompareMatchTreesViewModel));
-        var compare = (CompareMatchTreesViewModel)Router.CurrentPage;
-        Assert.True(WaitFor(() => compare.HasResults || compare.NoResults), compare.Status);
-        Assert.True(compare.HasResults, compare.ErrorMessage);
-        Pump(100);
-        var shown = Page(window).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        var shown = CompareResults(window, Btn(page, "Compare Trees"), vm);
         Assert.Contains("John Smith", shown);
         Assert.Contains("→ Peter Smith", shown);
         Assert.Contains("→ Jane Smith", shown);
-        Click(window, Btn(Page(window), "← Back"));
-        Assert.True(WaitFor(() => Router.CurrentPage == vm));
-        Pump(100);
 
         // Recompute finds the FTDNA kit's ancestor through the people registry and lists it.
         Assert.True(WaitFor(() => !MainViewModel.Instance.ComputeService.IsComputing, 30000));
@@ -261,19 +271,10 @@ public class PeopleUiTests
         Pump(100);
         foreach (var t in vm.FilteredTrees.Where(t => !t.Name.StartsWith("Ward ") || !t.Name.EndsWith(S)).ToList())
             Click(window, Row(page, t).GetVisualDescendants().OfType<CheckBox>().First());
-        Click(window, Btn(page, "Compare Selected"));
-        Assert.True(WaitFor(() => Router.CurrentPage is CompareMatchTreesViewModel));
-        var compare = (CompareMatchTreesViewModel)Router.CurrentPage;
-        Assert.True(WaitFor(() => compare.HasResults || compare.NoResults), compare.Status);
-        Assert.True(compare.HasResults, compare.ErrorMessage);
-        Pump(100);
-        var shown = Page(window).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        var shown = CompareResults(window, Btn(page, "Compare Selected"), vm);
         Assert.Contains("Otto Ward", shown);
         Assert.Contains("→ Hugo Ward", shown);
         Assert.Contains("→ Max Ward", shown);
-        Click(window, Btn(Page(window), "← Back"));
-        Assert.True(WaitFor(() => Router.CurrentPage == vm));
-        Pump(100);
         Assert.True(WaitFor(() => !vm.IsLoading));
 
         // Delete removes the tree, its persons and its assignment to the kit from the list and the database.
