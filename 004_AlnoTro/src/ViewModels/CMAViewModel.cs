@@ -43,8 +43,8 @@ public class CMAViewModel : ViewModelBase
     public ObservableCollection<TagSelection> Tags => _tagCollection;
 
     /// <summary>
-    /// Fills the tag grid with the kit's match tags (FTDNA kits by id3, others by their "D-" id);
-    /// no kit, or tags that can't be read, leave it empty. A later kit's load wins.
+    /// Fills the tag grid with the kit's match tags; no kit, or tags that can't be read, leave it
+    /// empty. A later kit's load wins.
     /// </summary>
     public async Task LoadTagsAsync(DBManager db, DNA_Kits? kit)
     {
@@ -55,7 +55,7 @@ public class CMAViewModel : ViewModelBase
         List<CL_Tag> rows;
         try
         {
-            rows = await db.GetCLTags(kit.company == "FTDNA" ? kit.id3 : kit.guid.Replace("dnakit-", "D-"), kit.company);
+            rows = await db.GetCLTags(kit);
         }
         catch
         {

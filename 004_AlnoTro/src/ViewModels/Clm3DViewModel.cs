@@ -853,7 +853,7 @@ public partial class Clm3DViewModel : ViewModelBase
         var rows = new List<CL_Tag>();
         try
         {
-            rows = await _dbM.GetCLTags(dk.company == "FTDNA" ? dk.id3 : dk.guid.Replace("dnakit-", "D-"), dk.company);
+            rows = await _dbM.GetCLTags(dk);
         }
         catch
         {
