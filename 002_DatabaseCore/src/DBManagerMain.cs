@@ -12,7 +12,7 @@ namespace DatabaseCore
         /// Loads kit summary data
         /// </summary>
         /// <returns>List of KSKit objects</returns>
-        public async Task<List<KSKit>> KSLoadKits()
+        public async Task<List<KSKit>> KSLoadKits(bool rethrow = false)
         {
             try
             {
@@ -224,10 +224,12 @@ namespace DatabaseCore
             {
                 throw;
             }
-            catch
+            catch (Exception ex)
             {
-                // Any failure other than cancellation yields an empty list. Callers cannot tell
-                // "no kits" from "query failed".
+                // Any failure other than cancellation is logged and yields an empty list, except
+                // during a rebuild, where it is rethrown.
+                AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.DatabaseOperation, "Error loading kit summaries", "KSLoadKits");
+                if (rethrow) throw;
                 return new List<KSKit>(); // Return empty list on error
             }
         }
@@ -535,7 +537,7 @@ namespace DatabaseCore
             {
                 // All figures are computed before the transaction opens, so the transaction only
                 // holds the delete and the inserts.
-                var kits = await KSLoadKits();
+                var kits = await KSLoadKits(rethrow: true);
                 // The delete and the inserts run together in one gated transaction.
                 await RunInTransactionGatedAsync(dbConn =>
                 {
