@@ -453,7 +453,7 @@ namespace DatabaseCore
 
         public override int GetHashCode()
         {
-            return (HashCode.Combine(MatchID));
+            return (HashCode.Combine(Surname?.Replace("'", "").ToUpper() ?? "", Given?.Replace(".", "").ToUpper() ?? ""));
         }
     }
 
