@@ -130,7 +130,7 @@ public partial class App : Application
             NameScope = new WeakReference<INameScope?>(nameScope)
         });
         header.Bind(ContentControl.ContentProperty, new TemplateBinding(HeaderedContentControl.HeaderProperty));
-        header.Bind(ContentControl.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+        header.Bind(ContentControl.ContentTemplateProperty, new TemplateBinding(HeaderedContentControl.HeaderTemplateProperty));
 
         var contentPresenter = new ContentPresenter();
         grid.Children.Add(contentPresenter);
