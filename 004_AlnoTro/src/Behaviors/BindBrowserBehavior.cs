@@ -73,7 +73,9 @@ public class BindBrowserBehavior : AttachedToVisualTreeBehavior<Control>
                 // Browser may still be unresolved here; any exception this raises is caught below
                 // and only logged, leaving BrowserService unset.
                 DotNetBrowser.Browser.BrowserViewExtensions.InitializeFrom(Browser, sharedBrowser);
-                BrowserService = new DotNetBrowserService(sharedBrowser);
+                // The view model keeps its service while its page is away, so a gather goes on;
+                // a page shown again takes that service back through the binding.
+                BrowserService ??= new DotNetBrowserService(sharedBrowser);
             }
             else
             {
