@@ -90,7 +90,7 @@ namespace AlnoTro.Behaviors
                 }
 
                 // The received headers are handed back unchanged.
-                return ReceiveHeadersResponse.OverrideHeaders(headers.Cast<HttpHeader>().ToList());
+                return ReceiveHeadersResponse.OverrideHeaders(headers?.Cast<HttpHeader>().ToList() ?? new List<HttpHeader>());
             });
             // Undoes every subscription made above. The hidden browser is disposed separately in
             // Dispose.
