@@ -13,8 +13,8 @@ using Buttons = MsBox.Avalonia.Enums.ButtonEnum;
 namespace AlnoTro.Services;
 
 /// <summary>
-/// Shows at most one content dialog at a time; a second request is logged and dropped until Close
-/// clears the slot.
+/// Shows at most one content dialog at a time; a second request is logged and dropped until the
+/// open dialog closes and clears the slot.
 /// </summary>
 public class DialogService : IDialogService
 {
@@ -30,8 +30,7 @@ public class DialogService : IDialogService
 
     public void Show(object viewModel)
     {
-        // The slot is only cleared by Close, so a window the user dismisses another way still
-        // blocks later calls.
+        // The slot is cleared by Close or when the window closes by any other means.
         if (dialog is null)
         {
             dialog = new Window
@@ -39,6 +38,8 @@ public class DialogService : IDialogService
                 Content = viewModel,
                 SizeToContent = SizeToContent.WidthAndHeight
             };
+
+            dialog.Closed += (s, _) => { if (ReferenceEquals(dialog, s)) dialog = null; };
 
             if (parent is not null)
             {
@@ -71,10 +72,11 @@ public class DialogService : IDialogService
                 SizeToContent = SizeToContent.WidthAndHeight
             };
 
+            dialog.Closed += (s, _) => { if (ReferenceEquals(dialog, s)) dialog = null; };
+
             if (parent is not null)
             {
-                // Completes only when the modal window closes; the slot still stays taken until
-                // Close is called.
+                // Completes only when the modal window closes, which also frees the slot.
                 await dialog.ShowDialog(parent);
             }
             else
@@ -152,8 +154,8 @@ public class DialogService : IDialogService
             // An empty list means the user cancelled the picker.
             if (files.Count > 0)
             {
-                // Returns the folder URI text, unlike the file pickers, which return a local path.
-                result = files[0].Path.ToString();
+                // Null when the folder has no local file-system path.
+                result = files[0].TryGetLocalPath();
             }
         }
 
