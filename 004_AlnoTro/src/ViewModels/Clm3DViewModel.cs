@@ -356,6 +356,7 @@ public partial class Clm3DViewModel : ViewModelBase
         {
             string guid = string.Empty;
             Ancestors = new List<CL_Ancestor>();
+            Chromos = null;
 
             // The error file and the report both live in the database folder. The earlier error
             // file is deleted so it does not carry over from a previous run.
