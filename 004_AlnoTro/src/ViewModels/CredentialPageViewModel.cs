@@ -51,9 +51,10 @@ public partial class CredentialPageViewModel : ViewModelBase
             creds.Add(v);
         }
         
-        // This puts a new collection object in place instead of updating the old one, and the
-        // property raises no change notice, so a bound view keeps showing the list it first got.
+        // This puts a new collection object in place instead of updating the old one, and then
+        // raises a change notice so a bound view picks up the new list.
         CredentialList = new ObservableCollection<CredentialEntry>(creds);
+        OnPropertyChanged(nameof(CredentialList));
     }
 
     private async Task<bool> Login()
