@@ -163,7 +163,7 @@ public partial class BrowserPageViewModel : PageViewModelBase
                     await selectedProcessor.Start();
                     // IsRunning is set only after Start returns. While Start runs, the button
                     // still reads Gather and the back command stays enabled.
-                    IsRunning = true;
+                    IsRunning = selectedProcessor.IsRunning;
                     CanContinue = false;
 
                     MainViewModel.Instance.MarkFirstGatherStarted();
@@ -489,16 +489,16 @@ public partial class BrowserPageViewModel : PageViewModelBase
     /// </summary>
     public override Task OnNavigatedTo()
     {
-        if (BrowserService != null)
+        if (BrowserService is { } browserService)
         {
             _browserServiceDisposables?.Dispose();
             _browserServiceDisposables = new CompositeDisposable();
-            BrowserService.RequestCompleted += BrowserServiceOnRequestCompleted;
-            BrowserService.ResponseBytesReceived += BrowserServiceOnResponseBytesReceived;
-            BrowserService.Navigated += BrowserServiceOnNavigated;
-            _browserServiceDisposables.Add(Disposable.Create(() => BrowserService.RequestCompleted -= BrowserServiceOnRequestCompleted));
-            _browserServiceDisposables.Add(Disposable.Create(() => BrowserService.ResponseBytesReceived -= BrowserServiceOnResponseBytesReceived));
-            _browserServiceDisposables.Add(Disposable.Create(() => BrowserService.Navigated -= BrowserServiceOnNavigated));
+            browserService.RequestCompleted += BrowserServiceOnRequestCompleted;
+            browserService.ResponseBytesReceived += BrowserServiceOnResponseBytesReceived;
+            browserService.Navigated += BrowserServiceOnNavigated;
+            _browserServiceDisposables.Add(Disposable.Create(() => browserService.RequestCompleted -= BrowserServiceOnRequestCompleted));
+            _browserServiceDisposables.Add(Disposable.Create(() => browserService.ResponseBytesReceived -= BrowserServiceOnResponseBytesReceived));
+            _browserServiceDisposables.Add(Disposable.Create(() => browserService.Navigated -= BrowserServiceOnNavigated));
         }
 
         if (SelectedSource != null)
@@ -575,23 +575,22 @@ public partial class BrowserPageViewModel : PageViewModelBase
     }
 
     /// <summary>
-    /// Disposing the old subscriptions runs lambdas that read the BrowserService property, which
-    /// already holds the new value at this point. Those handlers are removed from the new service,
-    /// and the old service keeps its subscriptions.
+    /// Disposing the old subscriptions runs lambdas that hold the service they were attached to,
+    /// so the handlers are removed from the old service before the new one is wired.
     /// </summary>
     partial void OnBrowserServiceChanged(IBrowserService? value)
     {
         _browserServiceDisposables?.Dispose();
         _browserServiceDisposables = new CompositeDisposable();
 
-        if (BrowserService != null)
+        if (value != null)
         {
-            BrowserService.RequestCompleted += BrowserServiceOnRequestCompleted;
-            BrowserService.ResponseBytesReceived += BrowserServiceOnResponseBytesReceived;
-            BrowserService.Navigated += BrowserServiceOnNavigated;
-            _browserServiceDisposables.Add(Disposable.Create(() => BrowserService.RequestCompleted -= BrowserServiceOnRequestCompleted));
-            _browserServiceDisposables.Add(Disposable.Create(() => BrowserService.ResponseBytesReceived -= BrowserServiceOnResponseBytesReceived));
-            _browserServiceDisposables.Add(Disposable.Create(() => BrowserService.Navigated -= BrowserServiceOnNavigated));
+            value.RequestCompleted += BrowserServiceOnRequestCompleted;
+            value.ResponseBytesReceived += BrowserServiceOnResponseBytesReceived;
+            value.Navigated += BrowserServiceOnNavigated;
+            _browserServiceDisposables.Add(Disposable.Create(() => value.RequestCompleted -= BrowserServiceOnRequestCompleted));
+            _browserServiceDisposables.Add(Disposable.Create(() => value.ResponseBytesReceived -= BrowserServiceOnResponseBytesReceived));
+            _browserServiceDisposables.Add(Disposable.Create(() => value.Navigated -= BrowserServiceOnNavigated));
         }
     }
 
