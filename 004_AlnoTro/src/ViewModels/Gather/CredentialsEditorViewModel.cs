@@ -48,7 +48,7 @@ public partial class CredentialsEditorViewModel : ReactiveObject
             sourceCache.AddOrUpdate(NewCredential);
             NewCredential = new CredentialViewModel();
             SaveCredentials();
-        }, NewCredential.IsValid());
+        }, this.WhenAnyValue(model => model.NewCredential).Select(credential => credential.IsValid()).Switch());
 
         this.WhenAnyValue(model => model.SelectedCredential).WhereNotNull().Do(model =>
         {
