@@ -90,7 +90,7 @@ namespace AlnoTro.ViewModels.Kits
 
             // filter signal from text inputs
             var textSignal =
-                this.WhenAnyValue(x => x.FilterAll, x => x.Name, x => x.Surname, x => x.BirthDate)
+                this.WhenAnyValue(x => x.FilterAll, x => x.Name, x => x.Surname, x => x.BirthDate, x => x.BirthPlace, x => x.DeathPlace)
                     .ToSignal();
 
             // filter signal from numeric ranges
