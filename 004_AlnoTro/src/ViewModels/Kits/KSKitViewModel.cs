@@ -73,7 +73,12 @@ namespace AlnoTro.ViewModels.Kits
                     // A task removes itself from the cache when its StartReactive command produces
                     // a value. The subscription is made before Execute so that value is not
                     // missed.
-                    task.Execution.StartReactive.Subscribe(_ => _taskCache.Remove(task)).DisposeWith(_disposable);
+                    task.Execution.StartReactive.Subscribe(_ =>
+                    {
+                        var current = _taskCache.Lookup(task.Id);
+                        if (current.HasValue && ReferenceEquals(current.Value, task))
+                            _taskCache.Remove(task);
+                    }).DisposeWith(_disposable);
                     task.Execution.StartReactive.Execute().Subscribe().DisposeWith(_disposable);
                 })
                 .Subscribe()
