@@ -59,10 +59,10 @@ public partial class KSMatchSearchViewModel : ReactiveObject, IKSMatchSearchView
         var loadMatches = ReactiveCommand.CreateFromObservable(() =>
             Observable.FromAsync(FetchMatches)
                 .Select(x => x.Select(match => new Match(match))));
-        // EditDiff compares by Id, so a reload only adds, removes or updates changed matches
+        // EditDiff keys by Id, so a reload adds, removes or updates matches with the fetched data
         // instead of clearing the bound list.
         loadMatches
-            .Do(list => cache.EditDiff(list, (m, n) => Equals(m.Id, n.Id)))
+            .Do(list => cache.EditDiff(list, (m, n) => false))
             .Subscribe()
             .DisposeWith(_disposable);
         // Failures are logged here; without this subscription a failed load would be rethrown by
