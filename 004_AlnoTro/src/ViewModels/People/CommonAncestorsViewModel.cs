@@ -34,6 +34,7 @@ public partial class CommonAncestorsViewModel : ViewModelBase
     [ObservableProperty] private int _selectedForCompareCount;
     [ObservableProperty] private string _computeStatus = string.Empty;
     private readonly HashSet<string> _compareSelections = new(StringComparer.OrdinalIgnoreCase);
+    private System.ComponentModel.PropertyChangedEventHandler? _computeHandler;
 
     public ObservableCollection<SelectableMatch> Matches { get; } = new();
 
@@ -52,11 +53,12 @@ public partial class CommonAncestorsViewModel : ViewModelBase
             .Bind(this.DnaKitOptions)
             .Subscribe();
 
-        // SelectMany runs each kit load without cancelling the previous one, so a fast change of
-        // kit can let an earlier load finish last and overwrite _allMatches.
+        // Concat runs kit loads one after another, so the last selected kit always finishes last
+        // and its matches are the ones left in _allMatches.
         this.WhenAnyValue(x => x.SelectedKit)
             .WhereNotNull()
-            .SelectMany(kit => Observable.FromAsync(() => LoadMatchesForKit(kit)))
+            .Select(kit => Observable.FromAsync(() => LoadMatchesForKit(kit)))
+            .Concat()
             .Subscribe();
 
         // Throttle waits for 300 ms of quiet across all four filters before refiltering, and
@@ -437,7 +439,10 @@ public partial class CommonAncestorsViewModel : ViewModelBase
             service.WikiTreeId = AppSettings.Instance.WikiTreeId;
 
             // Monitor progress on UI thread
-            service.PropertyChanged += (_, e) =>
+            if (_computeHandler != null)
+                service.PropertyChanged -= _computeHandler;
+            System.ComponentModel.PropertyChangedEventHandler? handler = null;
+            handler = (_, e) =>
             {
                 if (e.PropertyName == nameof(CommonAncestorComputeService.Status))
                 {
@@ -450,6 +455,7 @@ public partial class CommonAncestorsViewModel : ViewModelBase
                 }
                 if (e.PropertyName == nameof(CommonAncestorComputeService.IsComputing) && !service.IsComputing)
                 {
+                    service.PropertyChanged -= handler;
                     // Done — reload matches on UI thread
                     Avalonia.Threading.Dispatcher.UIThread.Post(async () =>
                     {
@@ -458,6 +464,8 @@ public partial class CommonAncestorsViewModel : ViewModelBase
                     });
                 }
             };
+            _computeHandler = handler;
+            service.PropertyChanged += handler;
 
             ComputeStatus = "Starting computation...";
             // Only the kit just selected is computed, to a depth of two generations.
