@@ -508,15 +508,28 @@ public partial class SettingsPageViewModel : ViewModelBase
                 {
                     DatabaseFile = Path.ChangeExtension(DatabaseFile, ".db");
                 }
+                string previousFolder = AppSettings.Instance.DBFolder;
+                string previousName = AppSettings.Instance.DBName;
                 AppSettings.Instance.DBFolder = Path.GetDirectoryName(DatabaseFile) ?? string.Empty;
                 AppSettings.Instance.DBName = Path.GetFileName(DatabaseFile);
                 AppSettings.Instance.SaveSettings();
 
                 DatabaseCore.DBManager dbManager = new DatabaseCore.DBManager();
                 dbManager.ExportDir = AppSettings.Instance.DBFolder;
-                // The result of InitDB is ignored here, unlike in the select path. Success is
-                // shown whenever no exception is thrown.
-                await dbManager.InitDB(AppSettings.Instance.DBName, true);
+                // If InitDB fails, the previous database settings are restored and an error is
+                // shown instead of the success message.
+                if (!await dbManager.InitDB(AppSettings.Instance.DBName, true))
+                {
+                    AppSettings.Instance.DBFolder = previousFolder;
+                    AppSettings.Instance.DBName = previousName;
+                    AppSettings.Instance.SaveSettings();
+                    ResetDatabaseValue();
+                    await DialogService.ShowDialogAsync("Error",
+                        "The database could not be created:\n\n"
+                        + string.Join("\n", dbManager.ErrorMessages),
+                        Buttons.Ok);
+                    return;
+                }
                 Database.Reset();
 
                 await DialogService.ShowDialogAsync("Success",
