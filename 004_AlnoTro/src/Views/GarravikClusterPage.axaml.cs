@@ -9,6 +9,7 @@ namespace AlnoTro.Views;
 public partial class GarravikClusterPage : UserControl
 {
     private HeatmapWindow? _floatingWindow;
+    private bool _handlersWired;
 
     public GarravikClusterPage()
     {
@@ -18,8 +19,8 @@ public partial class GarravikClusterPage : UserControl
 
     /// <summary>
     /// async void: Load runs once the control is in the tree; the handlers below are attached only
-    /// after Load finishes, so events raised during Load reach no view handler. Each load attaches
-    /// another set of handlers.
+    /// after Load finishes, so events raised during Load reach no view handler. Handlers are
+    /// attached on the first load only.
     /// </summary>
     protected override async void OnLoaded(RoutedEventArgs e)
     {
@@ -27,6 +28,9 @@ public partial class GarravikClusterPage : UserControl
 
         var vm = GarravikClusterViewModel.Instance;
         await vm.Load();
+
+        if (_handlersWired) return;
+        _handlersWired = true;
 
         var heatmap = this.FindControl<HeatmapControl>("HeatmapView");
         if (heatmap != null)
