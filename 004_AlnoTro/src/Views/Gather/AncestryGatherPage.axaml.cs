@@ -804,12 +804,24 @@ public partial class AncestryGatherPage : UserControl
 
     private async void Reset_Clicked(object sender, RoutedEventArgs e)
     {
-        var btn = (Button)sender;
-        var pi = profileList[comboProfile.SelectedIndex];
+        try
+        {
+            var btn = (Button)sender;
+            var pi = profileList[comboProfile.SelectedIndex];
 
-        // The button's first style class names the data set to clear: LargestSegment, ICW, Tree or
-        // Ethnicity.
-        await dc.Reset(pi.guid, btn.Classes.FirstOrDefault());
+            // The button's first style class names the data set to clear: LargestSegment, ICW, Tree or
+            // Ethnicity.
+            await dc.Reset(pi.guid, btn.Classes.FirstOrDefault());
+        }
+        catch (Exception ex)
+        {
+            AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Gather,
+                "Error resetting Ancestry data", "Reset");
+
+            gridStatus.IsVisible = true;
+            labelStatus.Text = "Error resetting Ancestry data.";
+            labelStatus.Foreground = CommonFields.RedTextColor;
+        }
     }
 
     private void SwitchAutoReport_Toggled(object sender, RoutedEventArgs e)
