@@ -43,6 +43,7 @@ public partial class FTDNABrowserPage : UserControl
 	private GatherFTDNABrowser? _parser = new GatherFTDNABrowser();
 	private Action? _cancelWork;
 	private static readonly Dictionary<string, StringBuilder> AjaxRequests = new();
+	private static readonly Dictionary<string, Decoder> AjaxDecoders = new();
 	private static readonly object _ajaxLock = new();
 	private static readonly string BROWSER_ID = "ftdna-browser";
 	private IBrowser? _browser;
@@ -240,9 +241,13 @@ public partial class FTDNABrowserPage : UserControl
 			// the buffer for its URL. The dictionary is static and shared by every page instance,
 			// and the network events can arrive on threads other than the UI thread, so every read
 			// and write goes through _ajaxLock.
-			var chunk = Encoding.UTF8.GetString(data);
 			lock (_ajaxLock)
 			{
+				if (!AjaxDecoders.TryGetValue(requestUrl, out var decoder))
+					AjaxDecoders[requestUrl] = decoder = Encoding.UTF8.GetDecoder();
+				var chars = new char[decoder.GetCharCount(data, 0, data.Length, false)];
+				decoder.GetChars(data, 0, data.Length, chars, 0, false);
+				var chunk = new string(chars);
 				if (AjaxRequests.TryGetValue(requestUrl, out var existing))
 					existing.Append(chunk);
 				else
@@ -263,6 +268,7 @@ public partial class FTDNABrowserPage : UserControl
 			// the body. A URL that was filtered out in WebPage_ResponseReceived has no entry, so
 			// it stops here and never reaches the parser. A repeat request to the same URL starts
 			// a fresh buffer.
+			AjaxDecoders.Remove(url);
 			if (!AjaxRequests.Remove(url, out buffer))
 				return;
 		}
