@@ -393,8 +393,8 @@ namespace AlnoTro.Views.Gather {
                     // would reopen it.
                     ToggleLogin();
                 } catch (OperationCanceledException) {
-                    // Rethrown to the outer handler, which rethrows again, so cancellation is not
-                    // shown as a login problem.
+                    // Rethrown to the outer handler, which reports it as a cancel, so cancellation
+                    // is not shown as a login problem.
                     throw;  // Let outer handler deal with it
                 } catch (System.Exception ex) {
                     labelStatus.Text = "Problem accessing FTDNA. Please retry later.";
@@ -403,7 +403,8 @@ namespace AlnoTro.Views.Gather {
             }
             catch (OperationCanceledException)
             {
-                throw;
+                labelStatus.Text = "Canceled logging into FTDNA.";
+                labelStatus.Foreground = CommonFields.RedTextColor;
             }
             catch (System.Exception ex2)
             {
