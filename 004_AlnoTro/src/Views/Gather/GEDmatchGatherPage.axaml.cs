@@ -121,6 +121,7 @@ public partial class GEDmatchGatherPage : UserControl
         {
             Dispatcher.UIThread.Post(async () =>
             {
+                Buttons_On();
                 // Refresh stats once gather finishes
                 try
                 {
@@ -136,8 +137,8 @@ public partial class GEDmatchGatherPage : UserControl
         };
         _processor.RequestBrowserAction += async (sender, args) =>
         {
-            // An optional delay runs before the requested action. JavaScript errors are only
-            // logged, while navigation errors propagate from this async handler.
+            // An optional delay runs before the requested action. JavaScript errors and
+            // navigation errors are only logged.
             if (_browser == null) return;
             if (args.Delay != null)
             {
@@ -161,7 +162,15 @@ public partial class GEDmatchGatherPage : UserControl
             }
             else if (!string.IsNullOrEmpty(args.Url))
             {
-                await _browser.Navigation.LoadUrl(args.Url);
+                try
+                {
+                    await _browser.Navigation.LoadUrl(args.Url);
+                }
+                catch (Exception ex)
+                {
+                    AppInsightsLogger.LogWarning(AppInsightsLogger.ServiceArea.HTTP,
+                        $"Error loading URL: {ex.Message}", "RequestBrowserAction.LoadUrl");
+                }
             }
         };
     }
