@@ -41,6 +41,11 @@ public partial class MeAnd23GatherPage : UserControl
     /// thread.
     /// </summary>
     private static readonly object _ajaxLock = new();
+    /// <summary>
+    /// One UTF-8 decoder per buffered URL, so a character split across chunks is kept whole.
+    /// Guarded by _ajaxLock.
+    /// </summary>
+    private static readonly Dictionary<string, Decoder> AjaxDecoders = new();
 
     // Retry-After values from HTTP responses, captured by URL in the ReceiveHeadersHandler
     // so the 429 RequestCompleted event can forward the server's backoff hint to MeAnd23Parse.
@@ -802,12 +807,12 @@ public partial class MeAnd23GatherPage : UserControl
 
         await Task.Yield();
 
-        // Read before the try, so an empty profile list or no selection throws straight to the
-        // caller. From the Report button, that lands in an async void handler.
-        string g = _profileList![comboProfile.SelectedIndex].guid;
-
         try
         {
+            // Read inside the try, so an empty profile list or no selection goes to the error
+            // path below and the buttons are turned back on.
+            string g = _profileList![comboProfile.SelectedIndex].guid;
+
             var cts = new CancellationTokenSource();
             _cancelWork = () => { cts.Cancel(); };
 
@@ -1086,17 +1091,24 @@ public partial class MeAnd23GatherPage : UserControl
                 url.Contains("/family/clustering") ||
                 (url.Contains("/ancestry/compute-result/") && url.Contains("haplogroup")))
             {
-                // Every chunk is decoded on its own. A multibyte UTF-8 character split across two
-                // chunks becomes replacement characters.
+                // Each URL keeps its own decoder, so a multibyte UTF-8 character split across two
+                // chunks is joined before it becomes text.
                 var data = e.Data;
                 if (data == null) return;
 
-                string newData = Encoding.UTF8.GetString(data);
-
-                // The append and the insert must happen under the same lock as the Remove in
-                // RequestCompleted, so a chunk is not lost between them.
+                // The decode, the append and the insert must happen under the same lock as the
+                // Remove in RequestCompleted, so a chunk is not lost between them.
                 lock (_ajaxLock)
                 {
+                    if (!AjaxDecoders.TryGetValue(url, out var decoder))
+                    {
+                        decoder = Encoding.UTF8.GetDecoder();
+                        AjaxDecoders[url] = decoder;
+                    }
+                    var chars = new char[decoder.GetCharCount(data, 0, data.Length, false)];
+                    decoder.GetChars(data, 0, data.Length, chars, 0, false);
+                    string newData = new string(chars);
+
                     if (AjaxRequests.TryGetValue(url, out var existing))
                     {
                         existing.Append(newData);
@@ -1141,6 +1153,7 @@ public partial class MeAnd23GatherPage : UserControl
         {
             // URLs that were never buffered leave here. That includes the relatives check below,
             // which needs a buffered body to be reached.
+            AjaxDecoders.Remove(url);
             if (!AjaxRequests.Remove(url, out bodyBuilder))
                 return;
         }
@@ -1580,6 +1593,7 @@ public partial class MeAnd23GatherPage : UserControl
 
                                 // Bind the combobox (silently - suppress SelectionChanged during list population)
 
+                                comboProfile.ItemsSource = null;
                                 comboProfile.ItemsSource = _profileList;
                                 // ItemsSource is set before the flag, so the change event fired by
                                 // that assignment is not suppressed. Only the index-0 selection
