@@ -509,6 +509,7 @@ namespace AlnoTro.Views.Gather
 					// Show the error for 15 seconds before returning to main screen
 					await Task.Delay(15000);
 					await Task.Yield();
+					throw;
 					}
 				}
 				labelRemaining.IsVisible = false;
@@ -635,7 +636,7 @@ namespace AlnoTro.Views.Gather
 			{
 				// This runs on the timer thread and reads PCValues directly; only the control
 				// updates are posted.
-				if (ToggleSwitchTriag.IsChecked.GetValueOrDefault() && dc!.PCValues["ICW"].tot >= 0)
+				if (dc!.RunTriag && dc.PCValues["ICW"].tot >= 0)
 				{
 					Dispatcher.UIThread.Post(() =>
 					{
