@@ -34,6 +34,7 @@ namespace AlnoTro.Views.Gather
 
 		private System.Collections.Generic.Dictionary<string, string> AjaxRequests = new Dictionary<string, string>();
 		private System.Collections.Generic.Dictionary<string, int> _chunkCounts = new Dictionary<string, int>(); // Track chunk counts per URL
+		private System.Collections.Generic.Dictionary<string, Decoder> _decoders = new Dictionary<string, Decoder>(); // Track UTF-8 decoder state per URL
 
 		public MyHeritageGatherPage()
 		{
@@ -379,10 +380,16 @@ namespace AlnoTro.Views.Gather
 							return;
 						}
 
-						// Each chunk is decoded on its own. A multi-byte UTF-8 character split
-						// across two chunks decodes as replacement characters on both sides of the
-						// split.
-						var body = System.Text.Encoding.UTF8.GetString(myHeritageResponse);
+						// Chunks are decoded with a per-URL decoder, so a multi-byte UTF-8
+						// character split across two chunks is joined correctly.
+						if (!_decoders.TryGetValue(url, out var decoder))
+						{
+							decoder = System.Text.Encoding.UTF8.GetDecoder();
+							_decoders[url] = decoder;
+						}
+						var chars = new char[decoder.GetCharCount(myHeritageResponse, 0, myHeritageResponse.Length)];
+						decoder.GetChars(myHeritageResponse, 0, myHeritageResponse.Length, chars, 0);
+						var body = new string(chars);
 						
 						// Track chunk count
 						if (!_chunkCounts.ContainsKey(url))
@@ -452,6 +459,7 @@ namespace AlnoTro.Views.Gather
 					// to the same URL then starts from an empty buffer, even if processing throws.
 					AjaxRequests.Remove(url);
 					_chunkCounts.Remove(url);
+					_decoders.Remove(url);
 					
 					// Validate the JSON is complete (should end with } or ])
 					bool isValidJson = body.TrimStart().StartsWith("{") || body.TrimStart().StartsWith("[");
