@@ -28,7 +28,14 @@ namespace AlnoTro.Views.Kits
             base.OnLoaded(e);
             if (DataContext is KSSurnameSearchViewModel vm)
             {
-                await vm.Load();
+                try
+                {
+                    await vm.Load();
+                }
+                catch (System.Exception ex)
+                {
+                    System.Diagnostics.Debug.WriteLine(ex);
+                }
             }
         }
 
