@@ -21,12 +21,21 @@ public partial class KSTreeSearchPage : UserControl
 
     /// <summary>
     /// Async void is required for the event override; an exception thrown by Load is not awaited by
-    /// any caller, so it reaches the UI thread unhandled.
+    /// any caller, so it is caught here rather than reaching the UI thread.
     /// </summary>
     protected override async void OnLoaded(RoutedEventArgs e)
     {
         base.OnLoaded(e);
         if (DataContext is KSTreeSearchViewModel vm)
-            await vm.Load();
+        {
+            try
+            {
+                await vm.Load();
+            }
+            catch (System.Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine(ex);
+            }
+        }
     }
 }
