@@ -263,8 +263,8 @@ namespace DNAParse
                 try
                 {
                     string scr = AncestryResource.LoginJSON;
-                    scr = scr.Replace("LOGINUSER", username);
-                    scr = scr.Replace("LOGINPASS", password.Trim());
+                    scr = scr.Replace("LOGINUSER", JsonConvert.ToString(username)[1..^1]);
+                    scr = scr.Replace("LOGINPASS", JsonConvert.ToString(password.Trim())[1..^1]);
 
                     string priHtml = await DoHttpRequest(scr, true, token);
 
@@ -433,6 +433,7 @@ namespace DNAParse
             string strUIR = null;
             string strCon = null;
             string strRelic = null;
+            string xreq = "0";
 
             // Next's upper bound is exclusive, so with Sleep 1 the wait is 0.
             if (Sleep > 0)
@@ -464,7 +465,7 @@ namespace DNAParse
                         url = rlines[i].Replace("GET ", "");
                         url = url.Replace(" HTTP/1.1", "");
                     }
-                    string xreq = rlines[i].StartsWith("X-Requested-With") ? "1" : "0";
+                    if (rlines[i].StartsWith("X-Requested-With")) xreq = "1";
 
                     if (rlines[i].StartsWith("Host"))
                     {
@@ -666,6 +667,7 @@ namespace DNAParse
             catch (OperationCanceledException) { throw; }
             catch (Exception edef)
             {
+                (edef as WebException)?.Response?.Close();
                 if (edef.Message.Contains("(403)"))
                     strReturn = "403";
                 if (edef.Message.Contains("(410)"))
