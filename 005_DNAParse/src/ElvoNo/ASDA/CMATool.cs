@@ -833,7 +833,7 @@ display: table-cell!important;
                         switch (company)
                         {
                             case "FTDNA":
-                                SharedCM = decimal.Parse(headers[cols["Shared_cM"]]);
+                                SharedCM = decimal.Parse(headers[cols["Shared_cM"]], System.Globalization.CultureInfo.InvariantCulture);
                                 if (SharedCM >= Options.mincM && SharedCM <= Options.maxcM)
                                 {
                                     this.Matches.Add(headers[cols["ResultID2"]], new CMA_Match()
@@ -847,7 +847,7 @@ display: table-cell!important;
                                 break;
                             case "GEDmatch":
                             case "Genesis":
-                                SharedCM = decimal.Parse(headers[cols["Shared_cM"]]);
+                                SharedCM = decimal.Parse(headers[cols["Shared_cM"]], System.Globalization.CultureInfo.InvariantCulture);
                                 if (SharedCM >= Options.mincM && SharedCM <= Options.maxcM)
                                 {
                                     this.Matches.Add(headers[cols["ResultID2"]], new CMA_Match()
@@ -1053,7 +1053,7 @@ display: table-cell!important;
                         SNPs = headers[cols["SNPS"]];
                     }
                     decimal cMDecimal = 0;
-                    decimal.TryParse(cM, out cMDecimal);
+                    decimal.TryParse(cM, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out cMDecimal);
 
                     if (cMDecimal >= Options.mincM && cMDecimal <= Options.maxcM && this.Matches.ContainsKey(KitID))
                     {
@@ -1068,10 +1068,10 @@ display: table-cell!important;
                                     {
                                         KitID = KitID,
                                         Chromosome = int.Parse(Chromosome),
-                                        Start = decimal.Parse(Start),
-                                        End = decimal.Parse(End),
-                                        cM = decimal.Parse(cM),
-                                        SNPS = decimal.Parse(SNPs)
+                                        Start = decimal.Parse(Start, System.Globalization.CultureInfo.InvariantCulture),
+                                        End = decimal.Parse(End, System.Globalization.CultureInfo.InvariantCulture),
+                                        cM = decimal.Parse(cM, System.Globalization.CultureInfo.InvariantCulture),
+                                        SNPS = decimal.Parse(SNPs, System.Globalization.CultureInfo.InvariantCulture)
                                     });
                                 }
                                 catch
@@ -1343,7 +1343,7 @@ display: table-cell!important;
                 string CellCells = string.Empty;
                 Dictionary<string, string> TreeTD = new Dictionary<string, string>();
 
-                DatabaseCore.CL_Ancestor[] AncestorSet = this.Ancestors.Where(x =>
+                DatabaseCore.CL_Ancestor[] AncestorSet = (this.Ancestors ?? new List<CL_Ancestor>()).Where(x =>
                         string.IsNullOrEmpty(x.Surname) == false &&
                         this.Matches.ContainsKey(x.MatchID) == true &&
                         x.Surname != "Unknown").ToArray();
@@ -1380,7 +1380,9 @@ display: table-cell!important;
                             {
                                 if (matchNames.Contains(MatchKeys[j].ToString()) == false)
                                 {
-
+                                    matchNames.Add(MatchKeys[j].ToString());
+                                    if (stats.MatchIDs.Contains(MatchKeys[j]) == false) stats.MatchIDs.Add(MatchKeys[j]);
+                                    if (stats.MatchNames.Contains(this.Matches[MatchKeys[j]].AdminName) == false) stats.MatchNames.Add(this.Matches[MatchKeys[j]].AdminName);
 
                                     if (TreeTD.ContainsKey(MatchKeys[j] + Ancestor.MatchID) == false)
                                     {
@@ -1511,9 +1513,9 @@ display: table-cell!important;
                                     if (j == 0)
                                     {
                                         bool killMe = false;
-                                        for (int l = i; l < k; l++)
+                                        for (int l = i; l <= k; l++)
                                         {
-                                            if (Shaded.Contains(k)) killMe = true;
+                                            if (Shaded.Contains(l)) killMe = true;
                                         }
                                         if (killMe == false)
                                         {
