@@ -900,7 +900,7 @@ body {
                             decimal sharedcM = 0;
                             switch (company) {
                                 case "Ancestry":
-                                    sharedcM = decimal.Parse(record[columns["sharedCM"]]);
+                                    sharedcM = decimal.Parse(record[columns["sharedCM"]], CultureInfo.InvariantCulture);
                                     if (sharedcM >= Options.mincM && sharedcM <= Options.maxcM)
                                         Matches.Add(record[columns["matchid"]], new CL_Match()
                                         {
@@ -914,7 +914,7 @@ body {
                                         });
                                     break;
                                 case "FTDNA":
-                                    sharedcM = decimal.Parse(record[columns["Shared_cM"]]);
+                                    sharedcM = decimal.Parse(record[columns["Shared_cM"]], CultureInfo.InvariantCulture);
                                     if (sharedcM >= Options.mincM && sharedcM <= Options.maxcM)
                                         Matches.Add(record[columns["ResultID2"]], new CL_Match()
                                         {
@@ -925,7 +925,7 @@ body {
                                     break;
                                 case "GEDmatch":
                                 case "Genesis":
-                                    sharedcM = decimal.Parse(record[columns["Shared_cM"]]);
+                                    sharedcM = decimal.Parse(record[columns["Shared_cM"]], CultureInfo.InvariantCulture);
                                     if (sharedcM >= Options.mincM && sharedcM <= Options.maxcM)
                                         Matches.Add(record[columns["ResultID2"]], new CL_Match()
                                         {
@@ -2248,8 +2248,14 @@ body {
             foreach (string item in singleRefCluster.Where(x => !addedClusters.Contains(x))) {
                 locCount++;
                 UpdateStatus(locCount, locTotal, "Cross-combining clusters");
+                // Other singles have already joined this single's cluster; keep it in place.
+                if (singleFinder[item].Count > 1)
+                    continue;
                 for (int i = 0; i < LocalClusters.Count; i++) {
                     List<string> j = LocalClusters[i];
+                    // This single has already moved elsewhere; its own cluster is removed below.
+                    if (j.Count == 1 && addedClusters.Contains(j[0]))
+                        continue;
                     HashSet<string> clusterSet = localClusterSets[i];
 
                     //Find out how many ICWs I have to this cluster.
@@ -2262,6 +2268,7 @@ body {
                         addedClusters.Add(item);
                         j.Add(item);
                         localClusterSets[i].Add(item);
+                        break;
                     }
                 }
             }
