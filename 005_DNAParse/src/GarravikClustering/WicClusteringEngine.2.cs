@@ -285,8 +285,18 @@ namespace DNAParse.GarravikClustering
             // only skips entries already absorbed in this pass.
             foreach (var singleton in singletons.Where(x => !addedClusters.Contains(x)))
             {
+                var ownCluster = singletonToCluster[singleton];
+                // A singleton whose own list has taken in others stays as that cluster's host.
+                if (ownCluster.Count > 1)
+                    continue;
+
                 foreach (var cluster in clusterList)
                 {
+                    if (ReferenceEquals(cluster, ownCluster))
+                        continue;
+                    if (cluster.Count == 1 && addedClusters.Contains(cluster[0]))
+                        continue;
+
                     // O(1) ICW check via pre-built index + HashSet for O(1) membership
                     int count = 0;
                     if (_icwByIcwId.TryGetValue(singleton, out var singletonMatchIds))
@@ -296,8 +306,7 @@ namespace DNAParse.GarravikClustering
                     }
 
                     // The threshold scales with the target cluster's current size, which grows as
-                    // singletons join; a singleton can match its own one-member cluster only if it
-                    // lists itself as a partner.
+                    // singletons join; a singleton never joins its own one-member cluster.
                     if (count >= cluster.Count * weight)
                     {
                         addedClusters.Add(singleton);
