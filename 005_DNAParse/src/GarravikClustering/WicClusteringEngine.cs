@@ -302,11 +302,18 @@ namespace DNAParse.GarravikClustering
 
             foreach (string id in unclusteredIds.Where(x => !addedClusters.Contains(x)))
             {
+                // A singleton whose own list has taken another match stays as that cluster.
+                if (clusterMappings[id].Count > 1)
+                    continue;
                 // The first cluster in list order that passes wins. Clusters grow as singletons
                 // join, so later ids face a larger size, and a singleton can also join another
                 // singleton's list.
                 foreach (List<string> cluster in clusterList)
                 {
+                    // The list of a singleton that has already merged is removed below.
+                    if (cluster.Count == 1 && addedClusters.Contains(cluster[0]))
+                        continue;
+
                     int shlIcw = 0;
                     if (_icwByIcwId.TryGetValue(id, out HashSet<string> sharingMatches))
                     {
