@@ -229,9 +229,12 @@ namespace DNAParse.Gather
 
                             // Only the group insert runs under dbMutex. The tag and ICW writes in
                             // this method are not serialised by it.
-                            dbMutex.WaitOne();
-                            await _dbAdmin.AddGroupItem(dbItem);
-                            dbMutex.ReleaseMutex();
+                            await Task.Run(() =>
+                            {
+                                dbMutex.WaitOne();
+                                try { _dbAdmin.AddGroupItem(dbItem).GetAwaiter().GetResult(); }
+                                finally { dbMutex.ReleaseMutex(); }
+                            });
 
                             // If we have parsed a valid kit guid and match guid, queue the visits
                             // this match still needs (if the match is not already known).
