@@ -18,8 +18,8 @@ namespace DNAParse.Gather
 		/// </summary>
 		private async Task HandleAncestorCouple(dynamic data, string testGuid, string matchGuid)
 		{
-			// Any exception, from parsing or from any save, is swallowed, so a caller cannot tell
-			// whether zero, some or all couples were stored.
+			// Any exception, from parsing or from any save, is passed on to the caller, which cannot
+			// tell whether zero, some or all couples were stored.
 			try
 			{
 				//iterate through each ancestor
@@ -81,8 +81,10 @@ namespace DNAParse.Gather
 				//save each ancestor to the database
 				await Task.WhenAll(processes.Select(ancestorCouple => _dbAdmin.SaveAncestryAncestorCoupleAsync(ancestorCouple)));
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				AlnoTro.Logging.AppInsightsLogger.LogWarning(AlnoTro.Logging.AppInsightsLogger.ServiceArea.Ancestry, $"Ancestor couples for {testGuid}/{matchGuid} not saved: {ex.Message}", "HandleAncestorCouple");
+				throw;
 			}
 		}
 	}
