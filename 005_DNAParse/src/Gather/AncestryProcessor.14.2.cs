@@ -217,6 +217,7 @@ namespace DNAParse.Gather
                 $"Retrying {totalPending} pending probability updates", nameof(ProcessPendingProbability));
 
             int success = 0, failed = 0;
+            var requeue = new List<PendingProbabilityData>();
             while (_pendingProbability.TryDequeue(out var item))
             {
                 try
@@ -239,8 +240,12 @@ namespace DNAParse.Gather
                         
                         updateQuery += $" WHERE testGuid = '{item.TestGuid?.Replace("'", "''")}' AND matchGuid = '{item.MatchGuid?.Replace("'", "''")}'";
                         await _dbAdmin.ExecuteRawSQL(updateQuery);
+                        success++;
                     }
-                    success++;
+                    else
+                    {
+                        requeue.Add(item);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -250,6 +255,15 @@ namespace DNAParse.Gather
                         "Failed to process pending probability data",
                         new Dictionary<string, object> { ["TestGuid"] = item.TestGuid, ["MatchGuid"] = item.MatchGuid },
                         "ProcessPendingProbability");
+                }
+            }
+
+            foreach (var pending in requeue)
+            {
+                if (!_queuedProbabilityGuids.Contains(pending.MatchGuid))
+                {
+                    _queuedProbabilityGuids.Add(pending.MatchGuid);
+                    _pendingProbability.Enqueue(pending);
                 }
             }
 
