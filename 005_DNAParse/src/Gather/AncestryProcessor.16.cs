@@ -308,6 +308,7 @@ namespace DNAParse.Gather
                 "ProcessPendingProbability");
 
             int success = 0, failed = 0;
+            var requeue = new List<PendingProbabilityData>();
             // The loop runs until the queue is empty, so items enqueued during the drain are
             // processed too. The total can then exceed the logged pendingCount.
             while (_pendingProbability.TryDequeue(out var item))
@@ -333,10 +334,13 @@ namespace DNAParse.Gather
                         // matches rows with an empty GUID instead of failing.
                         updateQuery += $" WHERE testGuid = '{item.TestGuid?.Replace("'", "''")}' AND matchGuid = '{item.MatchGuid?.Replace("'", "''")}'";
                         await _dbAdmin.ExecuteRawSQL(updateQuery);
+                        success++;
                     }
-                    // A zero-row result still counts as success here. The item is not re-queued,
-                    // so its values are not applied in this pass or any later one.
-                    success++;
+                    else
+                    {
+                        // No row yet: the item is kept and queued again after this pass.
+                        requeue.Add(item);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -351,6 +355,15 @@ namespace DNAParse.Gather
                             { "MatchGuid", item.MatchGuid }
                         },
                         "ProcessPendingProbability");
+                }
+            }
+
+            foreach (var pending in requeue)
+            {
+                if (!_queuedProbabilityGuids.Contains(pending.MatchGuid))
+                {
+                    _queuedProbabilityGuids.Add(pending.MatchGuid);
+                    _pendingProbability.Enqueue(pending);
                 }
             }
 
