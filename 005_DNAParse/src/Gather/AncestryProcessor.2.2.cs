@@ -21,6 +21,9 @@ namespace DNAParse.Gather
 {
     public partial class AncestryProcessor : IBrowserProcessor
     {
+        private string _lastRetriedListUrl;
+        private int _listRetryCount;
+
         // Captures the kit GUID from a kit-bearing page URL. Kit switches are blocked while a gather is running.
         private async Task CaptureKitGuid(string url)
         {
@@ -233,10 +236,27 @@ namespace DNAParse.Gather
 
                 if (responseCode >= 500 && url.Contains("discoveryui-matches") && url.Contains("matchList"))
                 {
-                    _indexQueue.Add(url);
-                    Logging.AppInsightsLogger.LogInfo(Logging.AppInsightsLogger.ServiceArea.Gather,
-                        $"Re-queued match list URL after HTTP {responseCode}: {url}",
-                        "ProcessRequestCompleted.Requeue");
+                    if (_lastRetriedListUrl == url)
+                        _listRetryCount++;
+                    else
+                    {
+                        _lastRetriedListUrl = url;
+                        _listRetryCount = 1;
+                    }
+
+                    if (_listRetryCount <= 3)
+                    {
+                        _indexQueue.Add(url);
+                        Logging.AppInsightsLogger.LogInfo(Logging.AppInsightsLogger.ServiceArea.Gather,
+                            $"Re-queued match list URL after HTTP {responseCode}: {url}",
+                            "ProcessRequestCompleted.Requeue");
+                    }
+                    else
+                    {
+                        Logging.AppInsightsLogger.LogWarning(Logging.AppInsightsLogger.ServiceArea.Gather,
+                            $"Match list URL still failing with HTTP {responseCode} after {_listRetryCount - 1} retries — giving up on it: {url}",
+                            "ProcessRequestCompleted.RequeueExhausted");
+                    }
                 }
                 else if (responseCode >= 500 && IsNewApiMatchListUrl(url) && _selectedKitGuid.HasValue)
                 {
