@@ -408,7 +408,7 @@ namespace DNAParse.Gather
                                 // an entry at 960 cM is dropped. The check runs only when both
                                 // values are above zero.
                                 var deltaCm = Math.Abs(storedCm - sharedCm);
-                                var tolerance = Math.Max(MaxExtraDelaySeconds, storedCm * 0.025m);
+                                var tolerance = Math.Max(30m, storedCm * 0.025m);
                                 if (deltaCm > tolerance)
                                 {
                                     AppInsightsLogger.LogWarning(AppInsightsLogger.ServiceArea.Ancestry, $"Skipping anchor-relative relationshipData for match {matchGuid}: entry cM {sharedCm} vs stored kit cM {storedCm} (Shared-Matches context)", $"{nameof(HandleRelationshipData)}.AnchorRelative");
