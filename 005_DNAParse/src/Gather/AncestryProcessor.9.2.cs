@@ -214,12 +214,17 @@ namespace DNAParse.Gather
                         }
                         catch { }
                         // The mutex is taken only around the group write, so group rows are
-                        // written one at a time, while tag and ICW writes above run unguarded. If
-                        // AddGroupItem throws, ReleaseMutex is skipped and the mutex stays held by
-                        // this thread.
+                        // written one at a time, while tag and ICW writes above run unguarded. The
+                        // mutex is released even if AddGroupItem throws.
                         dbMutex.WaitOne();
-                        await _dbAdmin.AddGroupItem(dbItem);
-                        dbMutex.ReleaseMutex();
+                        try
+                        {
+                            await _dbAdmin.AddGroupItem(dbItem);
+                        }
+                        finally
+                        {
+                            dbMutex.ReleaseMutex();
+                        }
 
                         // The kit id and match id go into the _matches key and into the visit
                         // URLs. If the kit id from the URL is not a GUID, nothing is queued for
