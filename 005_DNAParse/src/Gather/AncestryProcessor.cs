@@ -26,6 +26,7 @@ namespace DNAParse.Gather
         private bool _isRunning;
         private int _stopping;
         private int _inFlightRequests;
+        private int _timerTickBusy;
         private VisitItem _pendingPagination;
         private VisitItem _currentVisit;
         private bool _visitComplete;
@@ -615,10 +616,28 @@ namespace DNAParse.Gather
             // Drive the state machine once a second on the creating thread's context.
             Observable.Interval(TimeSpan.FromSeconds(1))
                 .ObserveOn(scheduler)
-                .Do(async _ => await _stateMachine.FireAsync(Trigger.Timer))
-                .Subscribe();
+                .Subscribe(tick => _ = FireTimerTickAsync());
 
             SetupStateMachine();
+        }
+
+        private async Task FireTimerTickAsync()
+        {
+            // A tick that arrives while the previous one is still running is skipped.
+            if (Interlocked.Exchange(ref _timerTickBusy, 1) == 1) return;
+            try
+            {
+                await _stateMachine.FireAsync(Trigger.Timer);
+            }
+            catch (Exception ex)
+            {
+                AppInsightsLogger.LogWarning(AppInsightsLogger.ServiceArea.Browser,
+                    "Timer state transition failed: " + ex, "TimerTick");
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _timerTickBusy, 0);
+            }
         }
 
         public IcwSetting ICWSetting { get; set; }
