@@ -110,7 +110,7 @@ namespace DNAParse.Gather
                     chromo.p2 = p2;
                     int.TryParse((string)(d.numberOfSnps ?? "0"), out int snps);
                     chromo.snpsI = snps;
-                    decimal.TryParse((string)(d.centimorgans ?? "0"), out decimal cm);
+                    decimal.TryParse((string)(d.centimorgans ?? "0"), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal cm);
                     chromo.cmfloat = cm;
                     chromo.created_date = createdDate;
 
