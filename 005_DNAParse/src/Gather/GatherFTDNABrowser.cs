@@ -210,15 +210,17 @@ public partial class GatherFTDNABrowser : GatherBase
             token.ThrowIfCancellationRequested();
 
             string json = await FetchMatchPage(offset, PAGE_SIZE, eKitMatch1);
-            // An empty or null reply ends paging for this match; pairs from earlier pages stay
-            // saved.
-            if (string.IsNullOrEmpty(json)) break;
+            // An empty or null reply means the fetch failed, so it throws; pairs from earlier pages
+            // stay saved.
+            if (string.IsNullOrEmpty(json))
+                throw new InvalidOperationException($"Match page fetch failed for {eKitMatch1} (offset={offset})");
 
             dynamic resp = JsonConvert.DeserializeObject(json)!;
             if (resp == null) break;
+            if (resp is Newtonsoft.Json.Linq.JObject errObj && errObj["error"] != null)
+                throw new InvalidOperationException($"Match page fetch failed for {eKitMatch1} (offset={offset}): {errObj["error"]}");
 
-            // A response without totalCount, such as the error object the script returns, ends the
-            // paging rather than throwing.
+            // A response without totalCount ends the paging rather than throwing.
             try { totalCount = (int)(resp.totalCount ?? 0); } catch { break; }
             dynamic? items = null;
             try { items = resp.matches; } catch { break; }
