@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
@@ -35,6 +36,7 @@ namespace DNAParse.Gather
         /// removal happens on completion.
         /// </summary>
         private readonly Dictionary<string, StringBuilder> _ajaxRequests = new();
+        private readonly Dictionary<string, Decoder> _ajaxDecoders = new();
         private readonly object _ajaxLock = new();
 
         private DBManager _dbAdmin = new DBManager();
@@ -172,12 +174,14 @@ namespace DNAParse.Gather
                     byte[]? data = args.Data;
                     if (data == null) return Task.CompletedTask;
 
-                    string body = System.Text.Encoding.UTF8.GetString(data);
-                    AppInsightsLogger.LogInfo(AppInsightsLogger.ServiceArea.Gedmatch, 
-                        $"AJAX response captured: {url} ({body.Length} chars)", "GedMatchProcessor.OnResponseBytesReceived");
-
+                    string body;
                     lock (_ajaxLock)
                     {
+                        if (!_ajaxDecoders.TryGetValue(url, out var decoder))
+                            _ajaxDecoders[url] = decoder = Encoding.UTF8.GetDecoder();
+                        var chars = new char[decoder.GetCharCount(data, 0, data.Length, false)];
+                        decoder.GetChars(data, 0, data.Length, chars, 0, false);
+                        body = new string(chars);
                         // Response bodies can arrive as several chunks for one URL, so each chunk
                         // is appended to the buffer for that exact URL. The buffer is only parsed
                         // once OnRequestCompleted sees the request finish. Two requests whose URLs
@@ -187,6 +191,8 @@ namespace DNAParse.Gather
                         else
                             _ajaxRequests[url] = new StringBuilder(body);
                     }
+                    AppInsightsLogger.LogInfo(AppInsightsLogger.ServiceArea.Gedmatch, 
+                        $"AJAX response captured: {url} ({body.Length} chars)", "GedMatchProcessor.OnResponseBytesReceived");
                 }
 
                 // Live progress for server-side processing during triangulation / segment searches.
@@ -235,6 +241,7 @@ namespace DNAParse.Gather
                 // Remove both claims and clears the buffer, so each captured body is processed at
                 // most once. Completions for URLs that were never captured return here without
                 // doing anything.
+                _ajaxDecoders.Remove(url);
                 if (!_ajaxRequests.Remove(url, out sb)) return;
             }
 
@@ -482,7 +489,7 @@ namespace DNAParse.Gather
                     // Unlike the other fields, shared_cm is parsed strictly. If it is missing or
                     // not numeric, the exception leaves the loop through the outer catch. Matches
                     // already saved stay saved, and no later stage is requested.
-                    decimal shared = decimal.Parse(m["shared_cm"]!.ToString());
+                    decimal shared = decimal.Parse((string?)m["shared_cm"], NumberStyles.Number, CultureInfo.InvariantCulture);
                     // Both bounds are inclusive. With MinCM 0 and MaxCM 99999, a 7.0 cM match is
                     // kept, and a match exactly at MinCM or MaxCM is also kept.
                     if (shared < MinCM) continue;
@@ -510,10 +517,10 @@ namespace DNAParse.Gather
                         kita = _kitNumber,
                         kitb = m["kit_num"]?.ToString(),
                         shared = shared,
-                        largest = decimal.TryParse(m["largest"]?.ToString(), out decimal l) ? l : 0,
-                        x_largest = decimal.TryParse(m["x_largest"]?.ToString(), out decimal xl) ? xl : 0,
-                        x_shared = decimal.TryParse(m["x_shared_cm"]?.ToString(), out decimal xs) ? xs : 0,
-                        gen = decimal.TryParse(m["gen"]?.ToString(), out decimal g) ? g : 0,
+                        largest = decimal.TryParse((string?)m["largest"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal l) ? l : 0,
+                        x_largest = decimal.TryParse((string?)m["x_largest"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal xl) ? xl : 0,
+                        x_shared = decimal.TryParse((string?)m["x_shared_cm"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal xs) ? xs : 0,
+                        gen = decimal.TryParse((string?)m["gen"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal g) ? g : 0,
                         matchdate = DateTime.Now
                     };
                     await _dbAdmin.AddGM_Match(match);
@@ -541,6 +548,9 @@ namespace DNAParse.Gather
                 if (RunTree && wikiTreeIdsToFetch.Count > 0 && _isRunning)
                     await GatherWikiTrees(wikiTreeIdsToFetch);
 
+                // A stop during match processing ends the run here without chaining further.
+                if (!_isRunning) return;
+
                 // Chain to next part: Chromo → ICW / Triag
                 if (RunChromo)
                 {
@@ -564,11 +574,11 @@ namespace DNAParse.Gather
                 }
                 else
                 {
-                    // With no further stage selected, the run ends here. FinishGather is not
-                    // called on this path, so GatherCompleted is not raised and the kit summary is
-                    // not refreshed.
+                    // With no further stage selected, the run ends here. Like FinishGather, it
+                    // refreshes the kit summary and then raises GatherCompleted.
                     _isRunning = false;
                     FireStatus($"Gather complete. {_matchCount} matches saved.");
+                    _ = RefreshSummaryAndNotify();
                 }
             }
             catch (Exception ex)
@@ -622,7 +632,7 @@ namespace DNAParse.Gather
                     int chromo = int.TryParse(cm["chr"]?.ToString(), out int cr) ? cr : 0;
                     int p1 = int.TryParse(cm["startPos"]?.ToString(), out int sp) ? sp : 0;
                     int p2 = int.TryParse(cm["endPos"]?.ToString(), out int ep) ? ep : 0;
-                    decimal cm2 = decimal.TryParse(cm["cm"]?.ToString(), out decimal c) ? c : 0;
+                    decimal cm2 = decimal.TryParse((string?)cm["cm"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal c) ? c : 0;
                     int snps = int.TryParse(cm["snps"]?.ToString(), out int sn) ? sn : 0;
 
                     // Each segment is stored twice, once from each kit's side, so it can be
@@ -686,10 +696,11 @@ namespace DNAParse.Gather
 
         /// <summary>
         /// This is the hand-off after the segment stage, whatever its outcome. It ends the run here
-        /// when neither ICW nor triangulation was requested.
+        /// when neither ICW nor triangulation was requested, and does nothing after a stop.
         /// </summary>
         private void ChainAfterSegments()
         {
+            if (!_isRunning) return;
             if (RunICW || RunTriag)
             {
                 FireStatus("Navigating to triangulation page...");
@@ -702,10 +713,11 @@ namespace DNAParse.Gather
             }
             else
             {
-                // Like the no-further-stage path in ProcessMatchJson, this ends without
-                // FinishGather, so GatherCompleted is not raised.
+                // Like the no-further-stage path in ProcessMatchJson, this ends as FinishGather
+                // does: the kit summary is refreshed and then GatherCompleted is raised.
                 _isRunning = false;
                 FireStatus($"Gather complete. {_matchCount} matches, {_segmentCount} segments saved.");
+                _ = RefreshSummaryAndNotify();
             }
         }
 
@@ -789,8 +801,8 @@ namespace DNAParse.Gather
 
                     string name  = node["name"]?.ToString()?.Trim() ?? string.Empty;
                     string? email = node["email"]?.ToString();
-                    decimal cM   = decimal.TryParse(node["cM"]?.ToString(), out decimal cmVal) ? cmVal : 0m;
-                    decimal largestSeg = decimal.TryParse(node["largestSegment"]?.ToString(), out decimal lseg) ? lseg : 0m;
+                    decimal cM   = decimal.TryParse((string?)node["cM"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal cmVal) ? cmVal : 0m;
+                    decimal largestSeg = decimal.TryParse((string?)node["largestSegment"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal lseg) ? lseg : 0m;
 
                     // Kit rows are deduplicated within this JSON. If a node has no name, the kit
                     // is named by its email.
@@ -834,7 +846,7 @@ namespace DNAParse.Gather
                                 int chromo = (int?)seg["chromosome"] ?? 0;
                                 int p1     = (int?)seg["start"]      ?? 0;
                                 int p2     = (int?)seg["end"]        ?? 0;
-                                decimal segCm = decimal.TryParse(seg["seg_cm"]?.ToString(), out decimal sc) ? sc : 0m;
+                                decimal segCm = decimal.TryParse((string?)seg["seg_cm"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal sc) ? sc : 0m;
                                 int snps   = (int?)seg["num_snps"]   ?? 0;
 
                                 segmentBatch.Add(new GM_Segment
@@ -935,7 +947,7 @@ namespace DNAParse.Gather
                 {
                     // Strip HTML tags from first name (GEDmatch sometimes includes <br> etc.)
                     string firstName = Regex.Replace(rec["tp_firstName"]?.ToString() ?? string.Empty, "<.*?>", "").Trim();
-                    decimal matchCM = decimal.TryParse(rec["match_cM"]?.ToString(), out decimal cm) ? cm : 0m;
+                    decimal matchCM = decimal.TryParse((string?)rec["match_cM"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal cm) ? cm : 0m;
 
                     batch.Add(new GM_CommonAncestor
                     {
@@ -1011,7 +1023,7 @@ namespace DNAParse.Gather
                         // and '<' in the raw HTML. For example, "<b>42.5</b>" gives 42.5. If
                         // nothing matches, or the text does not parse, the value stays 0.
                         var cmM = Regex.Match(matchRaw, ">([\\d.]+)<");
-                        if (cmM.Success) decimal.TryParse(cmM.Groups[1].Value, out matchCM);
+                        if (cmM.Success) decimal.TryParse(cmM.Groups[1].Value, NumberStyles.Number, CultureInfo.InvariantCulture, out matchCM);
 
                         // strip "(N cM)" suffix from the match name
                         int parenIdx = matchName.IndexOf(" cM)");
@@ -1085,15 +1097,15 @@ namespace DNAParse.Gather
                     // does not parse, the value is 0 and later fields are not tried.
                     float totalcM = 0;
                     if (m["total_cm"] != null)
-                        float.TryParse(m["total_cm"]?.ToString(), out totalcM);
+                        float.TryParse((string?)m["total_cm"], NumberStyles.Float, CultureInfo.InvariantCulture, out totalcM);
                     else if (m["totalCM"] != null)
-                        float.TryParse(m["totalCM"]?.ToString(), out totalcM);
+                        float.TryParse((string?)m["totalCM"], NumberStyles.Float, CultureInfo.InvariantCulture, out totalcM);
                     else if (m["shared_cm"] != null)
-                        float.TryParse(m["shared_cm"]?.ToString(), out totalcM);
+                        float.TryParse((string?)m["shared_cm"], NumberStyles.Float, CultureInfo.InvariantCulture, out totalcM);
                     else if (m["cM"] != null)
-                        float.TryParse(m["cM"]?.ToString(), out totalcM);
+                        float.TryParse((string?)m["cM"], NumberStyles.Float, CultureInfo.InvariantCulture, out totalcM);
                     else if (m["kit1"]?["shared_cm"] != null)
-                        float.TryParse(m["kit1"]?["shared_cm"]?.ToString(), out totalcM);
+                        float.TryParse((string?)m["kit1"]?["shared_cm"], NumberStyles.Float, CultureInfo.InvariantCulture, out totalcM);
 
                     icwList.Add(new GM_ICW
                     {
