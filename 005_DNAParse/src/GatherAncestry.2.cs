@@ -126,8 +126,14 @@ namespace DNAParse
                 // The pair is marked done only after every page has been stored; a failure on any
                 // page skips this, so the pair can be gathered again.
                 dbMutex.WaitOne();
-                await vq.UpdateAncestryICW(testGuid, matchGuid);
-                dbMutex.ReleaseMutex();
+                try
+                {
+                    await vq.UpdateAncestryICW(testGuid, matchGuid);
+                }
+                finally
+                {
+                    dbMutex.ReleaseMutex();
+                }
             }
             catch (OperationCanceledException)
             {
