@@ -70,10 +70,16 @@ namespace DNAParse
 
                     if (pedigree != null && pedigree.rootPerson != null)
                     {
-                        SavePerson(pedigree.rootPerson, 1, matchGuid);
+                        await SavePerson(pedigree.rootPerson, 1, matchGuid);
                         dbMutex.WaitOne();
-                        await vq.UpdateAncestryTree(matchGuid);
-                        dbMutex.ReleaseMutex();
+                        try
+                        {
+                            await vq.UpdateAncestryTree(matchGuid);
+                        }
+                        finally
+                        {
+                            dbMutex.ReleaseMutex();
+                        }
                     }
                 }
             }
