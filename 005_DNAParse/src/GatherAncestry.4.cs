@@ -125,9 +125,9 @@ namespace DNAParse
                     {
                         ps.fatherId = father.id;
                         // Ahnentafel numbering: a person at position af has the father at 2*af and
-                        // the mother at 2*af+1, e.g. af 3 gives 6 and 7. This call is not awaited,
-                        // so parent saves run alongside this one.
-                        SavePerson(father, 2 * af, matchGuid);
+                        // the mother at 2*af+1, e.g. af 3 gives 6 and 7. Parent saves finish before
+                        // this one is written.
+                        await SavePerson(father, 2 * af, matchGuid);
                     }
                 }
                 catch { }
@@ -140,7 +140,7 @@ namespace DNAParse
                         ps.motherId = mother.id;
 
                         // The mother takes the odd slot, one above the father's even slot.
-                        SavePerson(mother, (2 * af) + 1, matchGuid);
+                        await SavePerson(mother, (2 * af) + 1, matchGuid);
                     }
                 }
                 catch { }
@@ -153,8 +153,14 @@ namespace DNAParse
                 ps.created_date = System.DateTime.Now.ToString("MM/dd/yyyy");
                 // The mutex serialises database writes from the concurrent recursive saves.
                 dbMutex.WaitOne();
-                await vq.AddMatchTreeItem(ps);
-                dbMutex.ReleaseMutex();
+                try
+                {
+                    await vq.AddMatchTreeItem(ps);
+                }
+                finally
+                {
+                    dbMutex.ReleaseMutex();
+                }
             }
         }
     }
