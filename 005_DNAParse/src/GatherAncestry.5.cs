@@ -97,9 +97,9 @@ namespace DNAParse
                             break;
                     }
                     while (cntTry-- > 0);
-                    // cntTry is still 1 only when the first attempt broke out of the loop. Any
-                    // other exit leaves it at 0 or below, which sets relic to null.
-                    if(cntTry <= 0)
+                    // response is still set only when an attempt broke out of the loop with a
+                    // value. Any other exit leaves it null, which sets relic to null.
+                    if(response == null)
                         relic = null;
                     if (relic != null)
                         try { File.Delete(Path.Combine(ExportDir, "XPID.txt")); } catch { }
@@ -133,10 +133,10 @@ namespace DNAParse
                     }
                 }
             }
-            catch{}
-            // Exceptions caught by the outer empty catch also reach this line, so true does not
-            // prove every match was tagged. Cancellation, however, is rethrown by the inner
-            // handlers.
+            catch (OperationCanceledException) { throw; }
+            catch { return false; }
+            // Only a run that tagged every match reaches this line. Cancellation is rethrown and
+            // other errors return false.
             return true;
         }
 
@@ -224,9 +224,9 @@ namespace DNAParse
                 // minCm of 0 or less and maxCm of 99999 or more mean there is no bound on that
                 // side.
                 if (minCm > 0)
-                    sql = $"{sql} and sharedCentimorgans >= {minCm}";
+                    sql = $"{sql} and sharedCentimorgans >= {minCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 if (maxCm < 99999)
-                    sql = $"{sql} and sharedCentimorgans <= {maxCm}";
+                    sql = $"{sql} and sharedCentimorgans <= {maxCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 // Strongest matches come first, and confidence breaks ties between equal shared
                 // centimorgans.
                 sql = $"{sql} order by sharedCentimorgans desc, confidence desc";
@@ -265,9 +265,9 @@ namespace DNAParse
                          $"	                       left join Ancestry_MatchProfile mp on mp.matchGuid = mgm.matchguid\r\n" +
                          $"	                       where mgm.testguid = \"{guid}\" ";
                 if (minCm > 0)
-                    sql = $"{sql} and mgm.sharedCentimorgans >= {minCm}";
+                    sql = $"{sql} and mgm.sharedCentimorgans >= {minCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 if (maxCm < 99999)
-                    sql = $"{sql} and mgm.sharedCentimorgans <= {maxCm}";
+                    sql = $"{sql} and mgm.sharedCentimorgans <= {maxCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
 
                 // The second branch adds pairs stored only in the opposite direction, with matchid
                 // and icwid swapped. This way each pair shows up from both sides. The left join on
@@ -284,9 +284,9 @@ namespace DNAParse
                     $"                                left join Ancestry_MatchProfile mp2 on mp2.matchGuid = mgm2.matchguid\r\n" +
                     $"                            where a3.matchid is null and mgm2.testguid = \"{guid}\"";
                 if (minCm > 0)
-                    sql = $"{sql} and mgm2.sharedCentimorgans >= {minCm}";
+                    sql = $"{sql} and mgm2.sharedCentimorgans >= {minCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 if (maxCm < 99999)
-                    sql = $"{sql} and mgm2.sharedCentimorgans <= {maxCm}";
+                    sql = $"{sql} and mgm2.sharedCentimorgans <= {maxCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 // The centimorgan range is applied separately to each branch, because each one
                 // filters a different table alias.
                 sql = $"{sql}) mgm\r\n" +
@@ -295,9 +295,9 @@ namespace DNAParse
                 // therefore leave rows out of the profile join rather than out of the result.
                 sql = $"{sql} LEFT join Ancestry_MatchProfile mp_icw on mp_icw.matchGuid = mgi.matchguid";
                 if (minCm > 0)
-                    sql = $"{sql} and mgi.sharedCentimorgans >= {minCm}";
+                    sql = $"{sql} and mgi.sharedCentimorgans >= {minCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 if (maxCm < 99999)
-                    sql = $"{sql} and mgi.sharedCentimorgans <= {maxCm}";
+                    sql = $"{sql} and mgi.sharedCentimorgans <= {maxCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 sql = $"{sql} order by mgm.sharedCentimorgans desc, mgi.sharedCentimorgans";
                 #endregion
                 string iFile = Path.Combine(ExportDir, $"{FileUtils.CleanFileName(fileName)}_Ancestry_ICW.csv");
@@ -331,9 +331,9 @@ namespace DNAParse
                 #endregion
                 sql = $"{sql} where mg.testguid = \"{guid}\" ";
                 if (minCm > 0)
-                    sql = $"{sql} and mg.sharedCentimorgans >= {minCm}";
+                    sql = $"{sql} and mg.sharedCentimorgans >= {minCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 if (maxCm < 99999)
-                    sql = $"{sql} and mg.sharedCentimorgans <= {maxCm}";
+                    sql = $"{sql} and mg.sharedCentimorgans <= {maxCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 string tFile = Path.Combine(ExportDir, $"{FileUtils.CleanFileName(fileName)}_Ancestry_trees.csv");
                 await vq.ExportToCSVfile<AncestryTree>(tFile, sql, token);
             }
