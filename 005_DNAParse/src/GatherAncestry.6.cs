@@ -51,7 +51,7 @@ namespace DNAParse
 
                 // Exits quietly when the counts response reports access denied; in that case
                 // neither GatherMatchesStart's paired end call nor any page request runs.
-                if (response.Contains("403") || response.Equals("401"))
+                if (response.Equals("403") || response.Equals("401"))
                 {
                     return;
                 }
@@ -406,15 +406,21 @@ namespace DNAParse
 
                                 // Save Record
                                 dbMutex.WaitOne();
-                                // Saves under dbMutex; if AddGroupItem throws, the mutex is not
-                                // released before the catch moves on to the next match.
-                                await vq.AddGroupItem(mG);
-                                dbMutex.ReleaseMutex();
+                                // Saves under dbMutex; the mutex is released even if AddGroupItem
+                                // throws, before the catch moves on to the next match.
+                                try
+                                {
+                                    await vq.AddGroupItem(mG);
+                                }
+                                finally
+                                {
+                                    dbMutex.ReleaseMutex();
+                                }
 
                                 // Not awaited; runs per saved match with the match's guid.
                                 GatherAdditional(guid, r.testGuid.ToString());
                             }
-                            catch (OperationCanceledException) { return; }
+                            catch (OperationCanceledException) { throw; }
                             catch (Exception exN) { continue; }
                             catch { continue; }
                         }
