@@ -160,7 +160,7 @@ namespace DNAParse
                 {
 
                     // The password is trimmed but the username is not.
-                    string loginHtml = AncestryResource.LoginJSON.Replace("LOGINUSER", username).Replace("LOGINPASS", password.Trim());
+                    string loginHtml = AncestryResource.LoginJSON.Replace("LOGINUSER", JsonConvert.ToString(username)[1..^1]).Replace("LOGINPASS", JsonConvert.ToString(password.Trim())[1..^1]);
 
                     JObject? jLogin = null;
 
@@ -501,13 +501,22 @@ namespace DNAParse
 
                 // Serialises database updates through dbMutex, so the update runs only while the
                 // mutex is held.
-                dbMutex.WaitOne();
-                await this.vq.UpdateGroupItem(testGuid,
-                    matchGuid,
-                    valSharedCM,
-                    valPreviousSegment,
-                    null);
-                dbMutex.ReleaseMutex();
+                await Task.Run(() =>
+                {
+                    dbMutex.WaitOne();
+                    try
+                    {
+                        this.vq.UpdateGroupItem(testGuid,
+                            matchGuid,
+                            valSharedCM,
+                            valPreviousSegment,
+                            null).GetAwaiter().GetResult();
+                    }
+                    finally
+                    {
+                        dbMutex.ReleaseMutex();
+                    }
+                });
 
             }
             catch (OperationCanceledException) { throw; }
