@@ -479,6 +479,7 @@ namespace DNAParse
             }
             catch (Exception ex)
             {
+                (ex as WebException)?.Response?.Close();
                 // The status is read from the exception message text, so callers receive the code
                 // as a string such as "401" rather than a body. Later checks overwrite earlier
                 // ones, and unmatched errors return null.
