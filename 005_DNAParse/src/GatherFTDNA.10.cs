@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -87,7 +88,7 @@ namespace DNAParse {
                 }
                 catch (OperationCanceledException) { throw; }
                 catch {
-                  json = null;
+                  if (json == null || !json.Contains("Family Tree DNA - Sign In")) json = null;
                 }
 
                 // Detect if we got redirected to login page (session expired)
@@ -192,8 +193,8 @@ namespace DNAParse {
 
               // dcmPrev also feeds the progress text for the next match. A failed parse sets it to
               // 0 and the match is skipped without stopping.
-              bool parsedTotal = Decimal.TryParse(totalCM, out dcmPrev);
-              Decimal.TryParse(longestCentimorgans, out longestCentimorgansf);
+              bool parsedTotal = Decimal.TryParse(totalCM, NumberStyles.Number, CultureInfo.InvariantCulture, out dcmPrev);
+              Decimal.TryParse(longestCentimorgans, NumberStyles.Number, CultureInfo.InvariantCulture, out longestCentimorgansf);
               // Matches above maxcM are skipped but paging continues. The first match below mincM
               // sets bStop, which ends this page and the outer paging loop.
               if (parsedTotal && dcmPrev <= maxcM) {
