@@ -100,8 +100,13 @@ namespace DNAParse
                         }
                     } while (json == null & retryCnt++ < 20);
 
-                    // If every retry failed, json is still null here and the outer loop asks for
-                    // the same offset again.
+                    if (json == null && totpage == 0)
+                    {
+                        throw new Exception("ICW request failed on every attempt for the first page.");
+                    }
+
+                    // If every retry failed on a later page, json is still null here and the
+                    // outer loop asks for the same offset again.
                     if (json != null)
                     {
                         // Check if this is an HTML response (302 redirect or login page)
