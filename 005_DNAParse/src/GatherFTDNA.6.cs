@@ -116,9 +116,9 @@ namespace DNAParse
 
                 } while (tree == null && cntTry++ < 3);
 
-                // After three failed attempts cntTry ends at 4. A tree that parses on the third
-                // try leaves cntTry at 3, so it also throws; the catch at the end swallows it.
-                if (cntTry >= 3)
+                // After three failed attempts cntTry ends at 4 and tree is still null. A tree that
+                // parses on any try, the third included, is kept.
+                if (tree == null)
                 {
                     throw new Exception("Could not parse tree.");
                 }
@@ -269,8 +269,12 @@ namespace DNAParse
                     {
                         token.ThrowIfCancellationRequested();
 
-                        // A child missing from dil throws here, and the outer catch abandons the
-                        // rest of this tree, including the save below.
+                        // A child missing from dil is skipped so the rest of this tree, including
+                        // the save below, still runs.
+                        if (!dil.ContainsKey((string)item.individualId))
+                        {
+                            continue;
+                        }
                         var d = dil[(string)item.individualId];
                         if (!string.IsNullOrWhiteSpace(fatherid))
                         {
