@@ -392,6 +392,7 @@ namespace DNAParse;
                 catch (OperationCanceledException) { throw; }
                 catch (WebException e)
                 {
+                    e.Response?.Close();
                     // The status is read from the exception message text. These codes return the
                     // code as a string in place of the body.
                     if (e.Message.Contains("302"))
