@@ -78,7 +78,7 @@ namespace DNAParse
             if (string.IsNullOrEmpty(body)) return "(empty)";
             // Strip anything that looks like a password value in JSON
             string safe = System.Text.RegularExpressions.Regex.Replace(body,
-                "\"password\"\\s*:\\s*\"[^\"]*\"", "\"password\":\"***\"",
+                "\"password\"\\s*:\\s*\"(?:[^\"\\\\]|\\\\.)*\"", "\"password\":\"***\"",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             safe = System.Text.RegularExpressions.Regex.Replace(safe,
                 "\"verificationCode\"\\s*:\\s*\"[^\"]*\"", "\"verificationCode\":\"***\"",
