@@ -878,9 +878,9 @@ namespace DNAParse
                 // Export matches to CSV
                 var sql = $"SELECT * FROM Genomelink_Matches WHERE ownerUserId={ownerUserId}";
                 // A minCM of 0 or less applies no lower bound.
-                if (minCM > 0) sql += $" AND sharedCM >= {minCM}";
+                if (minCM > 0) sql += $" AND sharedCM >= {minCM.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 // A maxCM of 0 or less, or 99999 and above, applies no upper bound.
-                if (maxCM > 0 && maxCM < 99999) sql += $" AND sharedCM <= {maxCM}";
+                if (maxCM > 0 && maxCM < 99999) sql += $" AND sharedCM <= {maxCM.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 sql += " ORDER BY sharedCM DESC";
 
                 var matches = await dbAdmin.QueryAsync<Genomelink_Matches>(sql);
@@ -892,9 +892,9 @@ namespace DNAParse
                     await sw.WriteLineAsync("Name,Provider,Relationship,SharedCM,SharedPercentage,SharedMatches,BirthPlace,BirthYear,ProfileId");
                     foreach (var m in matches)
                     {
-                        // Only the name and birth place are wrapped in quotes. The other fields
-                        // are written as they are.
-                        await sw.WriteLineAsync($"\"{m.Name}\",{m.provider},{m.parentship},{m.sharedCM},{m.percentage},{m.sharedMatchesCount},\"{m.birthPlace}\",{m.birthYear},{m.publicProfileId}");
+                        // Only the name and birth place are wrapped in quotes, their quotes doubled. The
+                        // other fields are written as they are, SharedCM in invariant culture.
+                        await sw.WriteLineAsync($"\"{m.Name?.Replace("\"", "\"\"")}\",{m.provider},{m.parentship},{m.sharedCM?.ToString(System.Globalization.CultureInfo.InvariantCulture)},{m.percentage},{m.sharedMatchesCount},\"{m.birthPlace?.Replace("\"", "\"\"")}\",{m.birthYear},{m.publicProfileId}");
                     }
                 }
 
