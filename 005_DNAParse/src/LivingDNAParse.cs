@@ -72,6 +72,12 @@ namespace DNAParse
         /// </summary>
         private static string EscapeSql(string value) => value?.Replace("'", "''");
 
+        /// <summary>
+        /// Quotes a CSV value, doubling its quotes, when it contains a comma, quote or line break.
+        /// </summary>
+        private static string CsvField(string value) =>
+            value != null && value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
+
         SemaphoreSlim _initLock = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Runs database setup once per instance. The flag is checked again under the lock, so
@@ -695,8 +701,8 @@ namespace DNAParse
                         // Gender 1 is Male and 2 is Female. Any other value, including null, is
                         // written as blank.
                         string gender = m.gender == 1 ? "Male" : m.gender == 2 ? "Female" : "";
-                        // Only the Name column is quoted.
-                        await sw.WriteLineAsync($"\"{m.Name}\",{gender},{m.dateOfBirth},{m.countryOfBirth},{m.predictedRelationship},{m.degree},{m.dnaShared},{m.dnaSharedPercentage},{m.segmentCount},{m.sharedSegment},{m.sharedMatchesCount},{m.activityLevel},{m.yHaplogroup},{m.mtHaplogroup},{m.matchBarcode}");
+                        // Name is always quoted, other text columns when needed; decimals use invariant culture.
+                        await sw.WriteLineAsync($"\"{m.Name?.Replace("\"", "\"\"")}\",{gender},{CsvField(m.dateOfBirth)},{CsvField(m.countryOfBirth)},{CsvField(m.predictedRelationship)},{CsvField(m.degree)},{m.dnaShared?.ToString(CultureInfo.InvariantCulture)},{CsvField(m.dnaSharedPercentage)},{m.segmentCount},{m.sharedSegment?.ToString(CultureInfo.InvariantCulture)},{m.sharedMatchesCount},{CsvField(m.activityLevel)},{CsvField(m.yHaplogroup)},{CsvField(m.mtHaplogroup)},{CsvField(m.matchBarcode)}");
                     }
                 }
 
