@@ -21,8 +21,8 @@ public class OverlapWeightedEuclideanDistanceSquared : IDistanceMetric {
         foreach (var kvp in source) {
             double v1 = kvp.Value >= 1.0 ? kvp.Value : 0.0;
             if (target.TryGetValue(kvp.Key, out double val2)) {
-                overlapSum += Math.Min(v1, val2);
-                double diff = kvp.Value - (val2 >= 1.0 ? val2 : 0.0);
+                overlapSum += Math.Min(v1, val2 >= 1.0 ? val2 : 0.0);
+                double diff = v1 - (val2 >= 1.0 ? val2 : 0.0);
                 sumSquared += diff * diff;
             } else {
                 if (kvp.Value >= 1.0) {
