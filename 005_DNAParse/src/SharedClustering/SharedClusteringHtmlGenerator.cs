@@ -1369,8 +1369,9 @@ a.badge:hover { opacity: 0.8; }
 
             var hdrRows = allRows.filter(function(r) { return r.classList.contains('cl-cluster-hdr'); });
             while (tbody.firstChild) tbody.removeChild(tbody.firstChild);
-            if (colIdx === 1 && isNum) {
+            if (dataCol === '1' && isNum) {
                 for (var gi = 0; gi < hdrRows.length; gi++) {
+                    hdrRows[gi].style.display = '';
                     tbody.appendChild(hdrRows[gi]);
                     var cn = hdrRows[gi].getAttribute('data-cluster');
                     for (var di = 0; di < dataRows.length; di++) {
