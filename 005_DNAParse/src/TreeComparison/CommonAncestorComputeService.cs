@@ -27,6 +27,8 @@ namespace DNAParse.TreeComparison
         private int _matchesTotal;
         private string _status = string.Empty;
         private CancellationTokenSource? _cts;
+        private Task? _runTask;
+        private bool _wikiTreeStopped;
         /// <summary>
         /// Sentinel member ID for the user in batch cluster requests. Pairs that do not involve it
         /// are ignored.
@@ -316,6 +318,7 @@ namespace DNAParse.TreeComparison
             CancellationToken ct)
         {
             Status = "Computing via WikiTree...";
+            _wikiTreeStopped = false;
             // Cleared even when no match turns out to have a WikiTree ID, so earlier rows for the
             // kit are lost.
             await pDb.ClearComputedAncestorsForKit(kitGuid);
@@ -328,6 +331,7 @@ namespace DNAParse.TreeComparison
             if (matchesWithWt.Count == 0)
             {
                 Status = "No GEDMatch matches have WikiTree IDs.";
+                _wikiTreeStopped = true;
             }
             else if (WikiTreeProviderFactory.Batch is { } batchProvider)
             {
@@ -353,7 +357,10 @@ namespace DNAParse.TreeComparison
                 AncestorsFound = found
             });
 
-            Status = $"WikiTree complete. {found} common ancestor(s) found across {MatchesProcessed} matches.";
+            if (ct.IsCancellationRequested)
+                Status = $"WikiTree cancelled after {MatchesProcessed} matches. {found} common ancestor(s) found.";
+            else if (!_wikiTreeStopped)
+                Status = $"WikiTree complete. {found} common ancestor(s) found across {MatchesProcessed} matches.";
         }
 
         /// <summary>
@@ -509,6 +516,7 @@ namespace DNAParse.TreeComparison
                 catch (WikiTreeDailyCapException capEx)
                 {
                     Status = capEx.Message;
+                    _wikiTreeStopped = true;
                     break;
                 }
                 catch (Exception)
@@ -551,19 +559,38 @@ namespace DNAParse.TreeComparison
             // Any earlier run's token is cancelled before the new one replaces it, so Cancel
             // always targets the latest run.
             _cts?.Cancel();
-            _cts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
+            _cts = cts;
+            var previous = _runTask;
             // Runs on the thread pool so the database and comparison work stay off the caller's
             // thread.
-            return Task.Run(() =>
-                ComputeForKitAsync(kitGuid, company, matchLevel, dbFolder, dbName, _cts.Token));
+            _runTask = Task.Run(async () =>
+            {
+                await WaitForPreviousRunAsync(previous);
+                await ComputeForKitAsync(kitGuid, company, matchLevel, dbFolder, dbName, cts.Token);
+            });
+            return _runTask;
+        }
+
+        private static async Task WaitForPreviousRunAsync(Task? previous)
+        {
+            if (previous is null) return;
+            try { await previous; }
+            catch (Exception) { }
         }
 
         public Task StartAllPendingAsync(string dbFolder, string dbName)
         {
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
-            return Task.Run(() =>
-                ComputeAllPendingAsync(dbFolder, dbName, _cts.Token));
+            var cts = _cts;
+            var previous = _runTask;
+            _runTask = Task.Run(async () =>
+            {
+                await WaitForPreviousRunAsync(previous);
+                await ComputeAllPendingAsync(dbFolder, dbName, cts.Token);
+            });
+            return _runTask;
         }
 
         // ---- Private helpers ----
