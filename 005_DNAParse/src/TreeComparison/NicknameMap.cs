@@ -16,11 +16,13 @@ namespace DNAParse.TreeComparison
             // Null and empty input are returned unchanged.
             if (string.IsNullOrEmpty(upperGivenName)) return upperGivenName;
             // The lookup uses the dictionary's default ordinal comparer, so input must already be
-            // upper-cased; "Bob" is returned as-is. Only one lookup is made, and a canonical value
-            // that is itself a key is not followed. For example, STEVE yields STEVEN, while STEVEN
-            // yields STEPHEN. Likewise, JANIE yields JANE, and JANE yields JANET. A name absent
+            // upper-cased; "Bob" is returned as-is. A canonical value that is itself a key is
+            // followed until a name with no mapping is reached. For example, STEVE and STEVEN both
+            // yield STEPHEN. Likewise, JANIE and JANE both yield JANET. A name absent
             // from the map, such as ROBERT, is returned unchanged.
-            return _map.TryGetValue(upperGivenName, out var canonical) ? canonical : upperGivenName;
+            var name = upperGivenName;
+            while (_map.TryGetValue(name, out var canonical)) name = canonical;
+            return name;
         }
 
         /// <summary>
