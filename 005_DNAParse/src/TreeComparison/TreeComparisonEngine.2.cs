@@ -619,6 +619,12 @@ namespace DNAParse.TreeComparison
                 foreach (string mg in matchGuids)
                 {
                     long relid = ma[mg].RelId;
+                    // Trees without Ahnentafel numbers have no relid positions to check here.
+                    if (!hasAhnentafel[mg])
+                    {
+                        continue;
+                    }
+
                     // A person with relid 0 or 1 is never an MRCA, since the root is excluded from
                     // candidates and 0 means no Ahnentafel position.
                     if (relid <= 1)
