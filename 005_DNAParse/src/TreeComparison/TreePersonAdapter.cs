@@ -291,7 +291,7 @@ namespace DNAParse.TreeComparison
         }
 
         /// <summary>
-        /// True when a gedcom row's GIVN already contains the SURN as a prefix (ignoring
+        /// True when a gedcom row's GIVN already contains the SURN as a leading word (ignoring
         /// case). Those rows are FamilyTree DNA's "truncated Given Name duplicate" entries
         /// and would display the surname twice without this guard.
         /// </summary>
@@ -301,9 +301,9 @@ namespace DNAParse.TreeComparison
             string g = given.Trim();
             string s = surname.Trim();
             // Example: given "Smith John" with surname "Smith" is dropped. A given name equal to
-            // the surname also counts.
+            // the surname also counts; one that merely shares its leading letters does not.
             if (s.Length == 0 || g.Length < s.Length) return false;
-            return g.StartsWith(s, StringComparison.OrdinalIgnoreCase);
+            return g.StartsWith(s, StringComparison.OrdinalIgnoreCase) && (g.Length == s.Length || char.IsWhiteSpace(g[s.Length]));
         }
 
         private static string MapSex(string? sex)
