@@ -1081,6 +1081,14 @@ namespace DNAParse.TreeComparison
                 }
             }
 
+            if (!string.IsNullOrEmpty(alias.ReferencePersonId))
+            {
+                if (string.IsNullOrEmpty(canonical.ReferencePersonId))
+                    canonical.ReferencePersonId = alias.ReferencePersonId;
+                foreach (var refId in tree.NodesByReferencePersonId.Where(e => e.Value == alias).Select(e => e.Key).ToList())
+                    tree.NodesByReferencePersonId[refId] = canonical;
+            }
+
             // By this point every edge has been removed on both sides, so nothing reachable
             // through Parents or Children still points at the alias.
             tree.NodesByMergeKey.Remove(alias.MergeKey);
