@@ -184,7 +184,7 @@ namespace DNAParse.Wato
             double sum = resultsPerAnchor.Sum(r => Math.Exp(r.LogLik - max));
 
             var ranked = resultsPerAnchor
-                .Select(r => (r.Anchor, r.BestDepth, r.Used, r.ModalRel, Prob: 0.744 * (Math.Exp(r.LogLik - max) / sum)))
+                .Select(r => (r.Anchor, r.BestDepth, r.Used, r.ModalRel, Prob: Math.Exp(r.LogLik - max) / sum))
                 .OrderByDescending(x => x.Prob)
                 .Take(topK)
                 .Select((x, idx) => (
