@@ -47,6 +47,7 @@ public partial class LivingDNAGatherPage : UserControl
 
     // AJAX response collection
     private static readonly Dictionary<string, StringBuilder> AjaxRequests = new();
+    private static readonly Dictionary<string, Decoder> AjaxDecoders = new();
     private static readonly object _ajaxLock = new();
 
     public LivingDNAGatherPage()
@@ -587,10 +588,15 @@ public partial class LivingDNAGatherPage : UserControl
                     var data = e.Data;
                     if (data == null) return;
 
-                    var body = Encoding.UTF8.GetString(data);
 
                     lock (_ajaxLock)
                     {
+                        // A per-URL decoder joins a multi-byte character split across two chunks.
+                        if (!AjaxDecoders.TryGetValue(url, out var decoder))
+                            AjaxDecoders[url] = decoder = Encoding.UTF8.GetDecoder();
+                        var chars = new char[decoder.GetCharCount(data, 0, data.Length, false)];
+                        decoder.GetChars(data, 0, data.Length, chars, 0, false);
+                        var body = new string(chars);
                         // Bodies can arrive in several chunks per request, so chunks for the same
                         // URL are appended in arrival order until RequestCompleted hands the whole
                         // text on.
@@ -622,6 +628,7 @@ public partial class LivingDNAGatherPage : UserControl
         {
             // The buffered body is taken out under the lock, so a URL is parsed once per completed
             // request and a later request to the same URL starts a fresh buffer.
+            AjaxDecoders.Remove(url);
             if (!AjaxRequests.Remove(url, out sb))
                 return;
         }
