@@ -46,6 +46,7 @@ public partial class GenomelinkGatherPage : UserControl
     /// Access goes through _ajaxLock because network events come from browser threads.
     /// </summary>
     private static readonly Dictionary<string, StringBuilder> AjaxRequests = new();
+    private static readonly Dictionary<string, Decoder> AjaxDecoders = new();
     private static readonly object _ajaxLock = new();
 
     private static readonly string BROWSER_ID = "genomelink";
@@ -470,9 +471,14 @@ public partial class GenomelinkGatherPage : UserControl
                     var bytes = e.Data;
                     // A chunk with no data is skipped and does not break the buffer for that URL.
                     if (bytes is null) return;
-                    var body = Encoding.UTF8.GetString(bytes);
                     lock (_ajaxLock)
                     {
+                        // A per-URL decoder joins a multi-byte character split across two chunks.
+                        if (!AjaxDecoders.TryGetValue(url, out var decoder))
+                            AjaxDecoders[url] = decoder = Encoding.UTF8.GetDecoder();
+                        var chars = new char[decoder.GetCharCount(bytes, 0, bytes.Length, false)];
+                        decoder.GetChars(bytes, 0, bytes.Length, chars, 0, false);
+                        var body = new string(chars);
                         // A URL already present means a later chunk of the same response, so it is
                         // appended rather than replacing the first part.
                         if (AjaxRequests.TryGetValue(url, out var existing))
@@ -497,6 +503,7 @@ public partial class GenomelinkGatherPage : UserControl
             // completed request misses here and returns, so only match and shared-match responses
             // reach _gml.Process. Removing the entry keeps a later request to the same URL from
             // appending to stale text.
+            AjaxDecoders.Remove(url);
             if (!AjaxRequests.Remove(url, out eventData))
                 return;
         }
