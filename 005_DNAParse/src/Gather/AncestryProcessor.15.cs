@@ -18,7 +18,7 @@ namespace DNAParse.Gather
         #region ancestry couple
         private async Task HandleAncestorCouple(dynamic data, string testGuid, string matchGuid)
         {
-            // Any failure is swallowed, including a missing ancestorCouples list, a failed cast or
+            // Any failure is rethrown, including a missing ancestorCouples list, a failed cast or
             // a failed save. A failure while building rows saves none of them, because saving
             // starts only after the loop.
             try
@@ -74,12 +74,13 @@ namespace DNAParse.Gather
                 }
 
                 // Every couple is saved at once. If any save fails, WhenAll rethrows into the
-                // empty catch, and couples whose saves already finished stay stored.
+                // catch, and couples whose saves already finished stay stored.
                 await Task.WhenAll(ancestorCouples.Select((ancestorCouple) => { return _dbAdmin.SaveAncestryAncestorCoupleAsync(ancestorCouple); }));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                AppInsightsLogger.LogWarning(AppInsightsLogger.ServiceArea.Ancestry, $"Ancestor couples for {testGuid}/{matchGuid} not saved: {ex.Message}", "HandleAncestorCouple");
+                throw;
             }
         }
         #endregion
