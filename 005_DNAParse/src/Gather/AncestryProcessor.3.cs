@@ -445,10 +445,23 @@ namespace DNAParse.Gather
         // 5xx Recovery: match list responses are idempotent so re-queuing is safe.
         if (responseCode >= 500 && url.Contains("discoveryui-matches") && url.Contains("matchList"))
         {
-          _indexQueue.Add(url);
-          AppInsightsLogger.LogInfo(AppInsightsLogger.ServiceArea.BrowserInterface,
-            $"Re-queued match list URL after HTTP {responseCode}: {url}",
-            "ProcessRequestCompleted.Requeue");
+          // As for the new API below, the count follows only the most recent failing URL.
+          if (_lastRetriedListUrl != url) { _lastRetriedListUrl = url; _listRetryCount = 1; }
+          else _listRetryCount++;
+
+          if (_listRetryCount <= SamePageRetryMax)
+          {
+            _indexQueue.Add(url);
+            AppInsightsLogger.LogInfo(AppInsightsLogger.ServiceArea.BrowserInterface,
+              $"Re-queued match list URL after HTTP {responseCode}: {url}",
+              "ProcessRequestCompleted.Requeue");
+          }
+          else
+          {
+            AppInsightsLogger.LogWarning(AppInsightsLogger.ServiceArea.BrowserInterface,
+              $"Match list URL still failing with HTTP {responseCode} after {_listRetryCount - 1} retries — giving up on it: {url}",
+              "ProcessRequestCompleted.RequeueExhausted");
+          }
         }
         else if (responseCode >= 500 && IsNewApiMatchListUrl(url) && _selectedKitGuid.HasValue)
         {

@@ -64,6 +64,8 @@ namespace DNAParse.Gather
         private int matchTotalPages;
         private int _pageRetryCount;
         private int _lastRetriedPage;
+        private string _lastRetriedListUrl;
+        private int _listRetryCount;
         private bool _matchPageProcessedNoVisits;
         private bool _processingMatchList;
         private int _matchListPending;
