@@ -134,7 +134,7 @@ namespace DNAParse
                     chromo.snpsI = snpI;
                     string cmCount = match.centimorgans;
                     decimal cmf = 0;
-                    decimal.TryParse(cmCount, out cmf);
+                    decimal.TryParse(cmCount, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out cmf);
                     chromo.cmfloat = cmf;
                     // The date is stored as local time in yyyy-MM-dd form.
                     chromo.created_date = DateTime.Now.ToString("yyyy-MM-dd");
