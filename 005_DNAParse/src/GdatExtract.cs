@@ -517,9 +517,9 @@ namespace DNAParse
 
         /// <summary>
         /// Scans whitespace-separated tokens from last to first and returns the first token with
-        /// exactly four digits. For example, "12 Mar 1850" gives 1850 and "abt.1850" gives 1850,
-        /// while "1850-03-12" has eight digits and gives 0. No date, or no four-digit token, gives
-        /// 0.
+        /// exactly four digits. For example, "12 Mar 1850" gives 1850 and "abt.1850" gives 1850.
+        /// Failing that, every non-digit separates numbers and the first 4-digit run is taken, so
+        /// "1850-03-12" gives 1850 and "1875-1880" gives 1875. No date, or no 4-digit run, gives 0.
         /// </summary>
         private static int ExtractYear(string? date)
         {
@@ -530,7 +530,7 @@ namespace DNAParse
                 var digits = new string(parts[i].Where(char.IsDigit).ToArray());
                 if (digits.Length == 4 && int.TryParse(digits, out var y)) return y;
             }
-            var all = new string(date.Where(ch => char.IsDigit(ch) || ch == ' ').ToArray());
+            var all = new string(date.Select(ch => char.IsDigit(ch) ? ch : ' ').ToArray());
             foreach (var p in all.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (p.Length == 4 && int.TryParse(p, out var y)) return y;
