@@ -150,10 +150,9 @@ namespace DNAParse.Gather
                 string digits = new string(words[i].Where(char.IsDigit).ToArray());
                 if (digits.Length == 4 && int.TryParse(digits, out int y)) return y;
             }
-            // The fallback keeps only digits and spaces and accepts a 4-digit run. Punctuation
-            // between numbers is removed, so neighbouring numbers merge; "1875-1880" gives
-            // "18751880" and no year.
-            string all = new string(date.Where(ch => char.IsDigit(ch) || ch == ' ').ToArray());
+            // The fallback turns every non-digit into a space and accepts a 4-digit run, so
+            // "1875-1880" gives 1875.
+            string all = new string(date.Select(ch => char.IsDigit(ch) ? ch : ' ').ToArray());
             foreach (string w in all.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 if (w.Length == 4 && int.TryParse(w, out int y) ) return y;
             return 0;
