@@ -38,6 +38,11 @@ public sealed class DBManagerTests : TempDbTests
         Assert.Equal(new[] { "FTDNA:B1:2", "Gedmatch:G1:1" },
             rollup.Select(k => $"{k.Company}:{k.KitIdentifier}:{k.MatchCount}").OrderBy(s => s));
         Assert.All(rollup, k => Assert.False(string.IsNullOrEmpty(k.LastUpdated)));
+
+        // A kit query that fails leaves the rollup as it was instead of emptying it.
+        await _db.Connection.ExecuteAsync("DROP TABLE GM_Match");
+        await _db.RebuildAllKitSummaries();
+        Assert.Equal(2, (await _db.KSLoadKitsFromRollup()).Count);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using DatabaseCore;
 using DNAParse.Gather;
 using DotNetBrowser.Browser;
@@ -34,7 +35,11 @@ public sealed class FtdnaBrowserGatherTests : TempDbTests
     {
         _p.ChromoCm = 7;
         await _p.Process("https://www.familytreedna.com/my/familyfinder/matches/search?ekit=K2", Page);
-        await _p.Process("https://www.familytreedna.com/my/family-finder/chromosome-browser/get-matches-chromosome-segments", Segments);
+        // The site's dotted cM values read the same under a comma-decimal culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { await _p.Process("https://www.familytreedna.com/my/family-finder/chromosome-browser/get-matches-chromosome-segments", Segments); }
+        finally { CultureInfo.CurrentCulture = culture; }
         await _p.Process("https://www.familytreedna.com/my/family-finder-api/shared-matches?matchEkit=M1", "[{\"eKit\":\"M2\"}]");
 
         var m = await _db.QueryAsync<FTDNA_Matches2>("select * from FTDNA_Matches2 order by totalCMf desc");
@@ -82,5 +87,10 @@ public sealed class FtdnaBrowserGatherTests : TempDbTests
         await _p.GatherAll(CancellationToken.None);
         Assert.Single(browser.Scripts);
         Assert.Equal(1, await _db.ExecuteScalar("select count(*) from FTDNA_Matches2"));
+
+        // M2's shared-match reply is an error, so M2 is left to be fetched again.
+        _p.mincM = 10;
+        await _p.GatherAll(CancellationToken.None);
+        Assert.Null(Assert.Single(await _db.QueryAsync<FTDNA_Matches2>("select * from FTDNA_Matches2 where eKit2 = 'M2'")).icw_date);
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using DatabaseCore;
 using DNAParse;
 using Xunit;
@@ -24,17 +25,17 @@ public sealed class FtdnaHttpGatherTests : TempDbTests
     }
 
     private static string Match(string ekit, string name, decimal cm) =>
-        $"{{\"eKit\":\"{ekit}\",\"name\":\"{name}\",\"firstName\":\"{name}\",\"isFemale\":true,\"sharedDna\":{cm},\"longestBlock\":20," +
+        $"{{\"eKit\":\"{ekit}\",\"name\":\"{name}\",\"firstName\":\"{name}\",\"isFemale\":true,\"sharedDna\":{cm.ToString(CultureInfo.InvariantCulture)},\"longestBlock\":20," +
         "\"relationshipRange\":\"2nd - 4th Cousin\",\"matchDate\":\"2024-01-02\",\"surnames\":[{\"surname\":\"Lee\"}],\"sharedTreeUrl\":\"\",\"mhTreeUrl\":null,\"wikiTreeUrl\":null}";
 
     private static string Segment(int chr, decimal cm) =>
-        $"{{\"chromosome\":{chr},\"startPosition\":1000,\"endPosition\":9000,\"numberOfSnps\":\"700\",\"centimorgans\":\"{cm}\"}}";
+        $"{{\"chromosome\":{chr},\"startPosition\":1000,\"endPosition\":9000,\"numberOfSnps\":\"700\",\"centimorgans\":\"{cm.ToString(CultureInfo.InvariantCulture)}\"}}";
 
     [Fact]
     public async Task A_gather_stores_matches_segments_and_shared_matches_and_the_kit_shows_in_KSLoadKits()
     {
         var dc = new Canned(_dir, r =>
-            r.Contains("search?ekit=K1") ? "{\"totalCount\":3,\"matches\":[" + Match("M1", "Amy", 120) + "," + Match("M2", "Bo", 60) + "," + Match("M3", "Cy", 5) + "]}"
+            r.Contains("search?ekit=K1") ? "{\"totalCount\":3,\"matches\":[" + Match("M1", "Amy", 120.5m) + "," + Match("M2", "Bo", 60) + "," + Match("M3", "Cy", 5) + "]}"
             : r.Contains("chromosome-segments") ? (r.Contains("\"M1\"") ? "[" + Segment(1, 30.5m) + "," + Segment(2, 4m) + "]" : "[" + Segment(3, 12m) + "]")
             : r.Contains("\"matchEKit\":\"M1\"") ? "{\"totalCount\":1,\"matches\":[{\"eKit\":\"M2\"}]}"
             : r.Contains("\"matchEKit\":\"M2\"") ? "{\"totalCount\":1,\"matches\":[{\"eKit\":\"M1\"}]}"
@@ -44,10 +45,14 @@ public sealed class FtdnaHttpGatherTests : TempDbTests
         (dc.mincM, dc.maxcM, dc.ChromoCm) = (10, 99999, 7);
         await _db.Add_DNAKit(new DNA_Kits { company = "FTDNA", guid = "K1", name = "Ann" });
 
-        await dc.GatherMatches("K1", CancellationToken.None, new Progress<ProgressClass>());
+        // The site's dotted cM values read the same under a comma-decimal culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { await dc.GatherMatches("K1", CancellationToken.None, new Progress<ProgressClass>()); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         var matches = await _db.QueryAsync<FTDNA_Matches2>("select * from FTDNA_Matches2 order by totalCMf desc");
-        Assert.Equal(new[] { "K1:M1:Amy:120:Lee", "K1:M2:Bo:60:Lee" }, matches.Select(m => $"{m.eKit1}:{m.eKit2}:{m.Name}:{m.totalCMf}:{m.userSurnames}"));
+        Assert.Equal(new[] { "K1:M1:Amy:120.5:Lee", "K1:M2:Bo:60:Lee" }, matches.Select(m => $"{m.eKit1}:{m.eKit2}:{m.Name}:{m.totalCMf}:{m.userSurnames}"));
         Assert.All(matches, m => Assert.NotNull(m.icw_date));
         var segs = await _db.QueryAsync<FTDNA_Chromo2>("select * from FTDNA_Chromo2 order by chromosome");
         Assert.Equal(new[] { "M1:1:30.5:700", "M2:3:12:700" }, segs.Select(s => $"{s.eKit2}:{s.chromosome}:{s.cmfloat}:{s.snpsI}"));

@@ -38,6 +38,8 @@ public sealed class WatoTests
         Assert.True(result.Ranked.Select(r => r.Payload.Probability).SequenceEqual(result.Ranked.Select(r => r.Payload.Probability).OrderByDescending(p => p)));
         Assert.All(result.Ranked, r => Assert.False(string.IsNullOrEmpty(r.Payload.ImpliedRelationship)));
         Assert.Contains(result.FitQuality, new[] { "Strong", "Moderate", "Weak" });
+        var all = WatoCalculator.Calculate(root, new Dictionary<string, decimal> { ["M2"] = 80m }, topK: 5);
+        Assert.Equal(1.0, all.Ranked.Sum(r => r.Payload.Probability), 6);
     }
 
     [Fact]
