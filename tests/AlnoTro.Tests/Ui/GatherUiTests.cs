@@ -225,6 +225,8 @@ public class GatherUiTests
         editor.NewCredential.Username = "B111111";
         editor.NewCredential.Password = "pw1";
         editor.New.Execute().Subscribe();
+        // The next, empty entry can't be added until it is filled in.
+        Assert.True(WaitFor(() => !((System.Windows.Input.ICommand)editor.New).CanExecute(null)));
         editor.NewCredential.Username = "B222222";
         editor.NewCredential.Password = "pw2";
         editor.New.Execute().Subscribe();
@@ -296,6 +298,14 @@ public class GatherUiTests
             "{\"totalCount\":1,\"matches\":[{\"eKit\":\"FTM9\",\"name\":\"Amy Lee\",\"sharedDna\":88.5,\"longestBlock\":30}]}");
         Assert.True(WaitFor(() => browserStatus.Text == "Captured: 1 matches"), browserStatus.Text);
         Assert.Equal("Amy Lee", Run(db.Connection.ExecuteScalarAsync<string>("select Name from FTDNA_Matches2 where eKit1 = ? and eKit2 = ?", "FTK9", "FTM9")));
+        // A character split across two chunks of a reply is stored whole.
+        var reply = Encoding.UTF8.GetBytes("{\"totalCount\":1,\"matches\":[{\"eKit\":\"FTM8\",\"name\":\"Amélie Ng\",\"sharedDna\":40,\"longestBlock\":12}]}");
+        int cut = Array.IndexOf(reply, (byte)0xA9);
+        const string search = "https://www.familytreedna.com/my/familyfinder/matches/search?ekit=FTK9&page=2";
+        ftNetwork.RaiseResponseBytesReceived(search, "application/json", reply[..cut]);
+        ftNetwork.RaiseResponseBytesReceived(search, "application/json", reply[cut..]);
+        ftNetwork.RaiseRequestCompleted(search, 200);
+        Assert.True(WaitFor(() => Run(db.Connection.ExecuteScalarAsync<string>("select Name from FTDNA_Matches2 where eKit2 = ?", "FTM8")) == "Amélie Ng"));
 
         // Its ICW Clear empties the detected kit's shared matches.
         Run(db.Connection.InsertAsync(new FTDNA_ICW2 { eKitKit = "FTK9", eKitMatch1 = "FTM9", eKitMatch2 = "FTM8" }));
@@ -360,6 +370,7 @@ public class GatherUiTests
             "{\"kit_num\":\"B2\",\"name\":\"Bo\",\"shared_cm\":\"61.5\",\"largest\":\"30\",\"gen\":\"3.1\"}," +
             "{\"kit_num\":\"C2\",\"name\":\"Cy\",\"shared_cm\":\"25\",\"largest\":\"10\",\"gen\":\"4.5\"}]}");
         Assert.True(WaitFor(() => status.Text == "Gather complete. 2 matches saved."), status.Text);
+        Assert.True(WaitFor(() => page.FindControl<Button>("buttonGatherMatches").IsEnabled));
 
         // The AutoSegment zip the results page offers, handed to the page's processor.
         var zip = new MemoryStream();
