@@ -100,7 +100,7 @@ namespace DNAParse
 
                 // The returned database id, not the WikiTree ID, is what individuals store as
                 // treeid, so the tree must be saved before the loop.
-                int treeidDb = await vq.Add_DGTree(tree);
+                int treeidDb = await dbman.Add_DGTree(tree);
 
                 int personCount = 0;
                 // Sets the progress total up front; cnt then climbs to it one ancestor at a time.
@@ -219,7 +219,7 @@ namespace DNAParse
 
                     // Stored as text in yyyy-MM-dd form, unlike the DateTime fields on the tree.
                     person.created_date = DateTime.Now.ToString("yyyy-MM-dd");
-                    await vq.Add_DGIndividual(person);
+                    await dbman.Add_DGIndividual(person);
 
                     personCount++;
                     PCValues["Tree"].cnt = personCount;

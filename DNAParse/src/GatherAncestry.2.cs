@@ -95,10 +95,10 @@ namespace DNAParse
                                     // Each shared relative is stored twice, once per direction, so
                                     // lookups from either match find the pair; the same dbItem is
                                     // reused with its ids swapped.
-                                    await vq.AddICWtem(dbItem);
+                                    await dbman.AddICWtem(dbItem);
                                     dbItem.icwid = matchGuid;
                                     dbItem.matchid = matchItem.testGuid;
-                                    await vq.AddICWtem(dbItem);
+                                    await dbman.AddICWtem(dbItem);
                                 }
                                 catch (OperationCanceledException)
                                 {
@@ -128,7 +128,7 @@ namespace DNAParse
                 dbMutex.WaitOne();
                 try
                 {
-                    await vq.UpdateAncestryICW(testGuid, matchGuid);
+                    await dbman.UpdateAncestryICW(testGuid, matchGuid);
                 }
                 finally
                 {

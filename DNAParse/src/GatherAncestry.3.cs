@@ -11,7 +11,7 @@ namespace DNAParse
         {
             try
             {
-                if (!await vq.AncestryNeedTree(matchGuid, false, 365))
+                if (!await dbman.AncestryNeedTree(matchGuid, false, 365))
                     return;
 
                 // The loop condition allows at most five attempts. The post-increment compares the
@@ -74,7 +74,7 @@ namespace DNAParse
                         dbMutex.WaitOne();
                         try
                         {
-                            await vq.UpdateAncestryTree(matchGuid);
+                            await dbman.UpdateAncestryTree(matchGuid);
                         }
                         finally
                         {

@@ -155,7 +155,7 @@ namespace DNAParse
                 dbMutex.WaitOne();
                 try
                 {
-                    await vq.AddMatchTreeItem(ps);
+                    await dbman.AddMatchTreeItem(ps);
                 }
                 finally
                 {

@@ -18,20 +18,20 @@ namespace DNAParse
         {
             try
             {
-                await vq.StartDB();
+                await dbman.StartDB();
                 switch (clearType)
                 {
                     case "Segment Info":
-                        await vq.AncestryClearSegmentInfo(guid);
+                        await dbman.AncestryClearSegmentInfo(guid);
                         break;
                     case "ICW":
-                        await vq.AncestryClearICW(guid);
+                        await dbman.AncestryClearICW(guid);
                         break;
                     case "Tree":
-                        await vq.AncestryClearTrees(guid);
+                        await dbman.AncestryClearTrees(guid);
                         break;
                     case "Ethnicity":
-                        await vq.AncestryClearMatchEthnicity(guid);
+                        await dbman.AncestryClearMatchEthnicity(guid);
                         break;
                 }
             }
@@ -165,7 +165,7 @@ namespace DNAParse
         {
             try
             {
-                await vq.StartDB();
+                await dbman.StartDB();
                 // Doubles any double quote so the guid stays inside the double-quoted SQL literal
                 // it is placed in.
                 guid = guid?.Replace("\"", "\"\"");
@@ -231,7 +231,7 @@ namespace DNAParse
                 // centimorgans.
                 sql = $"{sql} order by sharedCentimorgans desc, confidence desc";
                 string mFile = Path.Combine(ExportDir, $"{FileUtils.CleanFileName(fileName)}_Ancestry_m.csv");
-                await vq.ExportToCSVfile<AncestryMatch>(mFile, sql, token);
+                await dbman.ExportToCSVfile<AncestryMatch>(mFile, sql, token);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
@@ -246,7 +246,7 @@ namespace DNAParse
         {
             try
             {
-                await vq.StartDB();
+                await dbman.StartDB();
                 // The same guid is placed in three literals below: both union branches and the
                 // outer join.
                 guid = guid?.Replace("\"", "\"\"");
@@ -301,7 +301,7 @@ namespace DNAParse
                 sql = $"{sql} order by mgm.sharedCentimorgans desc, mgi.sharedCentimorgans";
                 #endregion
                 string iFile = Path.Combine(ExportDir, $"{FileUtils.CleanFileName(fileName)}_Ancestry_ICW.csv");
-                await vq.ExportToCSVfile<AncestryICW>(iFile, sql, token);
+                await dbman.ExportToCSVfile<AncestryICW>(iFile, sql, token);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
@@ -312,13 +312,13 @@ namespace DNAParse
                 }
             }
             // The database is started again after the export, whether or not the export failed.
-            await vq.StartDB();
+            await dbman.StartDB();
         }
         public async Task RunReportTree(string fileName, string guid, CancellationToken token, decimal minCm, decimal maxCm, string filter)
         {
             try
             {
-                await vq.StartDB();
+                await dbman.StartDB();
                 guid = guid?.Replace("\"", "\"\"");
                 #region sql
                 string sql = $"select mg.testguid as testid, mt.matchid,\r\n" +
@@ -335,7 +335,7 @@ namespace DNAParse
                 if (maxCm < 99999)
                     sql = $"{sql} and mg.sharedCentimorgans <= {maxCm.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
                 string tFile = Path.Combine(ExportDir, $"{FileUtils.CleanFileName(fileName)}_Ancestry_trees.csv");
-                await vq.ExportToCSVfile<AncestryTree>(tFile, sql, token);
+                await dbman.ExportToCSVfile<AncestryTree>(tFile, sql, token);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
@@ -353,8 +353,8 @@ namespace DNAParse
             string UserUploadID = await GFDirect.BeginSynctoGF(GFToken, "AlnoTro Ancestry", guid);
             try
             {
-                await vq.StartDB();
-                List<Ancestry_matchGroups> matches = await vq.GetAncestryMatchDataForGuid(guid);
+                await dbman.StartDB();
+                List<Ancestry_matchGroups> matches = await dbman.GetAncestryMatchDataForGuid(guid);
                 // Uploads go in blocks of 200 records. For example, 450 matches make 3 chunks of
                 // 200, 200 and 50.
                 int chunks = (int)Math.Ceiling(matches.Count / 200d);
@@ -379,7 +379,7 @@ namespace DNAParse
                     {
                         if (((i * 200) + j) < matches.Count)
                         {
-                            await vq.AncestryMatchGF_Sync((matches[(i * 200) + j]).Id);
+                            await dbman.AncestryMatchGF_Sync((matches[(i * 200) + j]).Id);
                         }
                     }
                     progressReport.Report(pc);
@@ -388,7 +388,7 @@ namespace DNAParse
                 // blocks of 200.
                 if (includeICW)
                 {
-                    List<Ancestry_ICW> icw = await vq.GetAncestryICWDataForGuid(guid);
+                    List<Ancestry_ICW> icw = await dbman.GetAncestryICWDataForGuid(guid);
                     chunks = (int)Math.Ceiling(icw.Count/200d);
                     for (int i = 0; i < chunks; i++)
                     {
@@ -408,7 +408,7 @@ namespace DNAParse
                             if (((i * 200) + j) < icw.Count)
                             {
                                 // Id is nullable here, and .Value throws if an ICW row has no Id.
-                                await vq.AncestryICWGF_Sync((icw[(i * 200) + j]).Id.Value);
+                                await dbman.AncestryICWGF_Sync((icw[(i * 200) + j]).Id.Value);
                             }
                         }
                         progressReport.Report(pc);

@@ -23,7 +23,7 @@ namespace DNAParse
         public override async Task GatherMatches(string guid, System.Threading.CancellationToken token, IProgress<ProgressClass> progressReport)
         {
             // Setup
-            await vq.StartDB();
+            await dbman.StartDB();
 
             // Called before the try/finally, so GatherMatchesEnd only runs once this start call
             // has completed.
@@ -399,7 +399,7 @@ namespace DNAParse
                                         dt.company = Company;
                                         dt.created_date = DateTime.Now.ToString("yyyy-MM-dd");
 
-                                        await vq.Add_DNATag(dt);
+                                        await dbman.Add_DNATag(dt);
                                     }
                                 }
                                 catch { }
@@ -410,7 +410,7 @@ namespace DNAParse
                                 // throws, before the catch moves on to the next match.
                                 try
                                 {
-                                    await vq.AddGroupItem(mG);
+                                    await dbman.AddGroupItem(mG);
                                 }
                                 finally
                                 {

@@ -49,30 +49,30 @@ namespace DNAParse
         public GatherAncestry()
         {
             // Set Global Ancestry cookies (at least one will say "member of trial")
-            vp = new();
-            vp.Add(new Cookie("ANCUUID", Guid.NewGuid().ToString(), "/", ".ancestry.com"));
-            vp.Add(new Cookie("ANCSESSIONID", Guid.NewGuid().ToString(), "/", ".ancestry.com"));
-            vp.Add(new Cookie("VARS", "LCID=1033\nLCISONAME=enUS\nCOUNTRYCODE=US", "/", ".ancestry.com"));
+            cookieJar = new();
+            cookieJar.Add(new Cookie("ANCUUID", Guid.NewGuid().ToString(), "/", ".ancestry.com"));
+            cookieJar.Add(new Cookie("ANCSESSIONID", Guid.NewGuid().ToString(), "/", ".ancestry.com"));
+            cookieJar.Add(new Cookie("VARS", "LCID=1033\nLCISONAME=enUS\nCOUNTRYCODE=US", "/", ".ancestry.com"));
 
         }
 
         public void SetCookies(CookieContainer cc)
         {
-            vp = cc;
+            cookieJar = cc;
         }
 
         public void SetCookies(string cookiesStr)
         {
-            vp = new();
+            cookieJar = new();
 
             // Raises the per-domain cookie limit so a long pasted cookie string is not trimmed by
             // the container's default cap.
-            vp.PerDomainCapacity = 300;
+            cookieJar.PerDomainCapacity = 300;
             if (!string.IsNullOrEmpty(cookiesStr))
             {
                 foreach (var c in cookiesStr.Split(';'))
                 {
-                    vp.SetCookies(new Uri("https://www.ancestry.com"), c.Trim());
+                    cookieJar.SetCookies(new Uri("https://www.ancestry.com"), c.Trim());
                 }
             }
         }
@@ -380,7 +380,7 @@ namespace DNAParse
                         ap.name = strname;
                         // Database write failures are ignored so one bad kit does not stop the
                         // rest.
-                        await vq.AddAncestryProfile(ap);
+                        await dbman.AddAncestryProfile(ap);
                     }
                     catch { }
 
@@ -393,7 +393,7 @@ namespace DNAParse
                         kit.name = strname;
                         // Local time in sortable text form.
                         kit.created_date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                        await vq.Add_DNAKit(kit);
+                        await dbman.Add_DNAKit(kit);
                     }
                     catch { }
 
@@ -427,18 +427,18 @@ namespace DNAParse
             try
             {
                 // do we need chromo browser info
-                if (this.RunChromo && await vq.AncestryNeedSegmentInfo(testGuid, matchGuid))
+                if (this.RunChromo && await dbman.AncestryNeedSegmentInfo(testGuid, matchGuid))
                     await GatherSegmentInfo(testGuid, matchGuid);
                 token.ThrowIfCancellationRequested();
 
                 // do we need new ICW info
                 token.ThrowIfCancellationRequested();
-                if (this.RunICW && await vq.AncestryNeedICW(testGuid, matchGuid, false, 365))
+                if (this.RunICW && await dbman.AncestryNeedICW(testGuid, matchGuid, false, 365))
                     await GatherICW(testGuid, matchGuid);
                 token.ThrowIfCancellationRequested();
 
                 // do we need tree
-                if (this.RunTree && await vq.AncestryNeedTree(matchGuid, false, 365))
+                if (this.RunTree && await dbman.AncestryNeedTree(matchGuid, false, 365))
                     await GatherTree(testGuid, matchGuid);
                 token.ThrowIfCancellationRequested();
 
@@ -506,7 +506,7 @@ namespace DNAParse
                     dbMutex.WaitOne();
                     try
                     {
-                        this.vq.UpdateGroupItem(testGuid,
+                        this.dbman.UpdateGroupItem(testGuid,
                             matchGuid,
                             valSharedCM,
                             valPreviousSegment,

@@ -34,14 +34,12 @@ namespace DNAParse
 
         protected int subcnt;
         protected int subtot;
-        protected DBManager vq = new DBManager();
-        /// <summary>The same gather database, under the name GdatExtract reads it by.</summary>
-        protected DBManager aco => vq;
+        protected DBManager dbman = new DBManager();
         public Dictionary<string, ProgressClass> PCValues = new Dictionary<string, ProgressClass>();
 
         protected int htimeout { get; set; }
         protected int hreadtime { get; set; }
-        protected System.Net.CookieContainer vp;
+        protected System.Net.CookieContainer cookieJar;
         protected string urlresponse = String.Empty;
 
         protected Gather_History h = new Gather_History();
@@ -74,7 +72,7 @@ namespace DNAParse
         public GatherBase()
         {
             ExportDir = @"C:\AlnoTro";
-            vp = new System.Net.CookieContainer();
+            cookieJar = new System.Net.CookieContainer();
         }
 
         /// <summary>
@@ -83,11 +81,11 @@ namespace DNAParse
         /// </summary>
         public GatherBase(string exportDir, string dbName, string token)
         {
-            vp = new System.Net.CookieContainer();
+            cookieJar = new System.Net.CookieContainer();
             ExportDir = exportDir;
-            vq.ExportDir = exportDir;
+            dbman.ExportDir = exportDir;
 
-            vq.InitDB(dbName, false);
+            dbman.InitDB(dbName, false);
             this.dbName = dbName;
             this.Token = token;
             htimeout = 30000;
@@ -119,11 +117,11 @@ namespace DNAParse
                 h.requestDate = DateTime.Now;
                 h.userID = null;
 
-                await vq.InsertGatherHistory(h);
+                await dbman.InsertGatherHistory(h);
                 SOLLETROQueueing.AFactory.PushDescription(new SOLLETROQueueItem { GatherHistoryID = h.Id });
 
                 h.startDate = DateTime.Now;
-                await vq.UpdateGatherHistory(h);
+                await dbman.UpdateGatherHistory(h);
             }
             catch
             {
@@ -137,7 +135,7 @@ namespace DNAParse
             try
             {
                 h.endDate = DateTime.Now;
-                await vq.FinalizeGatherHistory(h);
+                await dbman.FinalizeGatherHistory(h);
                 SOLLETROQueueing.AFactory.PopDescription();
             }
             catch
@@ -161,7 +159,7 @@ namespace DNAParse
         }
         public virtual async Task Logout()
         {
-            vp = new System.Net.CookieContainer();
+            cookieJar = new System.Net.CookieContainer();
             return;
         }
 
@@ -379,7 +377,7 @@ namespace DNAParse
 
                 request.Method = method;
                 request.AllowAutoRedirect = true;
-                request.CookieContainer = vp;
+                request.CookieContainer = cookieJar;
 
                 request.Accept = accept;
                 request.ContentType = contenttype;
@@ -454,11 +452,11 @@ namespace DNAParse
                 if (this.Company != null && this.Company == "Ancestry")
                 {
                     System.Uri u = new Uri("https://www.ancestry.com");
-                    vp.Add(u, (response as HttpWebResponse).Cookies);
+                    cookieJar.Add(u, (response as HttpWebResponse).Cookies);
                 }
                 else
                 {
-                    vp.Add((response as HttpWebResponse).Cookies);
+                    cookieJar.Add((response as HttpWebResponse).Cookies);
                 }
                 response.Close();
                 returndata = html;

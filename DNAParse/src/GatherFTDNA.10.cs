@@ -31,7 +31,7 @@ namespace DNAParse {
           _chromoConsecutive404 = 0;
           _chromoLockedForKit = false;
           // Ensure output table exists
-          await vq.StartDB();
+          await dbman.StartDB();
           await GatherMatchesStart(guid, token, progressReport);
           Token = string.Empty;
 
@@ -251,7 +251,7 @@ namespace DNAParse {
                 // A failure while saving or enriching one match is swallowed so the remaining
                 // matches still get saved. Cancellation is still rethrown.
                 try {
-                  await vq.AddFTDNA_matchitem2(item);
+                  await dbman.AddFTDNA_matchitem2(item);
                   // just for gathering additional items
                   await GatherAdditional(guid, item);
                 }

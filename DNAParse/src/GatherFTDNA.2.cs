@@ -64,7 +64,7 @@ namespace DNAParse
 
             // Each phase runs only if nothing is stored yet for this match, which lets an
             // interrupted run resume without refetching.
-            if ((RunChromo && !_chromoLockedForKit) && !await vq.FTDNA_HasChromo2(rl))
+            if ((RunChromo && !_chromoLockedForKit) && !await dbman.FTDNA_HasChromo2(rl))
             {
                 await GatherChromosome(testGuid, rl);
                 // The count rises only after the gather call returns, so a throwing fetch is not
@@ -74,7 +74,7 @@ namespace DNAParse
 
             token.ThrowIfCancellationRequested();
 
-            if (RunICW && !await vq.FTDNA_HasICW(rl))
+            if (RunICW && !await dbman.FTDNA_HasICW(rl))
             {
                 await GatherICW(testGuid, rl);
                 PCValues["ICW"].cnt++;
@@ -82,7 +82,7 @@ namespace DNAParse
 
             token.ThrowIfCancellationRequested();
 
-            if (RunTree && !treeProblem && !string.IsNullOrEmpty(rl.familyTreeUrl) && !await vq.FTDNA_HasTree(rl))
+            if (RunTree && !treeProblem && !string.IsNullOrEmpty(rl.familyTreeUrl) && !await dbman.FTDNA_HasTree(rl))
             {
                 PCValues["Tree"].message = "Gathering trees";
                 PCValues["Tree"].cnt = 0;
@@ -100,7 +100,7 @@ namespace DNAParse
 
             token.ThrowIfCancellationRequested();
 
-            if (RunTree && !string.IsNullOrEmpty(rl.wikiTreeUrl) && !await vq.FTDNA_HasWikiTree(rl))
+            if (RunTree && !string.IsNullOrEmpty(rl.wikiTreeUrl) && !await dbman.FTDNA_HasWikiTree(rl))
             {
                 PCValues["Tree"].message = "Gathering WikiTree";
                 await GatherWikiTree(testGuid, rl);
@@ -109,7 +109,7 @@ namespace DNAParse
 
             token.ThrowIfCancellationRequested();
 
-            if (RunTree && !string.IsNullOrEmpty(rl.mhTreeUrl) && !await vq.FTDNA_HasMyHeritageTree(rl))
+            if (RunTree && !string.IsNullOrEmpty(rl.mhTreeUrl) && !await dbman.FTDNA_HasMyHeritageTree(rl))
             {
                 PCValues["Tree"].message = "Gathering MyHeritage tree";
                 await GatherMyHeritageTree(testGuid, rl);

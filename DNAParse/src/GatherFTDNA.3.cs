@@ -140,7 +140,7 @@ namespace DNAParse
                     chromo.created_date = DateTime.Now.ToString("yyyy-MM-dd");
                     // Segments below the ChromoCm threshold are not stored, as in the browser gatherer.
                     if (cmf < ChromoCm) continue;
-                    await vq.AddFTDNA_Chromo2(chromo);
+                    await dbman.AddFTDNA_Chromo2(chromo);
 
                 }
 

@@ -184,8 +184,8 @@ namespace DNAParse
                 rl.icw_date = DateTime.Now;
 
                 // All pairs are written in one batch only after every page has been read.
-                await vq.AddFTDNA_icw2(licw);
-                await vq.UpdateFTDNAMatch2(rl);
+                await dbman.AddFTDNA_icw2(licw);
+                await dbman.UpdateFTDNAMatch2(rl);
                 token.ThrowIfCancellationRequested();
 
             }

@@ -137,7 +137,7 @@ namespace DNAParse
 
                 // Each call, nested ones included, adds its own tree row and uses its id for the
                 // people it stores.
-                int treeid = await vq.Add_DGTree(dt);
+                int treeid = await dbman.Add_DGTree(dt);
 
                 PCValues["Tree"].cnt = 0;
                 PCValues["Tree"].tot = tree.individuals.Count;
@@ -301,7 +301,7 @@ namespace DNAParse
                 // fatherId and motherId.
                 foreach (var d in dil.Values)
                 {
-                    await vq.Add_DGIndividual(d);
+                    await dbman.Add_DGIndividual(d);
                 }
 
                 return;

@@ -114,7 +114,7 @@ namespace DNAParse
                 treeItem.created_date = System.DateTime.Now.ToString("yyyy-MM-dd");
                 // Each person is awaited in turn, so rows are saved in the order the response
                 // lists them.
-                await this.vq.AddFTDNA_Tree(treeItem);
+                await this.dbman.AddFTDNA_Tree(treeItem);
             }
 
         }

@@ -155,7 +155,7 @@ namespace DNAParse
 
                 // The tree row is written first because each person needs its database id. If the
                 // loop below stops partway, the tree and the persons already written stay stored.
-                int treeidDb = await vq.Add_DGTree(treeRecord);
+                int treeidDb = await dbman.Add_DGTree(treeRecord);
 
                 // Now gather persons from the JSON
                 int personCount = 0;
@@ -214,7 +214,7 @@ namespace DNAParse
                         // Stored as text in yyyy-MM-dd form, not as a DateTime.
                         dgi.created_date = DateTime.Now.ToString("yyyy-MM-dd");
 
-                        await vq.Add_DGIndividual(dgi);
+                        await dbman.Add_DGIndividual(dgi);
 
                         personCount++;
                         PCValues["Tree"].cnt = personCount;

@@ -16,13 +16,13 @@ namespace DNAParse;
 
     public async Task SyncToGF(string guid, string GFToken, CancellationToken token, IProgress<ProgressClass> progressReport, decimal mincM, decimal maxcM, bool includeICW, bool includeChromo)
     {
-        await vq.StartDB();
-        string FTDNAKit = await vq.GetFTDNAeKitForGuid(guid);
+        await dbman.StartDB();
+        string FTDNAKit = await dbman.GetFTDNAeKitForGuid(guid);
         // One upload id covers the matches, ICW and chromosome sections, so all batches land in
         // the same upload.
         string UserUploadID = await CLM3D.GFDirect.BeginSynctoGF(GFToken, "AlnoTro FTDNA", FTDNAKit);
         List<DatabaseCore.FTDNA_Matches> matches;
-        matches = await vq.GetFTDNAMatchDataForGuid(guid);
+        matches = await dbman.GetFTDNAMatchDataForGuid(guid);
         // The ceiling keeps a partial last batch: 450 matches give 3 batches of 200, 200 and 50.
         // With no matches there are no batches, but the upload is still opened and closed.
         int chunks = (int)Math.Ceiling(((float)matches.Count) / 200);
@@ -53,7 +53,7 @@ namespace DNAParse;
             {
                 if (i * 200 + j < matches.Count)
                 {
-                    await vq.FTDNAMatchGF_Sync(matches[i * 200 + j].Id);
+                    await dbman.FTDNAMatchGF_Sync(matches[i * 200 + j].Id);
                 }
             }
             progressReport.Report(pc);
@@ -64,7 +64,7 @@ namespace DNAParse;
         if (includeICW)
         {
             List<DatabaseCore.FTDNA_ICW> icw;
-            icw = await vq.GetFTDNAICWDataForGuid(guid);
+            icw = await dbman.GetFTDNAICWDataForGuid(guid);
             chunks = (int)Math.Ceiling(((float)icw.Count) / 200);
             i = 0;
             while (i < chunks)
@@ -84,7 +84,7 @@ namespace DNAParse;
                 {
                     if (i * 200 + j < icw.Count)
                     {
-                        await vq.FTDNAICWGF_Sync(icw[i * 200 + j].Id);
+                        await dbman.FTDNAICWGF_Sync(icw[i * 200 + j].Id);
                     }
                 }
                 progressReport.Report(pc);
@@ -94,7 +94,7 @@ namespace DNAParse;
         if (includeChromo)
         {
             List<DatabaseCore.FTDNA_Chromo2> chromo;
-            chromo = await vq.GetFTDNAChromoDataForGuid(guid);
+            chromo = await dbman.GetFTDNAChromoDataForGuid(guid);
             chunks = (int)Math.Ceiling(((float)chromo.Count) / 200);
             i = 0;
             while (i < chunks)
@@ -114,7 +114,7 @@ namespace DNAParse;
                 {
                     if (i * 200 + j < chromo.Count)
                     {
-                        await vq.FTDNAChromoGF_Sync(chromo[i * 200 + j].Id);
+                        await dbman.FTDNAChromoGF_Sync(chromo[i * 200 + j].Id);
                     }
                 }
                 progressReport.Report(pc);
@@ -314,7 +314,7 @@ namespace DNAParse;
                 // Both the whole request and each read or write are limited to 30 seconds.
                 httpWebRequest.Timeout = 30000;
                 httpWebRequest.ReadWriteTimeout = 30000;
-                httpWebRequest.CookieContainer = vp;
+                httpWebRequest.CookieContainer = cookieJar;
                 httpWebRequest.Accept = accept;
                 httpWebRequest.ContentType = contenttype;
                 // Only GZip responses are decompressed automatically.
@@ -432,7 +432,7 @@ namespace DNAParse;
                 // same session send them.
                 try
                 {
-                    vp.Add(httpResponse.Cookies);
+                    cookieJar.Add(httpResponse.Cookies);
                     httpResponse.Close();
                 }
                 catch { }

@@ -74,7 +74,7 @@ namespace DNAParse
             ErrorMsg = string.Empty;
             try
             {
-                await vq.StartDB();
+                await dbman.StartDB();
 
                 // The sign-in page sets the session cookies and carries the form's anti-forgery
                 // token; a site that cannot be reached gives an empty reply or a bare status code.
@@ -212,7 +212,7 @@ namespace DNAParse
 
             pil.Clear();
             pil.Add(new ProfileItem { name = name, guid = eKit, source = Company });
-            await vq.Add_DNAKit(new DNA_Kits { company = Company, guid = eKit, id2 = (string)kit["kitNumber"] ?? username, id3 = eKit, name = name });
+            await dbman.Add_DNAKit(new DNA_Kits { company = Company, guid = eKit, id2 = (string)kit["kitNumber"] ?? username, id3 = eKit, name = name });
             return true;
         }
 

@@ -26,7 +26,7 @@ namespace DNAParse
             if (RunTree) tot++;
             try
             {
-                await vq.StartDB();
+                await dbman.StartDB();
                 string prefix = Path.Combine(ExportDir, FileUtils.CleanFileName(fileName) + "_FTDNA_");
 
                 progressReport.Report(new ProgressClass { percent = 0f, message = "matches", cnt = cur++, tot = tot });
@@ -107,7 +107,7 @@ namespace DNAParse
                 sql += " and m.totalCMf <= ?";
                 args.Add(maxCm);
             }
-            return vq.ExportFTDNAReport<T>(file, sql + " order by " + orderBy, token, args.ToArray());
+            return dbman.ExportFTDNAReport<T>(file, sql + " order by " + orderBy, token, args.ToArray());
         }
 
         /// <summary>
@@ -119,17 +119,17 @@ namespace DNAParse
         {
             try
             {
-                await vq.StartDB();
+                await dbman.StartDB();
                 switch (clearType)
                 {
                     case "Chromosome":
-                        await vq.FTDNAClearChromo(guid);
+                        await dbman.FTDNAClearChromo(guid);
                         break;
                     case "ICW":
-                        await vq.FTDNAClearICW(guid);
+                        await dbman.FTDNAClearICW(guid);
                         break;
                     case "Tree":
-                        await vq.FTDNAClearTrees(guid);
+                        await dbman.FTDNAClearTrees(guid);
                         break;
                 }
             }

@@ -88,12 +88,12 @@ namespace DNAParse
 
         public async Task<System.Collections.Generic.List<KitStat>> GatherStats(string guid)
         {
-            await vq.StartDB();
+            await dbman.StartDB();
             var stats = new System.Collections.Generic.List<KitStat>();
-            stats.Add(new KitStat { name = "Matches", size = (await vq.ExecuteScalar("select count(*) from FTDNA_Matches2 where eKit1 = ?", guid)).ToString(), source = Company });
-            stats.Add(new KitStat { name = "ICW", size = (await vq.ExecuteScalar("select count(*) from FTDNA_ICW2 where eKitKit = ?", guid)).ToString(), source = Company });
-            stats.Add(new KitStat { name = "Chromosome", size = (await vq.ExecuteScalar("select count(*) from FTDNA_Chromo2 where eKit1 = ?", guid)).ToString(), source = Company });
-            stats.Add(new KitStat { name = "Tree", size = (await vq.ExecuteScalar("select count(*) from DGTree where matchID in (select eKit2 from FTDNA_Matches2 where eKit1 = ?)", guid)).ToString(), source = Company });
+            stats.Add(new KitStat { name = "Matches", size = (await dbman.ExecuteScalar("select count(*) from FTDNA_Matches2 where eKit1 = ?", guid)).ToString(), source = Company });
+            stats.Add(new KitStat { name = "ICW", size = (await dbman.ExecuteScalar("select count(*) from FTDNA_ICW2 where eKitKit = ?", guid)).ToString(), source = Company });
+            stats.Add(new KitStat { name = "Chromosome", size = (await dbman.ExecuteScalar("select count(*) from FTDNA_Chromo2 where eKit1 = ?", guid)).ToString(), source = Company });
+            stats.Add(new KitStat { name = "Tree", size = (await dbman.ExecuteScalar("select count(*) from DGTree where matchID in (select eKit2 from FTDNA_Matches2 where eKit1 = ?)", guid)).ToString(), source = Company });
             return stats;
         }
         public async Task GatherProfiles()

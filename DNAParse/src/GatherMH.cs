@@ -86,7 +86,7 @@ namespace DNAParse
         /// <summary>Takes over the signed-in browser's cookies.</summary>
         public void SetCookies(CookieContainer cookies)
         {
-            vp = cookies ?? new CookieContainer();
+            cookieJar = cookies ?? new CookieContainer();
         }
 
         /// <summary>dnakit-ABC → D-ABC, the form MH_Match.testid and the sync service use.</summary>

@@ -54,8 +54,8 @@ namespace DNAParse
         public async Task<List<string>> RunForKit(string company, string kitIdentifier, string kitName, CancellationToken token, IProgress<ProgressClass> progress = null)
         {
             // The database is started before any extractor runs, because each extractor queries
-            // through vq straight away.
-            await vq.StartDB();
+            // through dbman straight away.
+            await dbman.StartDB();
             // The company name is normalised before matching: null becomes empty, case is ignored
             // and spaces are removed. For example, "My Heritage " matches "myheritage". An empty
             // or unknown name reaches the default branch and throws.
@@ -301,7 +301,7 @@ namespace DNAParse
             // The tree id is the familyTreeUrl with its fixed sharedView prefix removed. Matches
             // with no URL are skipped. A URL with a different prefix finds no DGTree row, and that
             // match gets no tree.
-            List<TreeMeta> trees = await vq.GdatQueryAsync<TreeMeta>(
+            List<TreeMeta> trees = await dbman.GdatQueryAsync<TreeMeta>(
                 "select dt.id as TreeKey, fm.eKit2 as RelativeKey, coalesce(dt.basePersonId,'') as RootPersonId\r\n" +
                          " from FTDNA_Matches2 fm\r\n" +
                          " inner join DGTree dt\r\n" +
@@ -316,7 +316,7 @@ namespace DNAParse
                 // All tree keys are quoted and de-duplicated, then fetched in a single IN query
                 // instead of one query per tree.
                 string ids = string.Join(",", trees.Select(t => Sql(t.TreeKey)).Distinct());
-                List<PersonNode> persons = await vq.GdatQueryAsync<PersonNode>(
+                List<PersonNode> persons = await dbman.GdatQueryAsync<PersonNode>(
                     "select treeid as TreeKey, personId as PersonId, coalesce(given,'') as GivenName,\r\n" +
                               " coalesce(surname,'') as Surname, coalesce(birthdate,'') as BirthDateRaw,\r\n" +
                               " coalesce(birthplace,'') as BirthPlace, coalesce(deathdate,'') as DeathDateRaw,\r\n" +
@@ -347,7 +347,7 @@ namespace DNAParse
             string k = Sql(kit);
             // For MyHeritage, the match id also serves as the TreeKey, and person_url is carried
             // as the root and parsed later.
-            List<TreeMeta> matches = await vq.GdatQueryAsync<TreeMeta>(
+            List<TreeMeta> matches = await dbman.GdatQueryAsync<TreeMeta>(
                 "select matchid as RelativeKey, coalesce(person_url,'') as RootPersonId, matchid as TreeKey\r\n" +
                          " from MH_Match where testid = " + k + " and ifnull(person_url,'') <> ''");
             List<TreeRow> rows = new List<TreeRow>();
@@ -355,7 +355,7 @@ namespace DNAParse
             {
                 // This query loads every ancestor across all of this kit's matched trees into one
                 // list. TreeKey is not selected, so it stays null.
-                List<PersonNode> persons = await vq.GdatQueryAsync<PersonNode>(
+                List<PersonNode> persons = await dbman.GdatQueryAsync<PersonNode>(
                     "select a.personId as PersonId, coalesce(a.given,'') as GivenName,\r\n" +
                               " coalesce(a.surname,'') as Surname, coalesce(a.birthdate,'') as BirthDateRaw,\r\n" +
                               " coalesce(a.birthplace,'') as BirthPlace, coalesce(a.deathdate,'') as DeathDateRaw,\r\n" +
@@ -453,7 +453,7 @@ namespace DNAParse
         /// </summary>
         async Task<string> WriteRelatives(string sql, string kitName, string label, CancellationToken token)
         {
-            List<RelativeRow> rows = await vq.GdatQueryAsync<RelativeRow>(sql);
+            List<RelativeRow> rows = await dbman.GdatQueryAsync<RelativeRow>(sql);
             string path = OutPath(kitName, label, "Relatives");
             using (StreamWriter writer = NewWriter(path))
             {
@@ -476,7 +476,7 @@ namespace DNAParse
 
         async Task<string> WriteIcws(string sql, string kitName, string label, CancellationToken token)
         {
-            List<IcwRow> rows = await vq.GdatQueryAsync<IcwRow>(sql);
+            List<IcwRow> rows = await dbman.GdatQueryAsync<IcwRow>(sql);
             string path = OutPath(kitName, label, "ICWs");
             using (StreamWriter writer = NewWriter(path))
             {
@@ -492,7 +492,7 @@ namespace DNAParse
 
         async Task<string> WriteSegments(string sql, string kitName, string label, CancellationToken token)
         {
-            List<SegmentRow> rows = await vq.GdatQueryAsync<SegmentRow>(sql);
+            List<SegmentRow> rows = await dbman.GdatQueryAsync<SegmentRow>(sql);
             string path = OutPath(kitName, label, "Segments");
             using (StreamWriter writer = NewWriter(path))
             {
@@ -512,7 +512,7 @@ namespace DNAParse
 
         async Task<string> WriteTrees(string sql, string kitName, string label, CancellationToken token)
         {
-            List<TreeRow> rows = await vq.GdatQueryAsync<TreeRow>(sql);
+            List<TreeRow> rows = await dbman.GdatQueryAsync<TreeRow>(sql);
             string path = OutPath(kitName, label, "Trees");
             WriteTreeFile(rows, path, token);
             return path;

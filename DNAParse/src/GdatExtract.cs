@@ -34,7 +34,7 @@ namespace DNAParse
             CancellationToken token, IProgress<ProgressClass>? progress = null)
         {
             // The database is started before any extractor queries run.
-            await aco.StartDB();
+            await dbman.StartDB();
 
             // Trims, lowercases and removes spaces before matching, so "My Heritage", "23andMe"
             // and "MeAnd23" all match. A null company becomes empty and falls through to the
@@ -77,7 +77,7 @@ namespace DNAParse
 
             Report(progress, "Ancestry trees", 3, 3);
             var treeRowsSql = "select t.* from Ancestry_matchTrees t\n                      where t.matchid in (select matchGuid from Ancestry_matchGroups where testGuid = " + k + ")";
-            var rawTrees = await aco.GdatQueryAsync<Ancestry_matchTrees>(treeRowsSql);
+            var rawTrees = await dbman.GdatQueryAsync<Ancestry_matchTrees>(treeRowsSql);
             var rows = AncestryPedigree.Resolve(rawTrees)
                 .Select(t =>
                 {
@@ -219,7 +219,7 @@ namespace DNAParse
 
             // FTDNA relatives carry a shared tree link on FTDNA_Matches2.familyTreeUrl; the matching
             // DGTree row (source='FTDNA') holds the tree itself.
-            var trees = await aco.GdatQueryAsync<TreeMeta>(
+            var trees = await dbman.GdatQueryAsync<TreeMeta>(
                 "select dt.id as TreeKey, fm.eKit2 as RelativeKey, coalesce(dt.basePersonId,'') as RootPersonId\n                  from FTDNA_Matches2 fm\n                  inner join DGTree dt\n                     on dt.treeid = replace(fm.familyTreeUrl,'https://tree.familytreedna.com/?sharedView=','')\n                    and dt.source = 'FTDNA'\n                  where fm.eKit1 = " + k + " and ifnull(fm.familyTreeUrl,'') <> ''");
 
             var rows = new List<TreeRow>();
@@ -228,7 +228,7 @@ namespace DNAParse
             if (trees.Count > 0)
             {
                 var treeKeys = string.Join(",", trees.Select(t => Sql(t.TreeKey)).Distinct());
-                var nodes = await aco.GdatQueryAsync<PersonNode>(
+                var nodes = await dbman.GdatQueryAsync<PersonNode>(
                     "select treeid as TreeKey, personId as PersonId, coalesce(given,'') as GivenName,\n                             coalesce(surname,'') as Surname, coalesce(birthdate,'') as BirthDateRaw,\n                             coalesce(birthplace,'') as BirthPlace, coalesce(deathdate,'') as DeathDateRaw,\n                             coalesce(deathplace,'') as DeathPlace, coalesce(fatherId,'') as FatherId,\n                             coalesce(motherId,'') as MotherId\n                      from DGIndividual where source = 'FTDNA' and treeid in (" + treeKeys + ")");
                 // Person lookup within a tree ignores case, but the tree lookup uses the default
                 // comparer. Two rows in one tree with the same PersonId, or with ids differing
@@ -257,13 +257,13 @@ namespace DNAParse
             var k = Sql(kit);
 
             // The tree is reached through the match's person_url matching a person in MH_Ancestors.
-            var matches = await aco.GdatQueryAsync<TreeMeta>(
+            var matches = await dbman.GdatQueryAsync<TreeMeta>(
                 "select matchid as RelativeKey, coalesce(person_url,'') as RootPersonId, matchid as TreeKey\n                  from MH_Match where testid = " + k + " and ifnull(person_url,'') <> ''");
 
             var rows = new List<TreeRow>();
             if (matches.Count > 0)
             {
-                var nodes = await aco.GdatQueryAsync<PersonNode>(
+                var nodes = await dbman.GdatQueryAsync<PersonNode>(
                     "select a.personId as PersonId, coalesce(a.given,'') as GivenName,\n                             coalesce(a.surname,'') as Surname, coalesce(a.birthdate,'') as BirthDateRaw,\n                             coalesce(a.birthplace,'') as BirthPlace, coalesce(a.deathdate,'') as DeathDateRaw,\n                             coalesce(a.deathplace,'') as DeathPlace, coalesce(a.fatherId,'') as FatherId,\n                             coalesce(a.motherId,'') as MotherId\n                      from MH_Ancestors a\n                      inner join MH_Tree t on a.treeid = t.id\n                      inner join MH_Match m on m.tree_url = t.treeurl\n                      where m.testid = " + k);
                 // Unlike the FTDNA path, all trees reached by this test go into one map. Empty ids
                 // are skipped, and a duplicate id keeps the last row read.
@@ -362,7 +362,7 @@ namespace DNAParse
 
         private async Task<string> WriteRelatives(string sql, string kitName, string label, CancellationToken token)
         {
-            var data = await aco.GdatQueryAsync<RelativeRow>(sql);
+            var data = await dbman.GdatQueryAsync<RelativeRow>(sql);
             var path = OutPath(kitName, label, "Relatives");
             using var writer = NewWriter(path);
             writer.WriteLine(RelativeHeader);
@@ -397,7 +397,7 @@ namespace DNAParse
 
         private async Task<string> WriteIcws(string sql, string kitName, string label, CancellationToken token)
         {
-            var data = await aco.GdatQueryAsync<IcwRow>(sql);
+            var data = await dbman.GdatQueryAsync<IcwRow>(sql);
             var path = OutPath(kitName, label, "ICWs");
             using var writer = NewWriter(path);
             writer.WriteLine(IcwHeader);
@@ -418,7 +418,7 @@ namespace DNAParse
 
         private async Task<string> WriteSegments(string sql, string kitName, string label, CancellationToken token)
         {
-            var data = await aco.GdatQueryAsync<SegmentRow>(sql);
+            var data = await dbman.GdatQueryAsync<SegmentRow>(sql);
             var path = OutPath(kitName, label, "Segments");
             using var writer = NewWriter(path);
             writer.WriteLine(SegmentHeader);
@@ -444,7 +444,7 @@ namespace DNAParse
 
         private async Task<string> WriteTrees(string sql, string kitName, string label, CancellationToken token)
         {
-            var data = await aco.GdatQueryAsync<TreeRow>(sql);
+            var data = await dbman.GdatQueryAsync<TreeRow>(sql);
             var path = OutPath(kitName, label, "Trees");
             WriteTreeFile(data, path, token);
             return path;

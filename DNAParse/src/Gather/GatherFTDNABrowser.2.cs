@@ -70,7 +70,7 @@ namespace DNAParse.Gather
 
             if (icwList.Count > 0)
             {
-                await vq.AddFTDNA_icw2(icwList);
+                await dbman.AddFTDNA_icw2(icwList);
                 // Each shared match adds two rows, one per order of the kit pair, so halving the
                 // row count gives pairs. Example: 5 matches give 10 rows and add 5.
                 ICWCount += icwList.Count / 2;
@@ -118,7 +118,7 @@ namespace DNAParse.Gather
                     // exactly at the threshold is kept.
                     if (cm >= ChromoCm)
                     {
-                        await vq.AddFTDNA_Chromo2(chromo);
+                        await dbman.AddFTDNA_Chromo2(chromo);
                         count++;
                     }
                 }

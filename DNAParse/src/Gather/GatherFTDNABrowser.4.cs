@@ -52,7 +52,7 @@ namespace DNAParse.Gather
                 kit.name = string.IsNullOrEmpty(this.SelectedKitName) ? 
                     this.SelectedEkit : this.SelectedKitName;
 
-                await vq.Add_DNAKit(kit);
+                await dbman.Add_DNAKit(kit);
             }
             catch (Exception ex)
             {

@@ -76,7 +76,7 @@ namespace DNAParse.Gather
                         if (entry.totalCMf < mincM)
                             break;
 
-                        await vq.AddFTDNA_matchitem2(entry);
+                        await dbman.AddFTDNA_matchitem2(entry);
 
                         allMatches.Add(entry);
                         pageCount++;

@@ -38,7 +38,7 @@ namespace DNAParse.Gather
                     var match = ParseMatchResult(m);
                     if (match != null)
                     {
-                        await vq.AddFTDNA_matchitem2(match);
+                        await dbman.AddFTDNA_matchitem2(match);
                         matchCount++;
                     }
                 }

@@ -57,7 +57,7 @@ public partial class GatherFTDNABrowser : GatherBase
     /// </summary>
     public async Task Init()
     {
-        await vq.StartDB();
+        await dbman.StartDB();
         MatchCount = 0;
         ICWCount = 0;
         ChromoCount = 0;
@@ -119,8 +119,8 @@ public partial class GatherFTDNABrowser : GatherBase
             token.ThrowIfCancellationRequested();
             // RunICW and RunChromo are checked first, so the database is not queried for a
             // disabled phase.
-            bool needICW = RunICW && !await vq.FTDNA_HasICW(match);
-            bool needChromo = RunChromo && !await vq.FTDNA_HasChromo2(match);
+            bool needICW = RunICW && !await dbman.FTDNA_HasICW(match);
+            bool needChromo = RunChromo && !await dbman.FTDNA_HasChromo2(match);
             if (needICW || needChromo)
             {
                 workItems.Add((match, needICW, needChromo));
@@ -161,7 +161,7 @@ public partial class GatherFTDNABrowser : GatherBase
                     await GatherICWForMatch(match, token);
                     // The ICW date is set only after the whole match was paged without an
                     // exception, so a failed match is picked up again on the next run.
-                    await vq.FTDNA_SetICWDate(match.eKit1, match.eKit2);
+                    await dbman.FTDNA_SetICWDate(match.eKit1, match.eKit2);
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
@@ -258,7 +258,7 @@ public partial class GatherFTDNABrowser : GatherBase
 
             if (icwList.Count > 0)
             {
-                await vq.AddFTDNA_icw2(icwList);
+                await dbman.AddFTDNA_icw2(icwList);
                 // Halved because every accepted item added exactly two rows; 50 items on a page
                 // give 100 rows and raise ICWCount by 50.
                 ICWCount += icwList.Count / 2;

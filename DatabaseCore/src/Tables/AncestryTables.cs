@@ -144,7 +144,7 @@ namespace DatabaseCore
         public string? icwRunDate { get; set; }
         public string? matchRunDate { get; set; }
 
-        // record status (vq.AncestryMatchGF_Sync), as in Ancestry_matchTrees
+        // record status (dbman.AncestryMatchGF_Sync), as in Ancestry_matchTrees
         public string? sync { get; set; }
     }
 
@@ -176,7 +176,7 @@ namespace DatabaseCore
         public int? numSharedSegments { get; set; }
         public string? created_date { get; set; }
 
-        // record status (vq.AncestryICWGF_Sync), as in Ancestry_matchTrees
+        // record status (dbman.AncestryICWGF_Sync), as in Ancestry_matchTrees
         public string? sync { get; set; }
     }
 

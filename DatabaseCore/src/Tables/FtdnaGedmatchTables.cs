@@ -81,7 +81,7 @@ namespace DatabaseCore
         public string? eKit2 { get; set; }
         public string? familyTreeUrl { get; set; }
 
-        //record status (vq.FTDNAMatchGF_Sync)
+        //record status (dbman.FTDNAMatchGF_Sync)
         public string? GF_Sync { get; set; }
     }
 
@@ -108,7 +108,7 @@ namespace DatabaseCore
         public string? eKitMatch1 { get; set; }
         public string? eKitMatch2 { get; set; }
 
-        //record status (vq.FTDNAICWGF_Sync)
+        //record status (dbman.FTDNAICWGF_Sync)
         public string? GF_Sync { get; set; }
     }
 
@@ -126,7 +126,7 @@ namespace DatabaseCore
         public int snpsI { get; set; }
         public string? created_date { get; set; }
 
-        //record status (vq.FTDNAChromoGF_Sync)
+        //record status (dbman.FTDNAChromoGF_Sync)
         public string? GF_Sync { get; set; }
     }
 
