@@ -1,8 +1,0 @@
-using DatabaseCore;
-
-namespace DNAParse
-{
-    public partial class GatherAncestry : GatherBase
-    {
-    }
-}
