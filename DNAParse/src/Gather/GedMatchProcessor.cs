@@ -177,11 +177,7 @@ namespace DNAParse.Gather
                     string body;
                     lock (_ajaxLock)
                     {
-                        if (!_ajaxDecoders.TryGetValue(url, out var decoder))
-                            _ajaxDecoders[url] = decoder = Encoding.UTF8.GetDecoder();
-                        var chars = new char[decoder.GetCharCount(data, 0, data.Length, false)];
-                        decoder.GetChars(data, 0, data.Length, chars, 0, false);
-                        body = new string(chars);
+                        body = Utf8Chunks.Decode(_ajaxDecoders, url, data);
                         // Response bodies can arrive as several chunks for one URL, so each chunk
                         // is appended to the buffer for that exact URL. The buffer is only parsed
                         // once OnRequestCompleted sees the request finish. Two requests whose URLs

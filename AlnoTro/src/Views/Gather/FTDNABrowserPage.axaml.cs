@@ -243,11 +243,7 @@ public partial class FTDNABrowserPage : UserControl
 			// and write goes through _ajaxLock.
 			lock (_ajaxLock)
 			{
-				if (!AjaxDecoders.TryGetValue(requestUrl, out var decoder))
-					AjaxDecoders[requestUrl] = decoder = Encoding.UTF8.GetDecoder();
-				var chars = new char[decoder.GetCharCount(data, 0, data.Length, false)];
-				decoder.GetChars(data, 0, data.Length, chars, 0, false);
-				var chunk = new string(chars);
+				var chunk = Utf8Chunks.Decode(AjaxDecoders, requestUrl, data);
 				if (AjaxRequests.TryGetValue(requestUrl, out var existing))
 					existing.Append(chunk);
 				else

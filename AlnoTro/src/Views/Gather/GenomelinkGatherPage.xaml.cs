@@ -474,11 +474,7 @@ public partial class GenomelinkGatherPage : UserControl
                     lock (_ajaxLock)
                     {
                         // A per-URL decoder joins a multi-byte character split across two chunks.
-                        if (!AjaxDecoders.TryGetValue(url, out var decoder))
-                            AjaxDecoders[url] = decoder = Encoding.UTF8.GetDecoder();
-                        var chars = new char[decoder.GetCharCount(bytes, 0, bytes.Length, false)];
-                        decoder.GetChars(bytes, 0, bytes.Length, chars, 0, false);
-                        var body = new string(chars);
+                        var body = Utf8Chunks.Decode(AjaxDecoders, url, bytes);
                         // A URL already present means a later chunk of the same response, so it is
                         // appended rather than replacing the first part.
                         if (AjaxRequests.TryGetValue(url, out var existing))

@@ -592,11 +592,7 @@ public partial class LivingDNAGatherPage : UserControl
                     lock (_ajaxLock)
                     {
                         // A per-URL decoder joins a multi-byte character split across two chunks.
-                        if (!AjaxDecoders.TryGetValue(url, out var decoder))
-                            AjaxDecoders[url] = decoder = Encoding.UTF8.GetDecoder();
-                        var chars = new char[decoder.GetCharCount(data, 0, data.Length, false)];
-                        decoder.GetChars(data, 0, data.Length, chars, 0, false);
-                        var body = new string(chars);
+                        var body = Utf8Chunks.Decode(AjaxDecoders, url, data);
                         // Bodies can arrive in several chunks per request, so chunks for the same
                         // URL are appended in arrival order until RequestCompleted hands the whole
                         // text on.

@@ -1100,14 +1100,7 @@ public partial class MeAnd23GatherPage : UserControl
                 // Remove in RequestCompleted, so a chunk is not lost between them.
                 lock (_ajaxLock)
                 {
-                    if (!AjaxDecoders.TryGetValue(url, out var decoder))
-                    {
-                        decoder = Encoding.UTF8.GetDecoder();
-                        AjaxDecoders[url] = decoder;
-                    }
-                    var chars = new char[decoder.GetCharCount(data, 0, data.Length, false)];
-                    decoder.GetChars(data, 0, data.Length, chars, 0, false);
-                    string newData = new string(chars);
+                    string newData = Utf8Chunks.Decode(AjaxDecoders, url, data);
 
                     if (AjaxRequests.TryGetValue(url, out var existing))
                     {

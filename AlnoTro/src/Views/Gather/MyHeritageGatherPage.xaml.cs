@@ -382,14 +382,7 @@ namespace AlnoTro.Views.Gather
 
 						// Chunks are decoded with a per-URL decoder, so a multi-byte UTF-8
 						// character split across two chunks is joined correctly.
-						if (!_decoders.TryGetValue(url, out var decoder))
-						{
-							decoder = System.Text.Encoding.UTF8.GetDecoder();
-							_decoders[url] = decoder;
-						}
-						var chars = new char[decoder.GetCharCount(myHeritageResponse, 0, myHeritageResponse.Length)];
-						decoder.GetChars(myHeritageResponse, 0, myHeritageResponse.Length, chars, 0);
-						var body = new string(chars);
+						var body = Utf8Chunks.Decode(_decoders, url, myHeritageResponse);
 						
 						// Track chunk count
 						if (!_chunkCounts.ContainsKey(url))
