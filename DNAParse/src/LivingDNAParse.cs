@@ -72,12 +72,6 @@ namespace DNAParse
         /// </summary>
         private static string EscapeSql(string value) => value?.Replace("'", "''");
 
-        /// <summary>
-        /// Quotes a CSV value, doubling its quotes, when it contains a comma, quote or line break.
-        /// </summary>
-        private static string CsvField(string value) =>
-            value != null && value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
-
         SemaphoreSlim _initLock = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Runs database setup once per instance. The flag is checked again under the lock, so
@@ -702,7 +696,7 @@ namespace DNAParse
                         // written as blank.
                         string gender = m.gender == 1 ? "Male" : m.gender == 2 ? "Female" : "";
                         // Name is always quoted, other text columns when needed; decimals use invariant culture.
-                        await sw.WriteLineAsync($"\"{m.Name?.Replace("\"", "\"\"")}\",{gender},{CsvField(m.dateOfBirth)},{CsvField(m.countryOfBirth)},{CsvField(m.predictedRelationship)},{CsvField(m.degree)},{m.dnaShared?.ToString(CultureInfo.InvariantCulture)},{CsvField(m.dnaSharedPercentage)},{m.segmentCount},{m.sharedSegment?.ToString(CultureInfo.InvariantCulture)},{m.sharedMatchesCount},{CsvField(m.activityLevel)},{CsvField(m.yHaplogroup)},{CsvField(m.mtHaplogroup)},{CsvField(m.matchBarcode)}");
+                        await sw.WriteLineAsync($"\"{m.Name?.Replace("\"", "\"\"")}\",{gender},{DBManager.CsvField(m.dateOfBirth)},{DBManager.CsvField(m.countryOfBirth)},{DBManager.CsvField(m.predictedRelationship)},{DBManager.CsvField(m.degree)},{m.dnaShared?.ToString(CultureInfo.InvariantCulture)},{DBManager.CsvField(m.dnaSharedPercentage)},{m.segmentCount},{m.sharedSegment?.ToString(CultureInfo.InvariantCulture)},{m.sharedMatchesCount},{DBManager.CsvField(m.activityLevel)},{DBManager.CsvField(m.yHaplogroup)},{DBManager.CsvField(m.mtHaplogroup)},{DBManager.CsvField(m.matchBarcode)}");
                     }
                 }
 

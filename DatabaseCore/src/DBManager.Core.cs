@@ -380,7 +380,11 @@ namespace DatabaseCore
         public Task ExportToCSVfile<T>(string file, string sql, CancellationToken token = default) where T : new()
             => ExportFTDNAReport<T>(file, sql, token);
 
-        private static string CsvField(string value)
+        /// <summary>
+        /// Quotes a CSV value, doubling its quotes, when it contains a comma, quote or line break;
+        /// null gives an empty field.
+        /// </summary>
+        public static string CsvField(string value)
         {
             if (value == null) return "";
             return value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;

@@ -556,39 +556,33 @@ namespace DNAParse.TreeComparison
             string dbFolder,
             string dbName)
         {
-            // Any earlier run's token is cancelled before the new one replaces it, so Cancel
-            // always targets the latest run.
-            _cts?.Cancel();
-            var cts = new CancellationTokenSource();
-            _cts = cts;
-            var previous = _runTask;
-            // Runs on the thread pool so the database and comparison work stay off the caller's
-            // thread.
-            _runTask = Task.Run(async () =>
-            {
-                await WaitForPreviousRunAsync(previous);
-                await ComputeForKitAsync(kitGuid, company, matchLevel, dbFolder, dbName, cts.Token);
-            });
-            return _runTask;
-        }
-
-        private static async Task WaitForPreviousRunAsync(Task? previous)
-        {
-            if (previous is null) return;
-            try { await previous; }
-            catch (Exception) { }
+            return RunAfterPrevious(token => ComputeForKitAsync(kitGuid, company, matchLevel, dbFolder, dbName, token));
         }
 
         public Task StartAllPendingAsync(string dbFolder, string dbName)
         {
+            return RunAfterPrevious(token => ComputeAllPendingAsync(dbFolder, dbName, token));
+        }
+
+        /// <summary>
+        /// Any earlier run's token is cancelled before the new one replaces it, so Cancel always
+        /// targets the latest run; the new run starts once the earlier one has ended. It runs on
+        /// the thread pool so the database and comparison work stay off the caller's thread.
+        /// </summary>
+        private Task RunAfterPrevious(Func<CancellationToken, Task> run)
+        {
             _cts?.Cancel();
-            _cts = new CancellationTokenSource();
-            var cts = _cts;
+            var cts = new CancellationTokenSource();
+            _cts = cts;
             var previous = _runTask;
             _runTask = Task.Run(async () =>
             {
-                await WaitForPreviousRunAsync(previous);
-                await ComputeAllPendingAsync(dbFolder, dbName, cts.Token);
+                if (previous != null)
+                {
+                    try { await previous; }
+                    catch (Exception) { }
+                }
+                await run(cts.Token);
             });
             return _runTask;
         }
