@@ -10,6 +10,8 @@ public partial class GarravikClusterPage : UserControl
 {
     private HeatmapWindow? _floatingWindow;
     private bool _handlersWired;
+    // The view model outlives the page: its events are attached while the page is shown.
+    private Action? _attachToViewModel, _detachFromViewModel;
 
     public GarravikClusterPage()
     {
@@ -19,8 +21,9 @@ public partial class GarravikClusterPage : UserControl
 
     /// <summary>
     /// async void: Load runs once the control is in the tree; the handlers below are attached only
-    /// after Load finishes, so events raised during Load reach no view handler. Handlers are
-    /// attached on the first load only.
+    /// after Load finishes, so events raised during Load reach no view handler. The controls'
+    /// handlers are attached on the first load only; the view model's on every load, and they are
+    /// let go when the page is unloaded.
     /// </summary>
     protected override async void OnLoaded(RoutedEventArgs e)
     {
@@ -29,7 +32,7 @@ public partial class GarravikClusterPage : UserControl
         var vm = GarravikClusterViewModel.Instance;
         await vm.Load();
 
-        if (_handlersWired) return;
+        if (_handlersWired) { _attachToViewModel?.Invoke(); return; }
         _handlersWired = true;
 
         var heatmap = this.FindControl<HeatmapControl>("HeatmapView");
@@ -40,19 +43,36 @@ public partial class GarravikClusterPage : UserControl
 
             // Ancestor pairs arrive in batches and are merged as they come; cells are rebuilt once
             // enrichment completes.
-            vm.AncestorBatchReady += pairs =>
+            Action<List<(string key, string names)>> batchReady = pairs =>
             {
                 heatmap.MergeAncestorPairs(pairs);
             };
-            vm.AncestorEnrichmentComplete += () => heatmap.RebuildAncestorCells();
+            Action enrichmentComplete = () => heatmap.RebuildAncestorCells();
 
             // Wire heatmap view actions
-            vm.FitToViewRequested += () => heatmap.FitToView();
-            vm.ZoomToRegionRequested += (start, end) => heatmap.ZoomToRegion(start, end);
+            Action fitToView = () => heatmap.FitToView();
+            Action<int, int> zoomToRegion = (start, end) => heatmap.ZoomToRegion(start, end);
+            _attachToViewModel += () =>
+            {
+                vm.AncestorBatchReady += batchReady;
+                vm.AncestorEnrichmentComplete += enrichmentComplete;
+                vm.FitToViewRequested += fitToView;
+                vm.ZoomToRegionRequested += zoomToRegion;
+            };
+            _detachFromViewModel += () =>
+            {
+                vm.AncestorBatchReady -= batchReady;
+                vm.AncestorEnrichmentComplete -= enrichmentComplete;
+                vm.FitToViewRequested -= fitToView;
+                vm.ZoomToRegionRequested -= zoomToRegion;
+            };
         }
 
         var setupExpander = this.FindControl<Expander>("SetupExpander");
-        vm.ClusteringCompleted += () => { if (setupExpander != null) setupExpander.IsExpanded = false; };
+        Action collapseSetup = () => { if (setupExpander != null) setupExpander.IsExpanded = false; };
+        _attachToViewModel += () => vm.ClusteringCompleted += collapseSetup;
+        _detachFromViewModel += () => vm.ClusteringCompleted -= collapseSetup;
+        _attachToViewModel();
 
         // Wire ancestor grid double-click
         var ancestorGrid = this.FindControl<Avalonia.Controls.DataGrid>("AncestorGrid");
@@ -66,6 +86,12 @@ public partial class GarravikClusterPage : UserControl
                 }
             };
         }
+    }
+
+    protected override void OnUnloaded(RoutedEventArgs e)
+    {
+        base.OnUnloaded(e);
+        _detachFromViewModel?.Invoke();
     }
 
     private void OnPopOutHeatmap(object? sender, RoutedEventArgs e)

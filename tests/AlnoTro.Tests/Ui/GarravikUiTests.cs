@@ -82,6 +82,22 @@ public class GarravikUiTests
         popOut.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Pump();
         Assert.True(page.FindControl<Border>("HeatmapBorder").IsVisible);
+
+        // A page the user has left no longer follows the view model; shown again, it does.
+        var setup = page.FindControl<Expander>("SetupExpander");
+        async Task ShowAndRun(Task navigation)
+        {
+            vm.SelectedKit = null;
+            await navigation;
+            Assert.True(WaitFor(() => vm.SelectedKit != null));   // the shown page has loaded
+            setup.IsExpanded = true;
+            await ((ReactiveCommand<Unit, Unit>)vm.RunClusteringCommand).Execute().ToTask();
+            WaitFor(() => !vm.IsEnrichingAncestors && !vm.IsEnrichingTrees);
+        }
+        await ShowAndRun(Router.NavigateToAsync(new GarravikClusterPage()));
+        Assert.True(setup.IsExpanded);
+        await ShowAndRun(Router.BackAsync());
+        Assert.False(setup.IsExpanded);
     }
 
     private static async Task SeedAsync()
