@@ -121,6 +121,14 @@ public class KitsMatchesTests
         var chromo = window.GetVisualDescendants().OfType<ChromoView>().First();
         Assert.True(WaitFor(() => chromo.IsEffectivelyVisible && chromo.Chart?.Names.Single().Text == "Erin Ftmatch"));
         Assert.True(WaitFor(() => chromo.GetVisualDescendants().OfType<LineView>().SelectMany(l => l.GetVisualDescendants().OfType<Rectangle>()).Count(r => r.Width > 0) == 2));
+
+        // Compare takes the two ticked matches, not the first two shown.
+        Type("Name", "");
+        Assert.True(WaitFor(() => Shows("Frank Ftmatch") && Shows("Gus Ftmatch")));
+        Click(window, Visible<CheckBox>(c => c.DataContext is Match m && m.Name == "Gus Ftmatch"));
+        matches.CompareCommand.Execute(null);
+        Assert.True(WaitFor(() => matches.Matches != null));
+        Assert.Equal(new[] { "Erin Ftmatch", "Gus Ftmatch" }, matches.Matches.Select(m => m.Name).OrderBy(n => n));
     }
 
     /// <summary>The program's window, logged in (demo), with the made-up kits in its database.</summary>

@@ -83,10 +83,11 @@ public partial class KSMatchSearchViewModel : ReactiveObject, IKSMatchSearchView
 
         CompareCommand = ReactiveCommand.CreateFromTask(async () =>
         {
-            // Compares the first two visible items after filtering, not the ones ticked for
-            // comparison; with fewer than two it does nothing.
-            if (Items.Count() < 2) return;
-            var selectedItems = Items.ToArray()[..2];
+            // Compares the first two visible items ticked for comparison; with fewer than two it
+            // does nothing.
+            var ticked = Items.Where(x => x.CanCompare).ToArray();
+            if (ticked.Length < 2) return;
+            var selectedItems = ticked[..2];
             var server = await Data.GetDb();
             var ids = selectedItems.Select(x => x.Id);
             var comparison = await server.GetCBMatches(Company, ids.ToList());
