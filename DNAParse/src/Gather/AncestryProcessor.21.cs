@@ -145,10 +145,17 @@ namespace DNAParse.Gather
                         filterParams["currentPage"] = matchPage.ToString();
                         _currentFilter = "?" + filterParams.ToString();
                     }
+                    else if (matchTotalPages > 0 && matchPage >= matchTotalPages)
+                    {
+                        // The last page was reached: the page comes out of the filter, so the
+                        // next start begins at page 1.
+                        var filterParams = HttpUtility.ParseQueryString(_currentFilter ?? "");
+                        filterParams.Remove("currentPage");
+                        _currentFilter = "?" + filterParams.ToString();
+                    }
 
                     // Raised after the filter is updated, so whatever is saved includes the page
-                    // reached. Page 0 (never started) and the last page leave the filter
-                    // unchanged.
+                    // reached. Page 0 (never started) leaves the filter unchanged.
                     ResumeStateSaved?.Invoke(this, EventArgs.Empty);
                     _ajaxRequests.Clear();
                     _matches.Clear();

@@ -195,10 +195,15 @@ namespace DNAParse.Gather {
                 .SubstateOf(State.LoggedIn)
                 .OnEntry(() => {
                     // The page reached is written into the saved filter before ResumeStateSaved,
-                    // so a saved gather can resume at that page.
+                    // so a saved gather can resume at that page. A gather that reached the last
+                    // page takes the page out, so the next gather starts at page 1.
                     if (HasPagesLeft) {
                         var qsi = HttpUtility.ParseQueryString(_currentFilter ?? "");
                         qsi["currentPage"] = matchPage.ToString();
+                        _currentFilter = "?" + qsi.ToString();
+                    } else if (matchPage > 0) {
+                        var qsi = HttpUtility.ParseQueryString(_currentFilter ?? "");
+                        qsi.Remove("currentPage");
                         _currentFilter = "?" + qsi.ToString();
                     }
                     ResumeStateSaved?.Invoke(this, EventArgs.Empty);

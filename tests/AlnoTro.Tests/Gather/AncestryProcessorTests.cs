@@ -114,6 +114,27 @@ public sealed class AncestryProcessorTests : TempDbTests
     }
 
     [Fact]
+    public async Task A_resumed_gather_that_reaches_the_last_page_leaves_the_next_gather_to_start_at_page_1()
+    {
+        var (p, actions) = await LoggedInProcessor();
+        var ancestry = (AncestryProcessor)p;
+        ancestry.RestoreResumeState("?sortBy=RELATIONSHIP&currentPage=1", 1, 2, Kit);
+
+        await p.Start();   // Continue
+        await Feed(p, $"{Api}list/api/matchList/{Kit}?currentPage=2&itemsPerPage=50", MatchList(2));
+        p.Stop();
+        Assert.False(p.CanContinue);
+
+        // Gather, as its button does: the paused position is dropped, then the gather starts.
+        ancestry.ClearResumeState();
+        lock (actions) actions.Clear();
+        await p.Start();
+        var start = Assert.Single(actions, a => a.Action == BrowserAction.NavigateToUrl);
+        Assert.Contains("currentPage=1", start.Url);
+        Assert.Contains("sortBy=RELATIONSHIP", start.Url);
+    }
+
+    [Fact]
     public async Task Responses_seen_before_sign_in_and_a_stale_page_are_not_stored()
     {
         IBrowserProcessor p = NewProcessor();
