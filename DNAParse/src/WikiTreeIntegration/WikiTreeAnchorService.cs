@@ -248,7 +248,7 @@ namespace DNAParse.WikiTreeIntegration
             string matchGuid, List<TreePerson> tree, Dictionary<string, string> priorHashByMatch,
             int maxTreeDepth, CancellationToken ct)
         {
-            string treeHash = ComputeTreeHash(tree);
+            string treeHash = ComputeTreeHash(tree, maxTreeDepth);
             // An equal stored hash means the service is not called at all. No-anchor matches also
             // carry a hash in their sentinel row, so they are skipped too.
             if (priorHashByMatch.TryGetValue(matchGuid, out var priorHash) &&
@@ -418,16 +418,16 @@ namespace DNAParse.WikiTreeIntegration
         /// Anchor Matches can skip matches whose gathered tree has not changed.
         /// Order-insensitive (sorted ordinally) and SHA-256 → 32 hex chars.
         /// </summary>
-        public static string ComputeTreeHash(List<TreePerson> tree)
+        public static string ComputeTreeHash(List<TreePerson> tree, int maxTreeDepth)
         {
-            // Only these six fields feed the hash, and a null field adds nothing between its
-            // separators. Sorting the lines makes the hash independent of tree order. A change in
-            // any other field, such as generation, gender, places or display years, leaves the
-            // hash unchanged, so that match is skipped.
+            // Every field that picks or fills a query feeds the hash, and a null field adds
+            // nothing between its separators. Sorting the lines makes the hash independent of tree
+            // order. The maximum tree depth leads, so a run with another depth sends again.
             var sb = tree
-                .Select(p => p.PersonId + "|" + p.DisplayName + "|" + p.BirthDate + "|" + p.DeathDate + "|" + p.FatherId + "|" + p.MotherId)
+                .Select(p => p.PersonId + "|" + p.DisplayName + "|" + p.BirthDate + "|" + p.DeathDate + "|" + p.FatherId + "|" + p.MotherId
+                    + "|" + p.Generation + "|" + p.DisplayYears + "|" + p.Gender + "|" + p.BirthPlace + "|" + p.DeathPlace)
                 .OrderBy(s => s, StringComparer.Ordinal);
-            string joined = string.Join("\n", sb);
+            string joined = maxTreeDepth + "\n" + string.Join("\n", sb);
 
             using (var sha = SHA256.Create())
             {

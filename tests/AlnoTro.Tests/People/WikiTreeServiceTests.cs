@@ -1,6 +1,10 @@
+using System.Net;
+using System.Net.Sockets;
 using DatabaseCore;
 using DatabaseCore.People;
 using DNAParse.WikiTreeIntegration;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace AlnoTro.Tests.People;
@@ -70,5 +74,40 @@ public sealed class WikiTreeServiceTests
         Assert.Contains("127.0.0.1", summary.Error);
         Assert.False(anchors.IsRunning);
         Assert.Empty(await (await PeopleRegistryProvider.GetAsync()).GetAnchorsForKit("KIT1"));
+    }
+
+    [Fact]
+    public async Task Anchoring_again_deeper_sends_the_ancestors_now_in_reach()
+    {
+        await using var p = await PeopleDb.CreateAsync();
+        await p.SeedAncestryKitAsync();
+        int port;
+        using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); }
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        // A service that accepts every query it is sent.
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var ctx = await server.GetContextAsync();
+                var queries = JObject.Parse(await new StreamReader(ctx.Request.InputStream).ReadToEndAsync())["queries"];
+                var body = JsonConvert.SerializeObject(new { Results = queries.Select(q => new { Id = (string)q["id"], WikiTreeId = "Smith-6", Status = "accepted", Confidence = 90 }) });
+                await ctx.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
+                ctx.Response.Close();
+            }
+        });
+        WikiTreeProviderFactory.Configure(WikiTreeProviderFactory.LiveKind, $"http://127.0.0.1:{port}/", null);
+        var anchors = new WikiTreeAnchorService();
+
+        // Within one generation Bob's tree holds no one deceased; John Smith (1890-1960) is two up.
+        var first = await anchors.AnchorKitAsync("KIT1", "Ancestry", p.Dir, PeopleDb.Name, 1, 0, CancellationToken.None);
+        var second = await anchors.AnchorKitAsync("KIT1", "Ancestry", p.Dir, PeopleDb.Name, 2, 0, CancellationToken.None);
+
+        Assert.Equal((0, 2), (first.MatchesAnchored, first.MatchesWithNoAnchor));
+        Assert.Equal((1, 0), (second.MatchesAnchored, second.MatchesSkippedUnchanged));
+        var stored = await (await PeopleRegistryProvider.GetAsync()).GetAnchorsForKit("KIT1");
+        Assert.Equal("Smith-6", Assert.Single(stored, a => a.MatchGuid == "M1").WikiTreeId);
     }
 }
