@@ -217,10 +217,9 @@ namespace DNAParse.Gather
                 var userStyle = mathPerson.Descendants("span").First().GetAttributeValue("style", string.Empty);
                 var startIndex = userStyle.IndexOf("https", StringComparison.Ordinal);
                 var endIndex = userStyle.Length;
-                // IndexOf returns -1 when the style holds no "https", so this test does not catch
-                // a missing link; Substring(-1, ...) then throws, and nothing in this method
-                // catches it.
-                if (endIndex != startIndex)
+                // IndexOf returns -1 when the style holds no "https": there is no image link then,
+                // and the pedigree below is still saved.
+                if (startIndex >= 0 && endIndex != startIndex)
                 {
                     // txt is a link so we can get the image quickly
                     var imgUrl = userStyle.Substring(startIndex, endIndex - startIndex).Replace("')", "").Replace(";", "");
