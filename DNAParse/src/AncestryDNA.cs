@@ -267,6 +267,12 @@ namespace DNAParse
                     scr = scr.Replace("LOGINPASS", JsonConvert.ToString(password.Trim())[1..^1]);
 
                     string priHtml = await DoHttpRequest(scr, true, token);
+                    // No response at all, as when the request fails, is no login.
+                    if (string.IsNullOrEmpty(priHtml))
+                    {
+                        errorMsg = "Could not get a login response from Ancestry.";
+                        return false;
+                    }
 
                     // Only the "attCreated" status counts as success. Every other status sets
                     // errorMsg and returns false.
@@ -292,8 +298,8 @@ namespace DNAParse
 
                 }
 
-                // Reached only when the login response can't be parsed. The kit is then recorded
-                // with an empty password and the method returns true.
+                // Reached only when a login response came but can't be parsed. The kit is then
+                // recorded with an empty password and the method returns true.
                 try
                 {
                     Ancestry_Kit ak = new Ancestry_Kit();
