@@ -85,18 +85,18 @@ public class GarravikUiTests
 
         // A page the user has left no longer follows the view model; shown again, it does.
         var setup = page.FindControl<Expander>("SetupExpander");
-        async Task ShowAndRun(Task navigation)
+        async Task ShowAndRun(Func<Task> navigate)
         {
             vm.SelectedKit = null;
-            await navigation;
+            await navigate();
             Assert.True(WaitFor(() => vm.SelectedKit != null));   // the shown page has loaded
             setup.IsExpanded = true;
             await ((ReactiveCommand<Unit, Unit>)vm.RunClusteringCommand).Execute().ToTask();
             WaitFor(() => !vm.IsEnrichingAncestors && !vm.IsEnrichingTrees);
         }
-        await ShowAndRun(Router.NavigateToAsync(new GarravikClusterPage()));
+        await ShowAndRun(() => Router.NavigateToAsync(new GarravikClusterPage()));
         Assert.True(setup.IsExpanded);
-        await ShowAndRun(Router.BackAsync());
+        await ShowAndRun(() => Router.BackAsync());
         Assert.False(setup.IsExpanded);
     }
 
